@@ -1,0 +1,21 @@
+using System.Windows.Controls;
+using System.Windows.Ink;
+using System.Windows.Media.Animation;
+using System.Windows;
+
+namespace LANDAVEL.Controls
+{
+    public partial class ProgressControl : UserControl
+    {
+        public bool isOpen
+        {
+            // Open means visible; a collapsed control counts as closed.
+            get { return Visibility == System.Windows.Visibility.Visible; }
+        }
+
+        public ProgressControl()
+        {
+            InitializeComponent();
+        }
+    }
+}
