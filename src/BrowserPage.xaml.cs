@@ -15,7 +15,6 @@ using Microsoft.Phone.Shell;
 using Microsoft.Xna.Framework.Media;
 using System.IO.IsolatedStorage;
 using LANDAVEL.Controls;
-using VideoDownloader.Resources;
 
 namespace LANDAVEL
 {

@@ -7,7 +7,6 @@ using System.Windows.Media.Animation;
 using Microsoft.Phone.BackgroundTransfer;
 using Microsoft.Phone.Controls;
 using System.Windows.Navigation;
-using Microsoft.Xna.Framework.Audio;
 
 namespace LANDAVEL
 {

@@ -197,7 +197,7 @@ namespace LANDAVEL
                                 uStatus = eUploadStatus.usProcess;
                                 OnPropertyChanged("Status");
 
-                                DropBox.DropBoxNetClient DBClient = new DropBox.DropBoxNetClient("YOUR_DROPBOX_APP_KEY" /* Key */, "YOUR_DROPBOX_APP_SECRET" /* Secret */ )
+                                global::DropBox.DropBoxNetClient DBClient = new global::DropBox.DropBoxNetClient("YOUR_DROPBOX_APP_KEY" /* Key */, "YOUR_DROPBOX_APP_SECRET" /* Secret */ )
                                 {
                                     AccessToken = new global::DropBox.UserLogin()
                                     {

@@ -58,7 +58,7 @@ namespace LANDAVEL
         #region Properties
 
         public override int ServiceID { get { return 2; } }
-        public override eUploadService Service { get { return eUploadService.PCUpload; } }
+        public override eUploadService Service { get { return eUploadService.WpSync; } }
         public override string FileName { get { return _filename; } }
         public override string FilePath { get { return Local; } }
         public override string RemotePath { get { return FolderId; } }

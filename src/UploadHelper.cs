@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using System.Windows.Ink;
 using System.Windows.Media.Animation;
 using System.IO.IsolatedStorage;
 using System.Xml.Serialization;
@@ -502,7 +501,7 @@ namespace LANDAVEL
                     {
                         if (GetActiveThreads() < MaxThreads)
                         {
-                            if (m_item.uStatus == eUploadStatus.usQueued)
+                            if (m_item.uStatus == eUploadStatus.usPending)
                             {
                                 if (m_item is SkyDriveItem)
                                     m_item.Start(this.Session, UploadMode);

@@ -2,7 +2,6 @@ namespace LANDAVEL
 {
 	using System.Windows;
 	using System.Windows.Controls;
-	using System.Windows.Ink;
 	using System.Windows.Media.Animation;
 	using Microsoft.Phone.Controls;
 

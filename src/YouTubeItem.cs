@@ -1,7 +1,6 @@
 using System.Runtime.Serialization.Json;
 using System.Windows;
 using System.Xml.Serialization;
-using Microsoft.Xna.Framework.Content;
 using System.Net.NetworkInformation;
 using System.Windows.Threading;
 using System.ComponentModel;

@@ -11,7 +11,6 @@ using System.Windows.Media.Animation;
 using System.IO.IsolatedStorage;
 using System.IO;
 using System.Windows.Resources;
-using Microsoft.Phone.Marketplace;
 using System.Linq;
 using System.Net;
 using Microsoft.Phone.Tasks;

@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Windows.Controls;
-using System.Windows.Ink;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 
