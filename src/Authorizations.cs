@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using System.Windows.Controls.Primitives;
-using System.Windows.Resources;
 using Microsoft.Live;
 using System.Security.Cryptography;
 using System.IO.IsolatedStorage;

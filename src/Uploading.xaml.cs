@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
-using System.Windows.Resources;
 
 namespace LANDAVEL
 {
@@ -29,9 +28,8 @@ namespace LANDAVEL
              {
                  var app = Application.Current as App;
                  var button = sender as Button;
-                 // The row's DataContext is the task itself, so the button removes its own row;
-                 // the cast yields null if the context is not a SkyDriveItem.
-                 app.Uploader.Remove(button.DataContext as SkyDriveItem);
+                 // The row's DataContext is the task itself, so the button removes its own row.
+                 app.Uploader.Remove(button.DataContext as UploadItem);
              }
          }
 

@@ -338,8 +338,8 @@ namespace LANDAVEL
                 {
                     double avg, max;
 
-                    avg = double.Parse(ExtractBtw(sbstr, "average='", "'", t).Replace(".",","));
-                    max = double.Parse(ExtractBtw(sbstr, "max='", "'", t).Replace(".", ","));
+                    avg = double.Parse(ExtractBtw(sbstr, "average='", "'", t), System.Globalization.CultureInfo.InvariantCulture);
+                    max = double.Parse(ExtractBtw(sbstr, "max='", "'", t), System.Globalization.CultureInfo.InvariantCulture);
 
                     // Rating is stored as a fraction of max in 0..1. A zero max or a missing
                     // rating element gives 0.01, and anything above 1 is clamped to 1.

@@ -10,7 +10,6 @@ using Microsoft.Phone.Shell;
 using System.Windows.Media.Animation;
 using System.IO.IsolatedStorage;
 using System.IO;
-using System.Windows.Resources;
 using System.Linq;
 using System.Net;
 using Microsoft.Phone.Tasks;

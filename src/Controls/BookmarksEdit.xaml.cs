@@ -5,7 +5,6 @@ namespace LANDAVEL.Controls
     using System.Windows;
     using System.Windows.Controls;
     using Microsoft.Phone.Controls;
-    using LANDAVEL.Resources;
 
     public partial class BookmarksEdit : UserControl
     {

@@ -16,5 +16,9 @@ namespace LANDAVEL.Controls
         {
             InitializeComponent();
         }
+
+        public void Show() { Visibility = Visibility.Visible; }
+
+        public void Hide() { Visibility = Visibility.Collapsed; }
     }
 }

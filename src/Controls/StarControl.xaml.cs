@@ -10,6 +10,8 @@ namespace LANDAVEL.Controls
     {
         int STAR_SIZE = 0;
 
+        public StarControl() : this(17) { }
+
         /// <summary>
         /// The star is square, Size pixels each side, and clipped to that square so the mask never
         /// draws outside it.
@@ -28,6 +30,18 @@ namespace LANDAVEL.Controls
 
             mask.Width = STAR_SIZE;
             mask.Height = STAR_SIZE;
+        }
+
+        public int StarSize
+        {
+            get { return STAR_SIZE; }
+            set
+            {
+                STAR_SIZE = value;
+                gdStar.Width = gdStar.Height = mask.Width = mask.Height = value;
+                gdStar.Clip = new RectangleGeometry { Rect = new Rect(0, 0, value, value) };
+                UpdateValue(_value);
+            }
         }
 
         private double _value;

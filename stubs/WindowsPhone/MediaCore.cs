@@ -1,0 +1,148 @@
+// Stand-in for Silverlight's System.Windows.Media (brushes, transforms, geometry, the visual
+// tree and visual states) and System.Windows.Media.Animation (storyboards). Nothing is drawn:
+// a storyboard only reports its end, visual states only change state and raise their events.
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace System.Windows.Media
+{
+    public struct Color
+    {
+        public byte A, R, G, B;
+        public static Color FromArgb(byte a, byte r, byte g, byte b) { return new Color { A = a, R = r, G = g, B = b }; }
+    }
+    public static class Colors
+    {
+        public static Color Black { get { return Color.FromArgb(255, 0, 0, 0); } }
+        public static Color White { get { return Color.FromArgb(255, 255, 255, 255); } }
+        public static Color Red { get { return Color.FromArgb(255, 255, 0, 0); } }
+        public static Color Green { get { return Color.FromArgb(255, 0, 128, 0); } }
+        public static Color DarkGray { get { return Color.FromArgb(255, 169, 169, 169); } }
+        public static Color Gray { get { return Color.FromArgb(255, 128, 128, 128); } }
+        public static Color Transparent { get { return Color.FromArgb(0, 255, 255, 255); } }
+    }
+    public class Brush : DependencyObject { public double Opacity { get; set; } = 1; }
+    public class SolidColorBrush : Brush
+    {
+        public SolidColorBrush() { }
+        public SolidColorBrush(Color c) { Color = c; }
+        public Color Color { get; set; }
+    }
+    public enum Stretch { None, Fill, Uniform, UniformToFill }
+    public class ImageBrush : Brush { public ImageSource ImageSource { get; set; } public Stretch Stretch { get; set; } }
+    public class FontFamily { public FontFamily(string name) { Source = name; } public string Source { get; private set; } }
+    public class CacheMode : DependencyObject { }
+    public class BitmapCache : CacheMode { }
+    public class Projection : DependencyObject { }
+    public class PlaneProjection : Projection { public double RotationX { get; set; } public double RotationY { get; set; } }
+    public class GeneralTransform : DependencyObject { public Point Transform(Point p) { return p; } }
+    public class Transform : GeneralTransform { }
+    public class TranslateTransform : Transform { public double X { get; set; } public double Y { get; set; } }
+    public class ScaleTransform : Transform { public double ScaleX { get; set; } = 1; public double ScaleY { get; set; } = 1; }
+    public class RotateTransform : Transform { public double Angle { get; set; } }
+    public class CompositeTransform : Transform
+    {
+        public double TranslateX { get; set; }
+        public double TranslateY { get; set; }
+        public double ScaleX { get; set; } = 1;
+        public double ScaleY { get; set; } = 1;
+        public double Rotation { get; set; }
+        public double CenterX { get; set; }
+        public double CenterY { get; set; }
+    }
+    public class Geometry : DependencyObject { }
+    public class RectangleGeometry : Geometry { public Rect Rect { get; set; } }
+
+    public static class VisualTreeHelper
+    {
+        public static int GetChildrenCount(DependencyObject o) { var e = o as UIElement; return e == null ? 0 : e.VisualChildren.Count(); }
+        public static DependencyObject GetChild(DependencyObject o, int index)
+        {
+            var e = o as UIElement;
+            return e == null ? null : e.VisualChildren.ElementAtOrDefault(index);
+        }
+        public static DependencyObject GetParent(DependencyObject o) { var e = o as UIElement; return e == null ? null : e.VisualParent; }
+    }
+}
+
+namespace System.Windows
+{
+    public class VisualState : DependencyObject { public string Name { get; set; } public Media.Animation.Storyboard Storyboard { get; set; } }
+    public class VisualStateChangedEventArgs : EventArgs
+    {
+        public VisualState OldState { get; set; }
+        public VisualState NewState { get; set; }
+        public Controls.Control Control { get; set; }
+    }
+    public class VisualStateGroup : DependencyObject
+    {
+        public string Name { get; set; }
+        public IList States { get; } = new List<VisualState>();
+        public VisualState CurrentState { get; private set; }
+        public event EventHandler<VisualStateChangedEventArgs> CurrentStateChanging, CurrentStateChanged;
+        internal void GoTo(string name)
+        {
+            var next = States.Cast<VisualState>().FirstOrDefault(s => s.Name == name);
+            if (next == null || next == CurrentState) return;
+            var args = new VisualStateChangedEventArgs { OldState = CurrentState ?? next, NewState = next };
+            if (CurrentStateChanging != null) CurrentStateChanging(this, args);
+            CurrentState = next;
+            if (CurrentStateChanged != null) CurrentStateChanged(this, args);
+        }
+    }
+    public static class VisualStateManager
+    {
+        static readonly DependencyProperty GroupsProperty = DependencyProperty.RegisterAttached("VisualStateGroups", typeof(IList), typeof(VisualStateManager), null);
+        public static IList GetVisualStateGroups(FrameworkElement e)
+        {
+            var l = e.GetValue(GroupsProperty) as IList;
+            if (l == null) e.SetValue(GroupsProperty, l = new List<VisualStateGroup>());
+            return l;
+        }
+        public static bool GoToState(Controls.Control control, string state, bool useTransitions)
+        {
+            foreach (var c in control.VisualChildren.OfType<FrameworkElement>())
+                foreach (VisualStateGroup g in GetVisualStateGroups(c)) g.GoTo(state);
+            return true;
+        }
+    }
+}
+
+namespace System.Windows.Media.Animation
+{
+    public class Timeline : DependencyObject
+    {
+        public Duration Duration { get; set; }
+        public TimeSpan? BeginTime { get; set; }
+        public bool AutoReverse { get; set; }
+        public event EventHandler Completed;
+        internal void RaiseCompleted() { if (Completed != null) Completed(this, EventArgs.Empty); }
+    }
+    public class DoubleAnimation : Timeline
+    {
+        public double? From { get; set; }
+        public double? To { get; set; }
+        public double? By { get; set; }
+        public IEasingFunction EasingFunction { get; set; }
+    }
+    public interface IEasingFunction { }
+    public class ExponentialEase : IEasingFunction { public double Exponent { get; set; } }
+    public class Storyboard : Timeline
+    {
+        static readonly DependencyProperty TargetProperty = DependencyProperty.RegisterAttached("Target", typeof(DependencyObject), typeof(Storyboard), null);
+        public List<Timeline> Children { get; } = new List<Timeline>();
+        public static void SetTarget(Timeline t, DependencyObject target) { t.SetValue(TargetProperty, target); }
+        public static void SetTargetName(Timeline t, string name) { }
+        public static void SetTargetProperty(Timeline t, PropertyPath p) { }
+        /// <summary>Nothing is drawn, so the animation ends at once, reported on the UI thread.</summary>
+        public void Begin() { Deployment.Current.Dispatcher.BeginInvoke(() => RaiseCompleted()); }
+        public void Stop() { }
+        public void Pause() { }
+    }
+}
+
+namespace System.Windows
+{
+    public class PropertyPath { public PropertyPath(string path) { Path = path; } public string Path { get; private set; } }
+}

@@ -1,0 +1,66 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows;
+using LANDAVEL.Services;
+using Microsoft.Phone.Controls;
+using Xunit;
+
+namespace LANDAVEL.Tests
+{
+    /// <summary>Starts the services' stand-in, points the phone's store at a fresh folder and launches App once.</summary>
+    public class AppFixture
+    {
+        public readonly string Storage = Path.Combine(Path.GetTempPath(), "landavel-test-" + Guid.NewGuid().ToString("N"));
+        public readonly string ServiceState;
+        public readonly string Services;
+        public readonly App App;
+
+        public AppFixture()
+        {
+            Directory.CreateDirectory(Storage);
+            ServiceState = Storage + "-services";
+            Environment.SetEnvironmentVariable("PHONE_STORAGE", Storage);
+            Services = ServiceStandIn.Start(ServiceState);
+            Environment.SetEnvironmentVariable("PHONE_WEB_SERVICES", Services);
+            App = (App)PhoneStart.Launch();
+            Wait(() => Frame.CurrentPage is MainPage);
+        }
+
+        public PhoneApplicationFrame Frame { get { return PhoneStart.Frame; } }
+
+        /// <summary>Runs f on the UI thread.</summary>
+        public T Ui<T>(Func<T> f) { return Deployment.Current.Dispatcher.Invoke(f); }
+        public void Ui(Action a) { Deployment.Current.Dispatcher.Invoke(a); }
+
+        /// <summary>Waits, up to a time limit, for a condition checked on the UI thread.</summary>
+        public void Wait(Func<bool> condition, int seconds = 20)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!Ui(condition))
+            {
+                if (DateTime.UtcNow > end) throw new TimeoutException("condition not met in " + seconds + " s");
+                Thread.Sleep(20);
+            }
+        }
+
+        /// <summary>Opens a page the way the app does and waits for it.</summary>
+        public T Open<T>(string uri) where T : PhoneApplicationPage
+        {
+            Ui(() => Frame.Navigate(new Uri(uri, UriKind.Relative)));
+            Wait(() => Frame.CurrentPage is T);
+            return (T)Ui(() => Frame.CurrentPage);
+        }
+
+        /// <summary>The path on disk of a phone store path.</summary>
+        public string OnDisk(string phonePath) { return Path.Combine(Storage, phonePath.Replace('\\', '/').TrimStart('/')); }
+
+        /// <summary>The message box texts shown since the mark.</summary>
+        public int Mark() { lock (MessageBox.Shown) return MessageBox.Shown.Count; }
+        public string[] ShownSince(int mark) { lock (MessageBox.Shown) return MessageBox.Shown.Skip(mark).ToArray(); }
+    }
+
+    [CollectionDefinition("app")]
+    public class AppCollection : ICollectionFixture<AppFixture> { }
+}
