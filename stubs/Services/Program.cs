@@ -64,7 +64,7 @@ public static class ServiceStandIn
     static readonly F[] Fmts = { new("22", "hd720", "video/mp4; codecs=\"avc1.64001F, mp4a.40.2\"", 1000), new("18", "medium", "video/mp4; codecs=\"avc1.42001E, mp4a.40.2\"", 400), new("36", "small", "video/3gpp; codecs=\"mp4v.20.3, mp4a.40.2\"", 150) };
     static readonly string[] Stops = { "the", "and", "for", "with", "how", "your", "first", "without", "one", "day", "five" };
 
-    public static string Start(string stateDir, int port = 0, int receiverPort = 5080, string passcode = null)
+    public static string Start(string stateDir, int port = 0, int receiverPort = 5080, string passcode = null, string receiverHost = "127.0.0.1")
     {
         dir = Path.GetFullPath(stateDir); Directory.CreateDirectory(dir); pass = passcode; rport = receiverPort;
         var sf = Path.Combine(dir, "state.json");
@@ -72,7 +72,7 @@ public static class ServiceStandIn
         using (var s = typeof(ServiceStandIn).Assembly.GetManifestResourceStream("catalog.json")) cat = JsonSerializer.Deserialize<V[]>(s, JO);
         var b = WebApplication.CreateSlimBuilder();
         b.Logging.ClearProviders();
-        b.WebHost.ConfigureKestrel(o => { o.Limits.MaxRequestBodySize = null; o.Listen(IPAddress.Loopback, port); o.Listen(IPAddress.Loopback, receiverPort); });
+        b.WebHost.ConfigureKestrel(o => { o.Limits.MaxRequestBodySize = null; o.Listen(IPAddress.Loopback, port); o.Listen(IPAddress.Parse(receiverHost), receiverPort); });
         app = b.Build();
         app.Run(Handle);
         app.StartAsync().GetAwaiter().GetResult();

@@ -16,7 +16,7 @@ namespace System.Windows
     {
         public static readonly string[] Hosts =
         {
-            "gdata.youtube.com", "www.youtube.com", "youtube.com", "m.youtube.com", "i.ytimg.com", "google.com", "www.google.com",
+            "gdata.youtube.com", "www.youtube.com", "youtube.com", "m.youtube.com", "i.ytimg.com", "i.ytimg.example", "r1.googlevideo.example", "google.com", "www.google.com",
             "accounts.google.com", "suggestqueries.google.com", "api.dropbox.com", "www.dropbox.com", "api-content.dropbox.com",
             "apis.live.net", "www.reports.example",
         };
@@ -46,7 +46,7 @@ namespace System.Windows
         {
             var m = Map(u);
             var r = (HttpWebRequest)WebRequest.CreateDefault(m);
-            if (m != u) r.Host = u.Authority;
+            if (m != u) r.Headers["Host"] = u.Authority;
             return r;
         }
         class Creator : IWebRequestCreate { public WebRequest Create(Uri uri) { return Request(uri); } }

@@ -16,13 +16,16 @@ namespace LANDAVEL.Tests
         public readonly string ServiceState;
         public readonly string Services;
         public readonly App App;
+        /// <summary>The PC receiver's address: a loopback address of its own, so that test runs side by side don't share port 5080.</summary>
+        public readonly string PcPasscode = "2468";
+        public readonly string PcAddress = "127.0.0." + new Random().Next(2, 250);
 
         public AppFixture()
         {
             Directory.CreateDirectory(Storage);
             ServiceState = Storage + "-services";
             Environment.SetEnvironmentVariable("PHONE_STORAGE", Storage);
-            Services = ServiceStandIn.Start(ServiceState);
+            Services = ServiceStandIn.Start(ServiceState, 0, 5080, PcPasscode, PcAddress);
             Environment.SetEnvironmentVariable("PHONE_WEB_SERVICES", Services);
             App = (App)PhoneStart.Launch();
             Wait(() => Frame.CurrentPage is MainPage);
