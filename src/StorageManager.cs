@@ -69,11 +69,9 @@ namespace LANDAVEL {
                 msg = "Note. You can not move temporary locked files";
             return (CutList.Count > 0);
         }
-        /// <summary>
-        /// Leaves _CutFrom unchanged.
-        /// </summary>
         public void SingleCut(string path) {
             CutList.Clear();
+            _CutFrom = isoPath;
             CutList.Add(path);
         }
         /// <summary>
