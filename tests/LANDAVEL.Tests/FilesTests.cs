@@ -58,7 +58,7 @@ namespace LANDAVEL.Tests
             return bar.Buttons.Cast<ApplicationBarMenuItem>().Concat(bar.MenuItems.Cast<ApplicationBarMenuItem>()).First(i => i.Text == text);
         }
         void Click(pFiles p, string text) { f.Ui(() => Bar(p, text).RaiseClick()); }
-        void Select(pFiles p, params string[] names) { foreach (var n in names) Row(p, n).selected = true; }
+        void Select(pFiles p, params string[] names) { foreach (var n in names) { var r = Row(p, n); f.Ui(() => r.selected = true); } }
         void Input(pFiles p, string text) { f.Ui(() => { p.iBox.txInput.Text = text; p.iBox.btnOk.RaiseClick(); }); }
         pFiles OpenIn(string folder)
         {
