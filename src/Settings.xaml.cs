@@ -100,10 +100,7 @@ namespace LANDAVEL
                 Helper.CreateDirectory((Application.Current as App).downloader.GetSaveDir(tbDefaulDirectory.Text));
             }
 
-            // The passcode box is compared with the address prompt, not the passcode prompt, so
-            // the passcode prompt text passes this check and is stored as SyncPassword; the
-            // constructor clears it on the next load.
-            if (!(txSyncPass.Text.Equals("Enter ip address here", StringComparison.OrdinalIgnoreCase)))
+            if (!(txSyncPass.Text.Equals("Enter passcode here", StringComparison.OrdinalIgnoreCase)))
             {
                 (Application.Current as App).settings.SyncPassword = txSyncPass.Text;
             }

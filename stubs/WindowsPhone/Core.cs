@@ -329,7 +329,12 @@ namespace System.Windows
     public class Application
     {
         public static Application Current { get; private set; }
-        public Application() { Current = this; }
+        public Application()
+        {
+            Current = this;
+            foreach (var t in new[] { ("PhoneAccentBrush", 0xFF1BA1E2u), ("PhoneInactiveBrush", 0x33FFFFFFu), ("PhoneTextBoxReadOnlyBrush", 0x77000000u), ("PhoneTextCaretBrush", 0xFF000000u) })
+                Resources[t.Item1] = new Media.SolidColorBrush(Media.Color.FromArgb((byte)(t.Item2 >> 24), (byte)(t.Item2 >> 16), (byte)(t.Item2 >> 8), (byte)t.Item2));
+        }
         public ResourceDictionary Resources { get; set; } = new ResourceDictionary();
         public IList ApplicationLifetimeObjects { get; } = new List<object>();
         public UIElement RootVisual { get; set; }
