@@ -19,10 +19,6 @@ namespace LANDAVEL
     {
         public delegate void OnUploadComplete(Int32 count);
         public OnUploadComplete UploadComplete;
-        /// <summary>
-        /// Queue order matters: GetActiveThreads only looks at the first two entries, so a running
-        /// item must sit near the head for the limit to see it.
-        /// </summary>
         private ObservableCollection<UploadItem> Tasks = new ObservableCollection<UploadItem>();
         /// <summary>
         /// With one slot, a second Start call while an item is in progress only marks the new item
@@ -32,8 +28,8 @@ namespace LANDAVEL
         private const String TasksPath = "shared\\uploads.xml";
         private Microsoft.Live.LiveConnectSession session;
         private Token dropboxtoken;
-        private String syncServer = "192.168.1.5:8080";
-        private String syncKey = String.Empty;
+        private String syncServer = (Application.Current as App).settings.SyncServer;
+        private String syncKey = (Application.Current as App).settings.SyncPassword;
 
         public LiveConnectSession Session
         {
@@ -130,9 +126,7 @@ namespace LANDAVEL
 
         private Int32 GetActiveThreads()
         {
-            // Only the first two entries are scanned; with three tasks where the third is in
-            // progress this returns 0.
-            Int32 c = Tasks.Count < 2 ? Tasks.Count : 2;     
+            Int32 c = Tasks.Count;     
             Int32 n = 0;
 
             for (Int32 j = 0; j < c; j++) 

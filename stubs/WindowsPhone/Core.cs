@@ -330,7 +330,12 @@ namespace System.Windows
     {
         public static Application Current { get; private set; }
         public Application() { Current = this; }
-        public ResourceDictionary Resources { get; set; } = new ResourceDictionary();
+        /// <summary>Holds the phone's theme brushes that the code reads (dark theme, blue accent).</summary>
+        public ResourceDictionary Resources { get; set; } = new ResourceDictionary
+        {
+            { "PhoneInactiveBrush", new Media.SolidColorBrush(Media.Color.FromArgb(0x33, 255, 255, 255)) }, { "PhoneAccentBrush", new Media.SolidColorBrush(Media.Color.FromArgb(255, 0x1B, 0xA1, 0xE2)) },
+            { "PhoneTextBoxReadOnlyBrush", new Media.SolidColorBrush(Media.Color.FromArgb(0x77, 0, 0, 0)) }, { "PhoneTextCaretBrush", new Media.SolidColorBrush(Media.Colors.Black) },
+        };
         public IList ApplicationLifetimeObjects { get; } = new List<object>();
         public UIElement RootVisual { get; set; }
         public SilverlightHost Host { get; } = new SilverlightHost();
