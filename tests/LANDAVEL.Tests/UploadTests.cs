@@ -236,7 +236,9 @@ namespace LANDAVEL.Tests
             Assert.Equal(new[] { eUploadStatus.usAbort, eUploadStatus.usAbort, eUploadStatus.usProcess, eUploadStatus.usPending }, st);
             Arrived("receiver/" + id + "r2 (1).bin", b[2]);
             Arrived("receiver/" + id + "r3 (1).bin", b[3]);
-            f.Ui(() => { foreach (var r in rows) f.App.Uploader.Remove(r); });
+            Drained();
+            f.Ui(() => { rows[0].selected = rows[1].selected = true; Menu(u, 2, true).RaiseClick(); });
+            Assert.Empty(Up.Items.Where(i => i.FilePath.Contains(id)));
         }
     }
 }
