@@ -38,7 +38,7 @@ static class Program
     }
 }
 
-class V { public string id, title, author, description, published; public int duration, views, likes, dislikes; public string[] comments; }
+class V { public string id, title, author, description, published, fmts; public int duration, views, likes, dislikes; public string[] comments; }
 class Tok { public string s, k, uid; }
 class Cm { public string id, author, text, published; }
 class St
@@ -61,7 +61,7 @@ public static class ServiceStandIn
     static V[] cat;
     static readonly object L = new();
     static readonly JsonSerializerOptions JO = new() { IncludeFields = true, WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
-    static readonly F[] Fmts = { new("22", "hd720", "video/mp4; codecs=\"avc1.64001F, mp4a.40.2\"", 1000), new("18", "medium", "video/mp4; codecs=\"avc1.42001E, mp4a.40.2\"", 400), new("36", "small", "video/3gpp; codecs=\"mp4v.20.3, mp4a.40.2\"", 150) };
+    static readonly F[] Fmts = { new("45", "hd720", "video/webm; codecs=\"vp8.0, vorbis\"", 900), new("22", "hd720", "video/mp4; codecs=\"avc1.64001F, mp4a.40.2\"", 1000), new("18", "medium", "video/mp4; codecs=\"avc1.42001E, mp4a.40.2\"", 400), new("43", "medium", "video/webm; codecs=\"vp8.0, vorbis\"", 350), new("5", "small", "video/x-flv", 200), new("36", "small", "video/3gpp; codecs=\"mp4v.20.3, mp4a.40.2\"", 150), new("37", "hd1080", "video/mp4; codecs=\"avc1.640028, mp4a.40.2\"", 2500) };
     static readonly string[] Stops = { "the", "and", "for", "with", "how", "your", "first", "without", "one", "day", "five" };
 
     public static string Start(string stateDir, int port = 0, int receiverPort = 5080, string passcode = null, string receiverHost = "127.0.0.1")
@@ -227,7 +227,7 @@ public static class ServiceStandIn
         var v = Vid(c.Request.Query["v"]);
         if (v == null) return Results.Content("<html><head><title>YouTube</title></head><body>This video is unavailable.</body></html>", "text/html", null, 404);
         string r = H(c, "r1.googlevideo.example"), i = H(c, "i.ytimg.example");
-        var map = string.Join(",", Fmts.Select(f => $"url={Uri.EscapeDataString($"http://{r}/videoplayback?id={v.id}&itag={f.itag}")}\\u0026sig={Sig(v.id, f.itag)}\\u0026type={Uri.EscapeDataString(f.type)}\\u0026quality={f.q}\\u0026itag={f.itag}"));
+        var map = string.Join(",", Fmts.Where(f => v.fmts == null || v.fmts.Split(',').Contains(f.itag)).Select(f => $"url={Uri.EscapeDataString($"http://{r}/videoplayback?id={v.id}&itag={f.itag}")}\\u0026sig={Sig(v.id, f.itag)}\\u0026type={Uri.EscapeDataString(f.type)}\\u0026quality={f.q}\\u0026itag={f.itag}"));
         return Results.Content($"<!DOCTYPE html><html><head><title>{X(v.title)} - YouTube</title></head><body><h1>{X(v.title)}</h1><p>{X(v.author)}</p><img src='http://{i}/vi/{v.id}/hqdefault.jpg'/><p>{X(v.description)}</p>"
             + $"<script>var ytplayer = {{\"args\": {{\"video_id\": \"{v.id}\", \"url_encoded_fmt_stream_map\": \"{map}\"}}}};</script></body></html>", "text/html; charset=utf-8");
     }

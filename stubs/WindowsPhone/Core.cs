@@ -329,7 +329,13 @@ namespace System.Windows
     public class Application
     {
         public static Application Current { get; private set; }
-        public Application() { Current = this; }
+        public Application()
+        {
+            Current = this;
+            // The dark theme's brushes, which the phone puts in the application's resources.
+            foreach (var b in new[] { ("PhoneInactiveBrush", 0x33FFFFFFu), ("PhoneAccentBrush", 0xFF1BA1E2u), ("PhoneTextBoxReadOnlyBrush", 0x77000000u), ("PhoneTextCaretBrush", 0xFF000000u) })
+                Resources[b.Item1] = new Media.SolidColorBrush(Media.Color.FromArgb((byte)(b.Item2 >> 24), (byte)(b.Item2 >> 16), (byte)(b.Item2 >> 8), (byte)b.Item2));
+        }
         public ResourceDictionary Resources { get; set; } = new ResourceDictionary();
         public IList ApplicationLifetimeObjects { get; } = new List<object>();
         public UIElement RootVisual { get; set; }

@@ -198,7 +198,10 @@ namespace Microsoft.Phone.Controls
     public class Pivot : System.Windows.Controls.Primitives.Selector
     {
         public object Title { get; set; }
-        internal override void OnItemsChanged() { base.OnItemsChanged(); if (SelectedItem == null && Items.Count > 0) SelectedIndex = 0; }
+        /// <summary>The first item is selected once the pivot is shown, when the page's fields are set.</summary>
+        public Pivot() { Loaded += (s, e) => SelectFirst(); }
+        void SelectFirst() { if (SelectedItem == null && Items.Count > 0) SelectedIndex = 0; }
+        internal override void OnItemsChanged() { base.OnItemsChanged(); if (IsLoaded) SelectFirst(); }
     }
     public class PivotItem : ContentControl { public object Header { get; set; } }
 

@@ -1,0 +1,194 @@
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using LANDAVEL.Controls;
+using Microsoft.Phone.Tasks;
+using Xunit;
+
+namespace LANDAVEL.Tests
+{
+    [Collection("app")]
+    public class VideoTests
+    {
+        readonly AppFixture f;
+        public VideoTests(AppFixture f) { this.f = f; }
+
+        string[] Feed(string path) { using (var h = new HttpClient()) return Regex.Matches(h.GetStringAsync(f.Services + path).Result, "<yt:videoid>(.*?)<").Select(m => m.Groups[1].Value).ToArray(); }
+        string[] Ids(ListBox l) { return f.Ui(() => l.Items.Cast<YouTubeItem>().Select(i => i.VideoId).ToArray()); }
+        static void ScrollToEnd(ListBox l) { var v = CustomListBox.FindChildOfType<ScrollViewer>(l); v.ScrollToVerticalOffset(v.ScrollableHeight); }
+        static Button Btn(DependencyObject o, string text)
+        {
+            if (o is Button && (string)((Button)o).Content == text) return (Button)o;
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(o); i++) { var b = Btn(VisualTreeHelper.GetChild(o, i), text); if (b != null) return b; }
+            return null;
+        }
+
+        MainPage Search(string q)
+        {
+            var p = f.Open<MainPage>("/MainPage.xaml");
+            f.Ui(() => { p.txSearch.Text = q; p.btnSearch.RaiseClick(); });
+            f.Wait(() => !p.xprogress.isOpen && p.ResultsList.Items.Count > 0);
+            return p;
+        }
+
+        Youtube Show(string query, string id)
+        {
+            var p = Search(query);
+            f.Ui(() => { p.ResultsList.SelectedItem = p.ResultsList.Items.Cast<YouTubeItem>().First(i => i.VideoId == id); p.ResultsList.RaiseTap(new TextBlock()); });
+            f.Wait(() => f.Frame.CurrentPage is Youtube);
+            var y = f.Ui(() => (Youtube)f.Frame.CurrentPage);
+            f.Wait(() => y.lpVideos.IsEnabled && !y.xprogress.isOpen);
+            return y;
+        }
+
+        string[] Streams(Youtube y) { return f.Ui(() => y.lpVideos.Items.Cast<YoutubeVideo>().Select(v => v.type).ToArray()); }
+
+        void SignInAndReturn(Youtube y) { f.Wait(() => f.Frame.CurrentPage == y && f.App.settings.YouTubeToken.StartsWith("ya29.")); }
+
+        [Fact]
+        public void SearchListsTheFeedAndAppendsTheNextPageAtTheEnd()
+        {
+            var p = f.Open<MainPage>("/MainPage.xaml");
+            Assert.True(f.Ui(() => { p.txSearch.Text = "a"; p.txSearch.RaiseKeyUp(Key.Enter); return p.xprogress.isOpen; }));
+            f.Wait(() => !p.xprogress.isOpen);
+            var all = Feed("/feeds/api/videos?q=a&max-results=50");
+            Assert.Equal(19, all.Length);
+            Assert.Equal(all.Take(15), Ids(p.ResultsList));
+            f.Ui(() => ScrollToEnd(p.ResultsList));
+            f.Wait(() => p.ResultsList.Items.Count == all.Length && !p.xprogress.isOpen);
+            Assert.Equal(all, Ids(p.ResultsList));
+        }
+
+        [Fact]
+        public void EmptyQueryAndAFeedWithoutNextLinkLoadNothingMore()
+        {
+            var p = f.Open<MainPage>("/MainPage.xaml");
+            Assert.False(f.Ui(() => { p.btnSearch.RaiseClick(); return p.xprogress.isOpen; }));
+            f.Ui(() => { p.txSearch.Text = "guitar"; p.btnSearch.RaiseClick(); });
+            f.Wait(() => !p.xprogress.isOpen && p.ResultsList.Items.Count > 0);
+            Assert.Equal(Feed("/feeds/api/videos?q=guitar&max-results=50"), Ids(p.ResultsList));
+            Assert.False(f.Ui(() => { ScrollToEnd(p.ResultsList); return p.xprogress.isOpen; }));
+            Assert.Equal(3, Ids(p.ResultsList).Length);
+        }
+
+        [Fact]
+        public void VideoPageShowsDetailsPlaysAndDownloadsTheDefaultStream()
+        {
+            var y = Show("cats", "dQw4a1Xcat0");
+            f.Ui(() =>
+            {
+                Assert.Equal(new[] { "Funny cats compilation", "KittyTube", "05:12", "1.843.221", "9210", "310" }, new[] { y.VideoTitle, y.Author, y.Duration, y.TotalView, y.tlLiked.Text, y.tlDisLiked.Text });
+                Assert.Equal(4.87 / 5, y.Rating, 3);
+                y.tlToggleDesc.RaiseTap();
+                Assert.Equal(Visibility.Visible, y.tlDesc.Visibility);
+                Assert.StartsWith("The funniest cats", y.Description);
+            });
+            f.Wait(() => y.imgThumb.Source != null);
+            var bmp = f.Ui(() => (WriteableBitmap)y.imgThumb.Source);
+            Assert.Equal(new[] { 470, 260 }, new[] { bmp.PixelWidth, bmp.PixelHeight });
+            Assert.Equal(new[] { "WEBM, HD 720", "MP4, HD 720", "MP4, MEDIUM", "WEBM, MEDIUM", "FLV, LOW", "3GPP, LOW" }, Streams(y));
+            var url = f.Ui(() => ((YoutubeVideo)y.lpVideos.SelectedItem).Url);
+            Assert.Contains("itag=22", url);
+            f.Ui(() => Btn(y, "play").RaiseClick());
+            Assert.Equal(url, MediaPlayerLauncher.LastShown.OriginalString);
+            int mark = f.Mark();
+            f.Ui(() => Btn(y, "download").RaiseClick());
+            Assert.Contains("Download started", f.ShownSince(mark));
+            var file = f.OnDisk("shared\\transfers\\YouTube\\Funny cats compilation.mp4");
+            f.Wait(() => File.Exists(file) && new FileInfo(file).Length == 312 * 1000, 60);
+        }
+
+        [Fact]
+        public void DefaultStreamFallsBackToMp4Then3gppAndWebmOrFlvPlayIsRefused()
+        {
+            var y = Show("kittens", "Lz0qWcat03y");
+            Assert.Equal(new[] { "WEBM, HD 720", "MP4, MEDIUM", "WEBM, MEDIUM", "FLV, LOW", "3GPP, LOW" }, Streams(y));
+            Assert.Equal(1, f.Ui(() => y.lpVideos.SelectedIndex));
+            foreach (int i in new[] { 0, 3 })
+            {
+                int mark = f.Mark();
+                var last = MediaPlayerLauncher.LastShown;
+                f.Ui(() => { y.lpVideos.SelectedIndex = i; Btn(y, "play").RaiseClick(); });
+                Assert.Equal(new[] { "Unsupported video format. Please select mp4 or 3gpp video" }, f.ShownSince(mark));
+                Assert.Equal(last, MediaPlayerLauncher.LastShown);
+            }
+            y = Show("lamp", "Fx1tLamp02b");
+            Assert.Equal(new[] { "WEBM, MEDIUM", "FLV, LOW", "3GPP, LOW" }, Streams(y));
+            Assert.Equal(2, f.Ui(() => y.lpVideos.SelectedIndex));
+        }
+
+        [Fact]
+        public void CommentsPageAtTheEndAndRelatedVideosOpenOnTheFirstItem()
+        {
+            var y = Show("compilation", "dQw4a1Xcat0");
+            f.Wait(() => y.spCpmments.Children.Count == 50);
+            Assert.Equal("love it", f.Ui(() => ((TextBlock)y.spCpmments.Children[0]).Text));
+            Assert.Equal("30", f.Ui(() => y.TotalComments));
+            f.Ui(() => y.ScViewer.ScrollToVerticalOffset(y.ScViewer.ScrollableHeight));
+            f.Wait(() => y.spCpmments.Children.Count == 60 && !y.xprogress.isOpen);
+            Assert.Equal("so funny", f.Ui(() => ((TextBlock)y.spCpmments.Children[58]).Text));
+            Assert.False(f.Ui(() => { y.ScViewer.ScrollToVerticalOffset(y.ScViewer.ScrollableHeight); return y.xprogress.isOpen; }));
+
+            f.Ui(() => y.pivot.SelectedIndex = 1);
+            f.Wait(() => y.ResultsList.Items.Count > 0 && !y.xprogress.isOpen);
+            var related = Feed("/feeds/api/videos/dQw4a1Xcat0/related?v=2");
+            Assert.Equal(related, Ids(y.ResultsList));
+            Assert.False(f.Ui(() => { ScrollToEnd(y.ResultsList); return y.xprogress.isOpen; }));
+            f.Ui(() => { y.ResultsList.SelectedIndex = 0; y.ResultsList.RaiseTap(new Image()); });
+            f.Wait(() => y.lpVideos.IsEnabled && !y.xprogress.isOpen);
+            Assert.Equal(0, f.Ui(() => y.pivot.SelectedIndex));
+            Assert.Equal(f.Ui(() => ((YouTubeItem)y.ResultsList.Items[0]).Title), f.Ui(() => y.VideoTitle));
+            Assert.Equal(0, f.Ui(() => y.spCpmments.Children.Count));
+        }
+
+        [Fact]
+        public void LikeWithoutTokenSignsInSendsTheKeptVoteAndIsRemembered()
+        {
+            f.Ui(() => f.App.settings.YouTubeToken = "");
+            var y = Show("mars", "Sp4cMars02b");
+            f.Ui(() => y.btnLike.RaiseClick());
+            SignInAndReturn(y);
+            f.Wait(() => y.tlLiked.Text == "20111");
+            Assert.Equal(Colors.Green, f.Ui(() => ((SolidColorBrush)y.btnLike.Background).Color));
+            f.Ui(() => y.btnDislike.RaiseClick());
+            f.Wait(() => y.tlDisLiked.Text == "302");
+            Assert.Equal("20110", f.Ui(() => y.tlLiked.Text));
+            y = Show("mars", "Sp4cMars02b");
+            Assert.Equal(Colors.Red, f.Ui(() => ((SolidColorBrush)y.btnDislike.Background).Color));
+            Assert.Equal("302", f.Ui(() => y.tlDisLiked.Text));
+        }
+
+        [Fact]
+        public void CommentWithoutTokenSignsInOpensTheDialogAndPostsThenReloads()
+        {
+            f.Ui(() => f.App.settings.YouTubeToken = "");
+            var y = Show("chords", "Gt4rAgtr01a");
+            f.Ui(() => Btn(y, "add comment").RaiseClick());
+            SignInAndReturn(y);
+            f.Wait(() => y.dlgComment.isOpen);
+            int mark = f.Mark();
+            f.Ui(() => { y.dlgComment.txComment.Text = "ThanksFromTheTest"; y.dlgComment.btnOk.RaiseClick(); });
+            f.Wait(() => y.spCpmments.Children.Count == 8 && !y.xprogress.isOpen);
+            Assert.Equal("ThanksFromTheTest", f.Ui(() => ((TextBlock)y.spCpmments.Children[0]).Text));
+            Assert.Contains("Done", f.ShownSince(mark));
+            Assert.False(f.Ui(() => y.dlgComment.isOpen));
+        }
+
+        [Fact]
+        public void VoteRefusedAsTokenInvalidLeadsToSignInAndIsSentAfter()
+        {
+            f.Ui(() => f.App.settings.YouTubeToken = "expired");
+            var y = Show("moon", "Sp4cMoon01a");
+            f.Ui(() => y.btnLike.RaiseClick());
+            SignInAndReturn(y);
+            f.Wait(() => y.tlLiked.Text == "15221");
+            Assert.Equal(Colors.Green, f.Ui(() => ((SolidColorBrush)y.btnLike.Background).Color));
+        }
+    }
+}
