@@ -320,7 +320,7 @@ public void SaveState()
         return ret;
     }
 
-public bool HistoryAdd(string h, string t) { return history.Add(h,t);}
+public bool HistoryAdd(string h, string t) { return history.Insert(h,t);}
 public void HistoryRemove(BookmarkItem item) {history.Remove(item);}
 public void HistoryClear() {history.Clear();}
 public void HistorySave() { history.SaveToFile(hsFile);}

@@ -645,7 +645,7 @@ namespace LANDAVEL
                 }
                 // The same button stops a loading page and reloads or opens the typed address when
                 // idle.
-                browsers[currentIndex].StopOrRefresh(url);
+                browsers[currentIndex].StopOrStart(url);
             }
         }
 

@@ -150,7 +150,8 @@ namespace LANDAVEL.Controls
         }
 
         /// <summary>
-        /// Shows the progress bar unless a visible tab's handler claims the navigation.
+        /// Shows the progress bar unless a visible tab's handler claims the navigation, which then
+        /// is cancelled.
         /// </summary>
         private void OnNavigating(object sender, NavigatingEventArgs e)
         {
@@ -159,6 +160,7 @@ namespace LANDAVEL.Controls
             if (this.Visibility == Visibility.Visible && On_Navigating != null)
                 dowait = !On_Navigating(e.Uri);
 
+            e.Cancel = !dowait;
             this.ProgBar.Visibility = dowait ? Visibility.Visible : Visibility.Collapsed;
         }
 

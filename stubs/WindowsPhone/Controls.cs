@@ -89,7 +89,12 @@ namespace System.Windows.Controls
     }
     public delegate void DependencyPropertyChangedEventHandler(object sender, DependencyPropertyChangedEventArgs e);
     public class ControlTemplate : DependencyObject { }
-    public class DataTemplate : DependencyObject { }
+    public class DataTemplate : DependencyObject
+    {
+        internal Func<DependencyObject> Load;
+        /// <summary>A new copy of the template's elements, handlers wired to the page that holds it.</summary>
+        public DependencyObject LoadContent() { return Load == null ? null : Load(); }
+    }
     public class ItemsPanelTemplate : DependencyObject { }
 
     public class ContentControl : Control
@@ -100,8 +105,10 @@ namespace System.Windows.Controls
             get { return content; }
             set { Detach(content as UIElement); content = value; Attach(value as UIElement); }
         }
-        public DataTemplate ContentTemplate { get; set; }
-        internal override IEnumerable<UIElement> VisualChildren { get { if (content is UIElement) yield return (UIElement)content; } }
+        DataTemplate template; UIElement shown;
+        /// <summary>Shows a copy of the template's elements for a content that is no element (their DataContext is inherited).</summary>
+        public DataTemplate ContentTemplate { get { return template; } set { template = value; Detach(shown); shown = value == null ? null : value.LoadContent() as UIElement; Attach(shown); } }
+        internal override IEnumerable<UIElement> VisualChildren { get { if (content is UIElement) yield return (UIElement)content; else if (shown != null) yield return shown; } }
     }
     public class UserControl : Control
     {
@@ -368,7 +375,7 @@ namespace System.Windows.Controls
         public SelectionMode SelectionMode { get; set; }
         public IList SelectedItems { get { return SelectedItem == null ? new List<object>() : new List<object> { SelectedItem }; } }
         public void ScrollIntoView(object item) { }
-        internal override FrameworkElement CreateContainer(object item) { return new ListBoxItem { Content = item, DataContext = item }; }
+        internal override FrameworkElement CreateContainer(object item) { return new ListBoxItem { Content = item, DataContext = item, ContentTemplate = ItemTemplate }; }
         internal override void OnItemsChanged()
         {
             base.OnItemsChanged();

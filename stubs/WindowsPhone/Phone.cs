@@ -224,7 +224,7 @@ namespace Microsoft.Phone.Controls
     {
         static readonly DependencyProperty MenuProperty = DependencyProperty.RegisterAttached("ContextMenu", typeof(ContextMenu), typeof(ContextMenuService), null);
         public static ContextMenu GetContextMenu(DependencyObject o) { return (ContextMenu)o.GetValue(MenuProperty); }
-        public static void SetContextMenu(DependencyObject o, ContextMenu m) { o.SetValue(MenuProperty, m); }
+        public static void SetContextMenu(DependencyObject o, ContextMenu m) { o.SetValue(MenuProperty, m); var e = o as UIElement; if (e != null) e.Attach(m); }
     }
 
     public delegate bool AutoCompleteFilterPredicate<T>(string search, T item);

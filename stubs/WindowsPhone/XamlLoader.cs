@@ -1,7 +1,8 @@
 // Stand-in for Silverlight's XAML parser (Application.LoadComponent): builds the element tree of
 // an embedded .xaml into its x:Class instance. It creates elements, sets plain attribute values,
 // wires event attributes to the root's handlers, registers x:Name names and fills property
-// elements and content. Markup extensions ({StaticResource}, {Binding}) and templates are skipped.
+// elements and content. Markup extensions ({StaticResource}, {Binding}) and templates are skipped,
+// but an ItemTemplate is kept to make the elements of each item.
 using System.Collections;
 using System.Globalization;
 using System.IO;
@@ -121,6 +122,8 @@ namespace System.Windows
 
         static void PropertyElement(object o, XElement c, string pname, object root, Collections.Generic.Dictionary<string, object> scope)
         {
+            var body = c.Elements().Elements().FirstOrDefault();
+            if (pname == "ItemTemplate" && body != null) { o.GetType().GetProperty(pname).SetValue(o, new DataTemplate { Load = () => (DependencyObject)Create(body, root, new Collections.Generic.Dictionary<string, object>()) }); return; }
             if (pname.EndsWith("Template") || pname == "ItemsPanel") return;
             var t = o.GetType();
             var prop = t.GetProperty(pname);
@@ -131,6 +134,8 @@ namespace System.Windows
                 var get = owner == null ? null : owner.GetMethod("Get" + pname, BindingFlags.Public | BindingFlags.Static);
                 var list = get == null ? null : get.Invoke(null, new[] { o }) as IList;
                 if (list != null) foreach (var x in c.Elements()) { var v = Create(x, root, scope); if (v != null) list.Add(v); }
+                var set = owner == null ? null : owner.GetMethod("Set" + pname, BindingFlags.Public | BindingFlags.Static);
+                if (list == null && set != null && c.HasElements) set.Invoke(null, new[] { o, Create(c.Elements().First(), root, scope) });
                 return;
             }
             var current = prop.GetValue(o);
