@@ -34,7 +34,7 @@ namespace LANDAVEL.Tests
             {
                 var t = new TcpListener(IPAddress.Loopback, 0); t.Start(); int port = ((IPEndPoint)t.LocalEndpoint).Port; t.Stop();
                 var h = new HttpListener(); h.Prefixes.Add(Root = "http://127.0.0.1:" + port + "/"); h.Start();
-                new Thread(() => { while (true) { var c = h.GetContext(); ThreadPool.QueueUserWorkItem(_ => Serve(c)); } }) { IsBackground = true }.Start();
+                new Thread(() => { while (true) { var c = h.GetContext(); new Thread(() => Serve(c)) { IsBackground = true }.Start(); } }) { IsBackground = true }.Start();
             }
             static string Page(string title, string body) { return "<html><head><title>" + title + "</title></head><body>" + body + "</body></html>"; }
             void Serve(HttpListenerContext c)
@@ -57,14 +57,14 @@ namespace LANDAVEL.Tests
         static string U(string path) { return site.Root + path; }
         static string Unique(string path) { return U(path + "?n=" + Guid.NewGuid().ToString("N")); }
 
-        /// <summary>The browser opened from the main page, with no tabs kept from earlier.</summary>
-        BrowserPage Browser()
+        /// <summary>The browser with no tabs kept from earlier, opened from the main page or straight.</summary>
+        BrowserPage Browser(bool fromMain = false)
         {
-            var main = f.Open<MainPage>("/MainPage.xaml");
+            var main = fromMain ? f.Open<MainPage>("/MainPage.xaml") : null;
             File.Delete(f.OnDisk("LastTabs.xml"));
+            if (!fromMain) return f.Open<BrowserPage>("/BrowserPage.xaml");
             f.Ui(() => main.btnBrowser.RaiseClick());
-            f.Wait(() => f.Frame.CurrentPage is BrowserPage);
-            return f.Ui(() => (BrowserPage)f.Frame.CurrentPage);
+            return Page<BrowserPage>();
         }
         static BrowserTab Tab(BrowserPage p) { return p.BrowserHost.Children.OfType<BrowserTab>().Single(t => t.Visibility == Visibility.Visible); }
         bool Shows(BrowserPage p, string url) { return Tab(p).Location == url && !Tab(p).Navigating && f.Frame.CurrentPage == p; }
@@ -85,7 +85,7 @@ namespace LANDAVEL.Tests
         [Fact]
         public void BrowseTypedAddressesAndTappedLinks()
         {
-            var p = Browser();
+            var p = Browser(true);
             string a = Unique("a.html");
             f.Ui(() => { p.tbxAddress.Text = a.Substring(7); p.tbxAddress.RaiseKeyUp(Key.Enter); });
             f.Wait(() => Shows(p, a));
