@@ -59,12 +59,12 @@ namespace LANDAVEL
         }
 
         /// <summary>
-        /// Order matters: the page itself is parsed first, then every frame, then style sheets.
-        /// Each frame and style sheet overwrites SourceHTML and lsource, so FindStyles reads
-        /// whatever document was loaded last, not always the top page.
+        /// Order matters: the page itself is parsed first, then every frame, then the style
+        /// sheets the page links.
         /// </summary>
         public void ParseAll()
         {
+            string page = SourceHTML;
             GetHT5Video(PageLink);
             GetAllLinks(PageLink);
             GetAllMedia(PageLink);
@@ -84,7 +84,7 @@ namespace LANDAVEL
                 }
             }
 
-            if (FindStyles(SourceHTML, PageLink))
+            if (FindStyles(page, PageLink))
             {
                 for (int i = 0; i < Styles.Count; i++)
                 {
@@ -119,7 +119,7 @@ namespace LANDAVEL
                         l = p.Substring(sc + 5, c - (sc + 5));
                         // Entities are decoded before unescaping so "a&amp;b%20c" becomes "a&b c".
                         l = Uri.UnescapeDataString(l.Replace("&amp;", "&"));
-                        Frames.Add(l);
+                        Frames.Add(Helper.GetFullLink(PageLink, l));
                     }
                 }
                 // Resumes from the tag's closing '>' so the same frame tag is not found again.

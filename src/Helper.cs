@@ -541,7 +541,7 @@ namespace LANDAVEL
 			{
 				var u1s = GetShortUrl(u1);
 				var uri = new Uri(u1);
-				var mu = uri.Scheme + "://" + uri.Host;
+				var mu = uri.Scheme + "://" + uri.Authority;
 				if (u2.StartsWith("//"))
 				{
 					s = uri.Scheme + ":" + u2;

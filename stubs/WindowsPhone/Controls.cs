@@ -342,7 +342,7 @@ namespace System.Windows.Controls
         internal virtual void OnItemsChanged()
         {
             foreach (var gone in containers.Keys.Where(k => !Items.Contains(k)).ToList()) { ItemsHost.Children.Remove(containers[gone]); containers.Remove(gone); }
-            foreach (var i in Items) ContainerOf(i);
+            foreach (var i in Items) { ContainerOf(i); System.Windows.Media.Imaging.BitmapImage.ShowIn(i); }
         }
         internal FrameworkElement ContainerOf(object item)
         {

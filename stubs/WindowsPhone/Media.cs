@@ -2,8 +2,9 @@
 // BitmapSource, BitmapImage, WriteableBitmap, the SaveJpeg extension) decoding and encoding real
 // pictures with StbImageSharp/StbImageWriteSharp, and for XNA's media library
 // (Microsoft.Xna.Framework.Media), which keeps saved pictures in a "Pictures" folder beside the store.
-// Nothing is drawn, so every image counts as shown: a UriSource loads at once, and drawing an
-// element into a bitmap leaves it blank.
+// Nothing is drawn, so every image counts as shown: a UriSource loads at once (with DelayCreation,
+// once a list shows it through its item's picture property), and drawing an element into a bitmap
+// leaves it blank.
 using System.IO;
 using System.Threading.Tasks;
 using StbImageSharp;
@@ -52,7 +53,7 @@ namespace System.Windows.Media.Imaging
 
     public class BitmapImage : BitmapSource
     {
-        Uri uri; int gen;
+        Uri uri; int gen; bool shown, waiting;
         public BitmapImage() { }
         public BitmapImage(Uri uriSource) { UriSource = uriSource; }
         public BitmapCreateOptions CreateOptions { get; set; }
@@ -60,7 +61,8 @@ namespace System.Windows.Media.Imaging
         public event EventHandler<ExceptionRoutedEventArgs> ImageFailed;
 
         /// <summary>Setting it loads the picture on a pool thread (http(s) through PhoneNet, a
-        /// relative address from the app's folder) and raises ImageOpened or ImageFailed on the UI thread.</summary>
+        /// relative address from the app's folder) and raises ImageOpened or ImageFailed on the UI thread;
+        /// with DelayCreation it waits until the picture is shown.</summary>
         public Uri UriSource
         {
             get { return uri; }
@@ -69,8 +71,25 @@ namespace System.Windows.Media.Imaging
                 uri = value;
                 int g = ++gen;
                 if (value == null) return;
+                Deployment.Current.Dispatcher.BeginInvoke(() => { if (shown || (CreateOptions & BitmapCreateOptions.DelayCreation) == 0) Load(g, value); else waiting = true; });
+            }
+        }
+
+        /// <summary>What a list's item template does: shows the pictures its item exposes (public BitmapImage properties).</summary>
+        internal static void ShowIn(object item)
+        {
+            foreach (var p in item.GetType().GetProperties())
+                if (p.PropertyType == typeof(BitmapImage) && p.GetIndexParameters().Length == 0 && p.GetValue(item) is BitmapImage b && !b.shown)
+                {
+                    b.shown = true;
+                    if (b.waiting) { b.waiting = false; b.Load(b.gen, b.uri); }
+                }
+        }
+
+        void Load(int g, Uri value)
+        {
                 var d = Deployment.Current.Dispatcher;
-                d.BeginInvoke(() => Task.Run(() =>
+                Task.Run(() =>
                 {
                     Exception err = null; int[] p = null; int w = 0, h = 0;
                     try
@@ -90,8 +109,7 @@ namespace System.Windows.Media.Imaging
                         if (err == null) { Set(p, w, h); if (ImageOpened != null) ImageOpened(this, new RoutedEventArgs { OriginalSource = this }); }
                         else if (ImageFailed != null) ImageFailed(this, new ExceptionRoutedEventArgs { OriginalSource = this, ErrorException = err });
                     });
-                }));
-            }
+                });
         }
     }
 
