@@ -78,7 +78,7 @@ namespace System.Windows.Media.Imaging
         /// <summary>What a list's item template does: shows the pictures its item exposes (public BitmapImage properties).</summary>
         internal static void ShowIn(object item)
         {
-            foreach (var p in item.GetType().GetProperties())
+            if (item != null) foreach (var p in item.GetType().GetProperties())
                 if (p.PropertyType == typeof(BitmapImage) && p.GetIndexParameters().Length == 0 && p.GetValue(item) is BitmapImage b && !b.shown)
                 {
                     b.shown = true;
