@@ -167,21 +167,21 @@ namespace LANDAVEL
                     {
 
                         (((App)Application.Current).Uploader.SyncServer) = srv;
-                        ((ApplicationBarMenuItem)ApplicationBar.MenuItems[1]).Text = "send to pc";
-                        ((ApplicationBarMenuItem)ApplicationBar.MenuItems[1]).IsEnabled = true;
+                        ((ApplicationBarMenuItem)MainBar.MenuItems[1]).Text = "send to pc";
+                        ((ApplicationBarMenuItem)MainBar.MenuItems[1]).IsEnabled = true;
                     }
                     else
                     {
                         if ((int)code == 403)
                         {
-                            ((ApplicationBarMenuItem)ApplicationBar.MenuItems[1]).Text = "send to pc (configure)";
-                            ((ApplicationBarMenuItem)ApplicationBar.MenuItems[1]).IsEnabled = true;
+                            ((ApplicationBarMenuItem)MainBar.MenuItems[1]).Text = "send to pc (configure)";
+                            ((ApplicationBarMenuItem)MainBar.MenuItems[1]).IsEnabled = true;
 
                         }
                         else
                         {
-                            ((ApplicationBarMenuItem)ApplicationBar.MenuItems[1]).Text = "send to pc";
-                            ((ApplicationBarMenuItem)ApplicationBar.MenuItems[1]).IsEnabled = false;
+                            ((ApplicationBarMenuItem)MainBar.MenuItems[1]).Text = "send to pc";
+                            ((ApplicationBarMenuItem)MainBar.MenuItems[1]).IsEnabled = false;
                         }
                     }
 
