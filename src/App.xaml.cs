@@ -306,9 +306,7 @@ public void SaveState()
 
     private int GetActiveThreads() 
     {
-        // Only the first four tasks are checked. Transfers are always started from the front of
-        // the queue, so a running task is expected near the head of the list.
-        int count = Tasks.Count < 4 ? Tasks.Count : 4;
+        int count = Tasks.Count;
         int ret = 0;
         for (int i=0; i<count; i++)
         {

@@ -248,6 +248,7 @@ namespace LANDAVEL {
         }
         private bool StartAsyncDownload() {
             bool result = true;
+            StartFrom = LoadedSize;
             request = (HttpWebRequest)HttpWebRequest.Create(new Uri(remote, UriKind.RelativeOrAbsolute));
             request.AllowAutoRedirect = true;
             request.UserAgent = "Mozilla/5.0 (compatible; MSIE 9.0; Windows Phone OS 7.5; Trident/5.0; IEMobile/9.0)";
@@ -321,7 +322,7 @@ namespace LANDAVEL {
                         }
                         // Ending short of the total counts as a system pause unless the user
                         // aborted, canceled or paused.
-                        if (LoadedSize < TotalSize) {
+                        if (LoadedSize < StartFrom + totalValue) {
                             if (abort) currentState = DownloadState.abort;
                             else if (currentState != DownloadState.canceled && currentState != DownloadState.SystemPaused && currentState != DownloadState.UserPaused) currentState = DownloadState.SystemPaused;
                         } else {
