@@ -30,7 +30,7 @@ namespace LANDAVEL.Tests
             var t = new TcpListener(IPAddress.Loopback, 0); t.Start();
             Base = "http://127.0.0.1:" + ((IPEndPoint)t.LocalEndpoint).Port + "/"; t.Stop();
             l.Prefixes.Add(Base); l.Start();
-            Task.Run(async () => { while (true) { var c = await l.GetContextAsync(); _ = Task.Run(() => Serve(c)); } });
+            Task.Run(async () => { while (true) { var c = await l.GetContextAsync(); new Thread(() => Serve(c)) { IsBackground = true }.Start(); } });
         }
         ManualResetEventSlim Gate(string path) { return gates.GetOrAdd(path, _ => new ManualResetEventSlim()); }
         public void Release(string name) { Gate("/" + name).Set(); }
@@ -67,11 +67,12 @@ namespace LANDAVEL.Tests
             }
             catch { r.Abort(); }
         }
-        public void Dispose() { foreach (var g in gates.Values) g.Set(); l.Stop(); }
+        public void ReleaseAll() { foreach (var g in gates.Values) g.Set(); }
+        public void Dispose() { ReleaseAll(); l.Stop(); }
     }
 
     [Collection("app")]
-    public class DownloadsTests : IClassFixture<FileServer>
+    public class DownloadsTests : IClassFixture<FileServer>, IDisposable
     {
         readonly AppFixture f;
         readonly FileServer srv;
@@ -80,6 +81,7 @@ namespace LANDAVEL.Tests
             this.f = f; this.srv = srv;
             f.Ui(() => D.ClearTransferRequests());
         }
+        public void Dispose() { f.Ui(() => D.ClearTransferRequests()); srv.ReleaseAll(); }
 
         Downloader D { get { return f.App.downloader; } }
         string Url(string name) { return srv.Base + name; }
@@ -91,13 +93,7 @@ namespace LANDAVEL.Tests
         byte[] Disk(string local) { var p = f.OnDisk(local); return File.Exists(p) ? File.ReadAllBytes(p) : null; }
         int Running() { return f.Ui(() => D.Downloads.Count(i => i.CurrentState == DownloadState.transferring)); }
 
-        Downloading DownloadsPage()
-        {
-            var main = f.Open<MainPage>("/MainPage.xaml");
-            f.Ui(() => main.btnDownloading.RaiseClick());
-            f.Wait(() => f.Frame.CurrentPage is Downloading);
-            return (Downloading)f.Ui(() => f.Frame.CurrentPage);
-        }
+        Downloading DownloadsPage() { return f.Open<Downloading>("/Downloading.xaml"); }
         void TapRow(Downloading page, string name)
         {
             var item = Item(name);
