@@ -754,6 +754,7 @@ public App()
     
     networkWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(networkWorker_RunWorkerCompleted);
     networkWorker.DoWork += new DoWorkEventHandler(networkWorker_DoWork);
+    System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged += NetworkChange_NetworkAddressChanged;
 
     // Show graphics profiling information while debugging.
     if (Debugger.IsAttached)

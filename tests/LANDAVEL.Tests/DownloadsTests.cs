@@ -255,7 +255,7 @@ namespace LANDAVEL.Tests
             f.Ui(() => Delete(page, rows[1]));
             srv.Release("s1.mp4");
             f.Wait(() => !page.lbDownloads.Items.Contains(rows[1]) && rows[4].CurrentState == DownloadState.transferring);
-            Assert.True(Disk(rows[1].local) == null, "x " + rows[1].local);
+            Assert.Null(Disk(rows[1].local));
 
             f.Ui(() => { rows[2].selected = true; rows[3].selected = true; });
             MessageBox.Answers.Enqueue(MessageBoxResult.Cancel);
@@ -264,7 +264,7 @@ namespace LANDAVEL.Tests
             f.Ui(() => bar[2].RaiseClick());
             srv.Release("s2.mp4"); srv.Release("s3.mp4");
             f.Wait(() => page.lbDownloads.Items.Count == 2);
-            Assert.True(Disk(rows[2].local) == null, "del " + rows[2].local);
+            Assert.Null(Disk(rows[2].local));
 
             f.Ui(() => rows[0].selected = true);
             f.Ui(() => bar[1].RaiseClick());
