@@ -15,7 +15,7 @@ using Xunit;
 namespace LANDAVEL.Tests
 {
     /// <summary>Files served from this machine: *.mp4 is Big with Range/206 ("?hold" stops a plain GET after Head bytes
-    /// until Release, "?cut" drops the link there), /clip has no extension and a Content-Type, anything else is 404.</summary>
+    /// until Release, "?late" answers only then, "?cut" drops the link there), /clip has no extension and a Content-Type, anything else is 404.</summary>
     public sealed class FileServer : IDisposable
     {
         public const int Head = 20000;
@@ -53,7 +53,8 @@ namespace LANDAVEL.Tests
                         r.AddHeader("Content-Range", "bytes " + from + "-" + (Big.Length - 1) + "/" + Big.Length);
                     }
                     r.ContentLength64 = Big.Length - from;
-                    if (range == null && q != "")
+                    if (range == null && q == "?late") Gate(path).Wait(30000);
+                    else if (range == null && q != "")
                     {
                         r.OutputStream.Write(Big, 0, Head); r.OutputStream.Flush();
                         if (q == "?cut") { r.Abort(); return; }
@@ -172,14 +173,15 @@ namespace LANDAVEL.Tests
             f.Wait(() => Item("cut.mp4?cut") == null && Item("gone.bin") == null);
             Assert.Null(Disk(Local("cut.mp4")));
             Assert.Null(Disk(Local("gone.mp4")));
-            // cancelled before its first chunk, while the UI thread is busy
+            // cancelled before its answer, read while the UI thread is busy
             f.Ui(() =>
             {
-                Assert.True(Add("c.mp4?hold"));
-                Delete(page, Item("c.mp4?hold"));
+                Assert.True(Add("c.mp4?late"));
+                Delete(page, Item("c.mp4?late"));
+                srv.Release("c.mp4");
                 Assert.True(SpinWait.SpinUntil(() => File.Exists(f.OnDisk(Local("c.mp4"))) && Free(f.OnDisk(Local("c.mp4"))), 10000));
             });
-            f.Wait(() => Item("c.mp4?hold") == null);
+            f.Wait(() => Item("c.mp4?late") == null);
             Assert.Null(Disk(Local("c.mp4")));
         }
 
