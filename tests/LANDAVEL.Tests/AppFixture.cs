@@ -12,7 +12,7 @@ namespace LANDAVEL.Tests
     /// <summary>Starts the services' stand-in, points the phone's store at a fresh folder and launches App once.</summary>
     public class AppFixture
     {
-        public readonly string Storage = Path.Combine(Path.GetTempPath(), "landavel-test-" + Guid.NewGuid().ToString("N"));
+        public readonly string Storage = Path.Combine(Path.GetTempPath(), "landavel-test-" + Guid.NewGuid().ToString("N"), "store");
         public readonly string ServiceState;
         public readonly string Services;
         public readonly App App;
@@ -22,6 +22,7 @@ namespace LANDAVEL.Tests
 
         public AppFixture()
         {
+            ThreadPool.SetMinThreads(64, 64); // the app's network code blocks pool threads that the test servers need too
             Directory.CreateDirectory(Storage);
             ServiceState = Storage + "-services";
             Environment.SetEnvironmentVariable("PHONE_STORAGE", Storage);

@@ -28,7 +28,6 @@ namespace LANDAVEL.Tests
         /// style sheet pictures, a failing picture, 24 more, one in a frame), links of several kinds, and a slow page.</summary>
         static string Serve()
         {
-            ThreadPool.SetMinThreads(64, 64); // picture loads and the parser block pool threads that the listener needs too
             var t = new TcpListener(IPAddress.Loopback, 0); t.Start();
             string b = "http://127.0.0.1:" + ((IPEndPoint)t.LocalEndpoint).Port; t.Stop();
             var l = new HttpListener(); l.Prefixes.Add(b + "/"); l.Start();
