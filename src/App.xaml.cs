@@ -548,6 +548,7 @@ public void DownloadCompleted(DownloadItem item)
                         i.CurrentState != DownloadState.UserPaused &&
                         i.CurrentState != DownloadState.transferring &&
                         i.CurrentState != DownloadState.canceled &&
+                        i.CurrentState != DownloadState.error &&
                         i.CurrentState != DownloadState.complete)
                 {
                     dir = Helper.GetFileDirectory(i.local);
