@@ -21,7 +21,6 @@ namespace Microsoft.Phone.Controls
         string html = "";
         Uri source;
         public bool IsScriptEnabled { get; set; }
-        public bool IsGeolocationEnabled { get; set; }
         public Uri Source { get { return source; } set { Navigate(value); } }
         public event EventHandler<NavigatingEventArgs> Navigating;
         public event EventHandler<NavigationEventArgs> Navigated;

@@ -13,7 +13,6 @@ namespace System.Windows.Controls
 {
     public enum Orientation { Vertical, Horizontal }
     public enum SelectionMode { Single, Multiple, Extended }
-    public enum ScrollBarVisibility { Disabled, Auto, Hidden, Visible }
 
     public class UIElementCollection : Collection<UIElement>
     {
@@ -41,14 +40,11 @@ namespace System.Windows.Controls
         public List<RowDefinition> RowDefinitions { get; } = new List<RowDefinition>();
         public List<ColumnDefinition> ColumnDefinitions { get; } = new List<ColumnDefinition>();
         public static void SetRow(UIElement e, int v) { e.SetValue(RowProperty, v); }
-        public static int GetRow(UIElement e) { return (int)e.GetValue(RowProperty); }
         public static void SetColumn(UIElement e, int v) { e.SetValue(ColumnProperty, v); }
-        public static int GetColumn(UIElement e) { return (int)e.GetValue(ColumnProperty); }
     }
     public class StackPanel : Panel { public Orientation Orientation { get; set; } }
     public class Canvas : Panel
     {
-        public static void SetLeft(UIElement e, double v) { } public static void SetTop(UIElement e, double v) { }
         public static void SetZIndex(UIElement e, int v) { }
     }
     public class Border : FrameworkElement
@@ -72,10 +68,6 @@ namespace System.Windows.Controls
         public Thickness Padding { get; set; }
         public double FontSize { get; set; }
         public FontFamily FontFamily { get; set; }
-        public bool IsTabStop { get; set; }
-        public HorizontalAlignment HorizontalContentAlignment { get; set; }
-        public VerticalAlignment VerticalContentAlignment { get; set; }
-        public ControlTemplate Template { get; set; }
         bool enabled = true;
         public bool IsEnabled
         {
@@ -84,11 +76,8 @@ namespace System.Windows.Controls
         }
         public event DependencyPropertyChangedEventHandler IsEnabledChanged;
         public bool Focus() { if (!IsEnabled || Visibility != Visibility.Visible) return false; MoveFocus(); return true; }
-        protected DependencyObject GetTemplateChild(string name) { return null; }
-        public bool ApplyTemplate() { return false; }
     }
     public delegate void DependencyPropertyChangedEventHandler(object sender, DependencyPropertyChangedEventArgs e);
-    public class ControlTemplate : DependencyObject { }
     public class DataTemplate : DependencyObject
     {
         internal Func<DependencyObject> Load;
@@ -130,13 +119,10 @@ namespace System.Windows.Controls
             Attach(templateRoot);
         }
         public double VerticalOffset { get; private set; }
-        public double HorizontalOffset { get; private set; }
         /// <summary>Nothing is laid out: the extent is what the owner reports (rows of 100 px for a list).</summary>
         public double ExtentHeight { get; set; }
         public double ViewportHeight { get { return ActualHeight; } }
         public double ScrollableHeight { get { return Math.Max(0, ExtentHeight - ViewportHeight); } }
-        public ScrollBarVisibility VerticalScrollBarVisibility { get; set; }
-        public ScrollBarVisibility HorizontalScrollBarVisibility { get; set; }
         /// <summary>A scroll plays Scrolling then NotScrolling, as a flick that comes to rest.</summary>
         public void ScrollToVerticalOffset(double offset)
         {
@@ -144,7 +130,6 @@ namespace System.Windows.Controls
             states.GoTo("Scrolling");
             states.GoTo("NotScrolling");
         }
-        public void ScrollToHorizontalOffset(double offset) { HorizontalOffset = offset; }
         internal override IEnumerable<UIElement> VisualChildren
         {
             get { yield return templateRoot; foreach (var c in base.VisualChildren) yield return c; }
@@ -185,10 +170,7 @@ namespace System.Windows.Controls
         public event TextChangedEventHandler TextChanged;
         public int SelectionStart { get; set; }
         public int SelectionLength { get; set; }
-        public string SelectedText { get { return text.Substring(SelectionStart, SelectionLength); } }
-        public bool IsReadOnly { get; set; }
         public bool AcceptsReturn { get; set; }
-        public int MaxLength { get; set; }
         public TextWrapping TextWrapping { get; set; }
         public TextAlignment TextAlignment { get; set; }
         public InputScope InputScope { get; set; }
@@ -221,13 +203,11 @@ namespace System.Windows.Controls
         public class ButtonBase : ContentControl
         {
             public event RoutedEventHandler Click;
-            public ClickMode ClickMode { get; set; }
             protected virtual void OnClick() { RaiseClickEvent(); }
             protected void RaiseClickEvent() { if (Click != null) Click(this, new RoutedEventArgs { OriginalSource = this }); }
             /// <summary>A press of the button, as the user's finger gives it.</summary>
             public void RaiseClick() { if (IsEnabled) OnClick(); }
         }
-        public enum ClickMode { Release, Press, Hover }
         public class ToggleButton : ButtonBase
         {
             bool? isChecked = false;
@@ -242,18 +222,8 @@ namespace System.Windows.Controls
                     if (h != null) h(this, new RoutedEventArgs { OriginalSource = this });
                 }
             }
-            public bool IsThreeState { get; set; }
             public event RoutedEventHandler Checked, Unchecked, Indeterminate;
             protected override void OnClick() { IsChecked = !(IsChecked == true); base.OnClick(); }
-        }
-        public class Popup : FrameworkElement
-        {
-            UIElement child;
-            public UIElement Child { get { return child; } set { Detach(child); child = value; Attach(value); } }
-            public bool IsOpen { get; set; }
-            public double HorizontalOffset { get; set; }
-            public double VerticalOffset { get; set; }
-            internal override IEnumerable<UIElement> VisualChildren { get { if (child != null) yield return child; } }
         }
         public class Selector : ItemsControl
         {
@@ -280,7 +250,6 @@ namespace System.Windows.Controls
     }
 
     public class Button : Primitives.ButtonBase { }
-    public class HyperlinkButton : Primitives.ButtonBase { public Uri NavigateUri { get; set; } public string TargetName { get; set; } }
     public class CheckBox : Primitives.ToggleButton { }
     public class RadioButton : Primitives.ToggleButton
     {
@@ -303,9 +272,6 @@ namespace System.Windows.Controls
         readonly ItemsControl owner;
         internal ItemContainerGenerator(ItemsControl owner) { this.owner = owner; }
         public DependencyObject ContainerFromItem(object item) { return owner.ContainerOf(item); }
-        public DependencyObject ContainerFromIndex(int i) { return i >= 0 && i < owner.Items.Count ? owner.ContainerOf(owner.Items[i]) : null; }
-        public object ItemFromContainer(DependencyObject c) { var fe = c as FrameworkElement; return fe == null ? null : fe.DataContext; }
-        public int IndexFromContainer(DependencyObject c) { return owner.Items.IndexOf(ItemFromContainer(c)); }
     }
     public class ItemsControl : Control
     {
@@ -323,7 +289,6 @@ namespace System.Windows.Controls
         public ItemContainerGenerator ItemContainerGenerator { get; private set; }
         public DataTemplate ItemTemplate { get; set; }
         public ItemsPanelTemplate ItemsPanel { get; set; }
-        public string DisplayMemberPath { get; set; }
         bool syncing;
         public IEnumerable ItemsSource
         {
@@ -367,14 +332,12 @@ namespace System.Windows.Controls
         internal override IEnumerable<UIElement> VisualChildren { get { yield return ItemsHost; } }
     }
     public class ContentPresenter : FrameworkElement { public object Content { get; set; } }
-    public class ListBoxItem : ContentControl { public bool IsSelected { get; set; } }
+    public class ListBoxItem : ContentControl { }
     public class ListBox : Primitives.Selector
     {
         readonly ScrollViewer scroller = new ScrollViewer();
         public ListBox() { scroller.Content = ItemsHost; Attach(scroller); }
         public SelectionMode SelectionMode { get; set; }
-        public IList SelectedItems { get { return SelectedItem == null ? new List<object>() : new List<object> { SelectedItem }; } }
-        public void ScrollIntoView(object item) { }
         internal override FrameworkElement CreateContainer(object item) { return new ListBoxItem { Content = item, DataContext = item, ContentTemplate = ItemTemplate }; }
         internal override void OnItemsChanged()
         {
@@ -391,11 +354,8 @@ namespace System.Windows.Shapes
     public class Shape : FrameworkElement
     {
         public Brush Fill { get; set; }
-        public Brush Stroke { get; set; }
-        public double StrokeThickness { get; set; }
         public Stretch Stretch { get; set; }
     }
-    public class Rectangle : Shape { public double RadiusX { get; set; } public double RadiusY { get; set; } }
-    public class Ellipse : Shape { }
+    public class Rectangle : Shape { }
     public class Path : Shape { public Geometry Data { get; set; } }
 }

@@ -43,7 +43,6 @@ namespace System.Windows.Threading
                 catch (Exception e) { Application.RaiseUnhandled(e); }
             }
         }
-        internal void Shutdown() { queue.CompleteAdding(); }
     }
     public class TargetInvocationException : Exception { public TargetInvocationException(Exception inner) : base(inner.Message, inner) { } }
     public class DispatcherOperation { }
@@ -54,20 +53,6 @@ namespace System.Windows.Threading
         public override void Post(SendOrPostCallback cb, object state) { d.BeginInvoke(() => cb(state)); }
         public override void Send(SendOrPostCallback cb, object state) { d.Invoke(() => cb(state)); }
         public override SynchronizationContext CreateCopy() { return this; }
-    }
-    public class DispatcherTimer
-    {
-        Timer timer;
-        public TimeSpan Interval { get; set; }
-        public bool IsEnabled { get { return timer != null; } }
-        public event EventHandler Tick;
-        public void Start()
-        {
-            Stop();
-            var d = Deployment.Current.Dispatcher;
-            timer = new Timer(_ => d.BeginInvoke(() => { if (timer != null && Tick != null) Tick(this, EventArgs.Empty); }), null, Interval, Interval == TimeSpan.Zero ? TimeSpan.FromMilliseconds(1) : Interval);
-        }
-        public void Stop() { if (timer != null) timer.Dispose(); timer = null; }
     }
 }
 
@@ -98,7 +83,6 @@ namespace System.Windows
     }
     public class DependencyProperty
     {
-        public static readonly object UnsetValue = new object();
         internal string Name; internal Type Type; internal PropertyMetadata Meta;
         public static DependencyProperty Register(string name, Type type, Type owner, PropertyMetadata meta)
         {
@@ -125,7 +109,6 @@ namespace System.Windows
             if (p.Meta.Callback != null && !Equals(old, value))
                 p.Meta.Callback(this, new DependencyPropertyChangedEventArgs { Property = p, OldValue = old, NewValue = value });
         }
-        public void ClearValue(DependencyProperty p) { values.Remove(p); }
     }
 
     public enum Visibility { Visible, Collapsed }
@@ -134,7 +117,7 @@ namespace System.Windows
     public enum TextWrapping { NoWrap, Wrap }
     public enum TextAlignment { Center, Left, Right, Justify }
     public struct FontWeight { internal int Weight; }
-    public static class FontWeights { public static FontWeight Normal { get { return new FontWeight { Weight = 400 }; } } public static FontWeight Bold { get { return new FontWeight { Weight = 700 }; } } }
+    public static class FontWeights { public static FontWeight Bold { get { return new FontWeight { Weight = 700 }; } } }
     public enum GridUnitType { Auto, Pixel, Star }
     public enum MessageBoxButton { OK, OKCancel }
     public enum MessageBoxResult { None = 0, OK = 1, Cancel = 2, Yes = 6, No = 7 }
@@ -172,7 +155,6 @@ namespace System.Windows
         public Exception ExceptionObject { get; private set; }
         public bool Handled { get; set; }
     }
-    public class StartupEventArgs : EventArgs { }
 
     public class ResourceDictionary : Dictionary<object, object>
     {
@@ -192,23 +174,13 @@ namespace System.Windows
         public double Opacity { get; set; } = 1;
         public bool IsHitTestVisible { get; set; } = true;
         public Transform RenderTransform { get; set; }
-        public Point RenderTransformOrigin { get; set; }
-        public Projection Projection { get; set; }
         public Geometry Clip { get; set; }
-        public CacheMode CacheMode { get; set; }
-        public Size DesiredSize { get { return new Size(); } }
-        public event EventHandler<GestureEventArgs> Tap, DoubleTap, Hold;
-        public event KeyEventHandler KeyUp, KeyDown;
+        public event EventHandler<GestureEventArgs> Tap, DoubleTap;
+        public event KeyEventHandler KeyUp;
         public event RoutedEventHandler GotFocus, LostFocus;
-        public event MouseButtonEventHandler MouseLeftButtonDown, MouseLeftButtonUp;
         public event EventHandler<ManipulationStartedEventArgs> ManipulationStarted;
         public event EventHandler<ManipulationDeltaEventArgs> ManipulationDelta;
         public event EventHandler<ManipulationCompletedEventArgs> ManipulationCompleted;
-        public void UpdateLayout() { }
-        public void Measure(Size s) { }
-        public void Arrange(Rect r) { }
-        public void InvalidateArrange() { }
-        public GeneralTransform TransformToVisual(UIElement e) { return new TranslateTransform(); }
 
         static UIElement focused;
         internal static UIElement Focused { get { return focused; } }
@@ -220,12 +192,10 @@ namespace System.Windows
             if (GotFocus != null) GotFocus(this, new RoutedEventArgs { OriginalSource = this });
         }
         internal void RaiseLostFocus() { if (focused == this) focused = null; if (LostFocus != null) LostFocus(this, new RoutedEventArgs { OriginalSource = this }); }
-        internal bool HasFocus { get { return focused == this; } }
 
         // Raised the way the phone's input does (routed up from the touched element).
         public void RaiseTap(object originalSource = null) { Route(e => e.Tap, new GestureEventArgs { OriginalSource = originalSource ?? this }); }
         public void RaiseDoubleTap(object originalSource = null) { Route(e => e.DoubleTap, new GestureEventArgs { OriginalSource = originalSource ?? this }); }
-        public void RaiseHold(object originalSource = null) { Route(e => e.Hold, new GestureEventArgs { OriginalSource = originalSource ?? this }); }
         void Route(Func<UIElement, EventHandler<GestureEventArgs>> pick, GestureEventArgs args)
         {
             for (UIElement e = this; e != null && !args.Handled; e = e.VisualParent)
@@ -240,13 +210,12 @@ namespace System.Windows
             for (UIElement e = this; e != null && !args.Handled; e = e.VisualParent)
                 if (e.KeyUp != null) e.KeyUp(e, args);
         }
-        public void RaiseKeyDown(Key key) { if (KeyDown != null) KeyDown(this, new KeyEventArgs { Key = key, OriginalSource = this }); }
         public void RaiseManipulation(double dx, double dy)
         {
             if (ManipulationStarted != null) ManipulationStarted(this, new ManipulationStartedEventArgs());
             var t = new ManipulationDelta { Translation = new Point(dx, dy) };
             if (ManipulationDelta != null) ManipulationDelta(this, new ManipulationDeltaEventArgs { DeltaManipulation = t, CumulativeManipulation = t });
-            if (ManipulationCompleted != null) ManipulationCompleted(this, new ManipulationCompletedEventArgs { TotalManipulation = t, FinalVelocities = new ManipulationVelocities() });
+            if (ManipulationCompleted != null) ManipulationCompleted(this, new ManipulationCompletedEventArgs { TotalManipulation = t });
         }
 
         internal virtual IEnumerable<UIElement> VisualChildren { get { yield break; } }
@@ -283,17 +252,11 @@ namespace System.Windows
         public object Tag { get; set; }
         public double Width { get; set; } = double.NaN;
         public double Height { get; set; } = double.NaN;
-        public double MinWidth { get; set; }
-        public double MinHeight { get; set; }
-        public double MaxWidth { get; set; } = double.PositiveInfinity;
-        public double MaxHeight { get; set; } = double.PositiveInfinity;
         public double ActualWidth { get { return double.IsNaN(Width) ? (VisualParent != null ? VisualParent.ActualWidth : 480) : Width; } }
         public double ActualHeight { get { return double.IsNaN(Height) ? (VisualParent != null ? VisualParent.ActualHeight : 800) : Height; } }
         public Thickness Margin { get; set; }
         public HorizontalAlignment HorizontalAlignment { get; set; }
         public VerticalAlignment VerticalAlignment { get; set; }
-        public Style Style { get; set; }
-        public FlowDirection FlowDirection { get; set; }
         public ResourceDictionary Resources { get; set; } = new ResourceDictionary();
         public DependencyObject Parent { get { return VisualParent; } }
         public object DataContext
@@ -321,10 +284,7 @@ namespace System.Windows
             }
             return null;
         }
-        public virtual void OnApplyTemplate() { }
     }
-    public enum FlowDirection { LeftToRight, RightToLeft }
-    public class Style { public Type TargetType { get; set; } }
 
     public class Application
     {
@@ -340,8 +300,6 @@ namespace System.Windows
         public UIElement RootVisual { get; set; }
         public SilverlightHost Host { get; } = new SilverlightHost();
         public event EventHandler<ApplicationUnhandledExceptionEventArgs> UnhandledException;
-        public event EventHandler<StartupEventArgs> Startup;
-        public event EventHandler Exit;
         public static void LoadComponent(object component, Uri uri)
         {
             string name = uri.OriginalString.Substring(uri.OriginalString.IndexOf(";component/") + 11);
@@ -360,10 +318,9 @@ namespace System.Windows
         }
         /// <summary>The start's hook for an exception no handler took (the phone would end the app).</summary>
         public static Action<Exception> OnUnhandled;
-        internal void RaiseExit() { if (Exit != null) Exit(this, EventArgs.Empty); }
     }
     public class SilverlightHost { public HostSettings Settings { get; } = new HostSettings(); }
-    public class HostSettings { public bool EnableFrameRateCounter { get; set; } public bool EnableRedrawRegions { get; set; } }
+    public class HostSettings { public bool EnableFrameRateCounter { get; set; } }
 
     public static class MessageBox
     {
@@ -390,16 +347,11 @@ namespace System.Windows.Input
     public class GestureEventArgs : RoutedEventArgs
     {
         public bool Handled { get; set; }
-        public Point Position { get; set; }
-        public Point GetPosition(UIElement relativeTo) { return Position; }
     }
     public enum Key { None, Back, Tab, Enter, Shift, Ctrl, Alt, Escape, Space, Unknown }
-    public class KeyEventArgs : RoutedEventArgs { public Key Key { get; set; } public int PlatformKeyCode { get; set; } public bool Handled { get; set; } }
+    public class KeyEventArgs : RoutedEventArgs { public Key Key { get; set; } public bool Handled { get; set; } }
     public delegate void KeyEventHandler(object sender, KeyEventArgs e);
-    public class MouseButtonEventArgs : RoutedEventArgs { public bool Handled { get; set; } public Point GetPosition(UIElement e) { return new Point(); } }
-    public delegate void MouseButtonEventHandler(object sender, MouseButtonEventArgs e);
-    public struct ManipulationDelta { public Point Translation { get; set; } public Point Scale { get; set; } }
-    public class ManipulationVelocities { public Point LinearVelocity { get; set; } }
+    public struct ManipulationDelta { public Point Translation { get; set; } }
     public class ManipulationStartedEventArgs : RoutedEventArgs { public bool Handled { get; set; } }
     public class ManipulationDeltaEventArgs : RoutedEventArgs
     {
@@ -412,10 +364,7 @@ namespace System.Windows.Input
     {
         public bool Handled { get; set; }
         public ManipulationDelta TotalManipulation { get; set; }
-        public ManipulationVelocities FinalVelocities { get; set; }
-        public bool IsInertial { get; set; }
     }
     public class InputScope { }
     public static class FocusManager { public static object GetFocusedElement() { return UIElement.Focused; } }
-    public enum InputScopeNameValue { Default, Url, Number, Text, Search }
 }

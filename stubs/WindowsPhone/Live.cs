@@ -121,8 +121,6 @@ namespace Microsoft.Live
 
 namespace Microsoft.Live.Controls
 {
-    public enum BrandingType { Windows, Skydrive, MicrosoftAccount, Hotmail, Messenger, Outlook }
-    public enum ButtonTextType { SignIn, Login, Custom }
 
     public class LiveConnectSessionChangedEventArgs : EventArgs
     {
@@ -136,8 +134,6 @@ namespace Microsoft.Live.Controls
     {
         public string ClientId { get; set; }
         public string Scopes { get; set; }
-        public BrandingType Branding { get; set; }
-        public ButtonTextType TextType { get; set; }
         public event EventHandler<LiveConnectSessionChangedEventArgs> SessionChanged;
 
         protected override void OnClick()

@@ -15,11 +15,9 @@ namespace System.Windows.Media
     public static class Colors
     {
         public static Color Black { get { return Color.FromArgb(255, 0, 0, 0); } }
-        public static Color White { get { return Color.FromArgb(255, 255, 255, 255); } }
         public static Color Red { get { return Color.FromArgb(255, 255, 0, 0); } }
         public static Color Green { get { return Color.FromArgb(255, 0, 128, 0); } }
         public static Color DarkGray { get { return Color.FromArgb(255, 169, 169, 169); } }
-        public static Color Gray { get { return Color.FromArgb(255, 128, 128, 128); } }
         public static Color Transparent { get { return Color.FromArgb(0, 255, 255, 255); } }
     }
     public class Brush : DependencyObject { public double Opacity { get; set; } = 1; }
@@ -32,25 +30,8 @@ namespace System.Windows.Media
     public enum Stretch { None, Fill, Uniform, UniformToFill }
     public class ImageBrush : Brush { public ImageSource ImageSource { get; set; } public Stretch Stretch { get; set; } }
     public class FontFamily { public FontFamily(string name) { Source = name; } public string Source { get; private set; } }
-    public class CacheMode : DependencyObject { }
-    public class BitmapCache : CacheMode { }
-    public class Projection : DependencyObject { }
-    public class PlaneProjection : Projection { public double RotationX { get; set; } public double RotationY { get; set; } }
-    public class GeneralTransform : DependencyObject { public Point Transform(Point p) { return p; } }
-    public class Transform : GeneralTransform { }
-    public class TranslateTransform : Transform { public double X { get; set; } public double Y { get; set; } }
-    public class ScaleTransform : Transform { public double ScaleX { get; set; } = 1; public double ScaleY { get; set; } = 1; }
-    public class RotateTransform : Transform { public double Angle { get; set; } }
-    public class CompositeTransform : Transform
-    {
-        public double TranslateX { get; set; }
-        public double TranslateY { get; set; }
-        public double ScaleX { get; set; } = 1;
-        public double ScaleY { get; set; } = 1;
-        public double Rotation { get; set; }
-        public double CenterX { get; set; }
-        public double CenterY { get; set; }
-    }
+    public class Transform : DependencyObject { }
+    public class CompositeTransform : Transform { }
     public class Geometry : DependencyObject { }
     public class RectangleGeometry : Geometry { public Rect Rect { get; set; } }
 
@@ -62,7 +43,6 @@ namespace System.Windows.Media
             var e = o as UIElement;
             return e == null ? null : e.VisualChildren.ElementAtOrDefault(index);
         }
-        public static DependencyObject GetParent(DependencyObject o) { var e = o as UIElement; return e == null ? null : e.VisualParent; }
     }
 }
 
@@ -100,12 +80,6 @@ namespace System.Windows
             if (l == null) e.SetValue(GroupsProperty, l = new List<VisualStateGroup>());
             return l;
         }
-        public static bool GoToState(Controls.Control control, string state, bool useTransitions)
-        {
-            foreach (var c in control.VisualChildren.OfType<FrameworkElement>())
-                foreach (VisualStateGroup g in GetVisualStateGroups(c)) g.GoTo(state);
-            return true;
-        }
     }
 }
 
@@ -114,8 +88,6 @@ namespace System.Windows.Media.Animation
     public class Timeline : DependencyObject
     {
         public Duration Duration { get; set; }
-        public TimeSpan? BeginTime { get; set; }
-        public bool AutoReverse { get; set; }
         public event EventHandler Completed;
         internal void RaiseCompleted() { if (Completed != null) Completed(this, EventArgs.Empty); }
     }
@@ -123,26 +95,14 @@ namespace System.Windows.Media.Animation
     {
         public double? From { get; set; }
         public double? To { get; set; }
-        public double? By { get; set; }
-        public IEasingFunction EasingFunction { get; set; }
     }
-    public interface IEasingFunction { }
-    public class ExponentialEase : IEasingFunction { public double Exponent { get; set; } }
     public class Storyboard : Timeline
     {
         static readonly DependencyProperty TargetProperty = DependencyProperty.RegisterAttached("Target", typeof(DependencyObject), typeof(Storyboard), null);
         public List<Timeline> Children { get; } = new List<Timeline>();
         public static void SetTarget(Timeline t, DependencyObject target) { t.SetValue(TargetProperty, target); }
-        public static void SetTargetName(Timeline t, string name) { }
-        public static void SetTargetProperty(Timeline t, PropertyPath p) { }
         /// <summary>Nothing is drawn, so the animation ends at once, reported on the UI thread.</summary>
         public void Begin() { Deployment.Current.Dispatcher.BeginInvoke(() => RaiseCompleted()); }
         public void Stop() { }
-        public void Pause() { }
     }
-}
-
-namespace System.Windows
-{
-    public class PropertyPath { public PropertyPath(string path) { Path = path; } public string Path { get; private set; } }
 }

@@ -18,7 +18,6 @@ namespace System.Windows.Navigation
         public object Content { get; private set; }
         public Uri Uri { get; private set; }
         public NavigationMode NavigationMode { get; private set; }
-        public bool IsNavigationInitiator { get { return true; } }
     }
     public delegate void NavigatedEventHandler(object sender, NavigationEventArgs e);
     public class NavigatingCancelEventArgs : System.ComponentModel.CancelEventArgs
@@ -206,14 +205,9 @@ namespace Microsoft.Phone.Controls
     public class PivotItem : ContentControl { public object Header { get; set; } }
 
     public class ListPickerItem : ContentControl { }
-    public enum ListPickerMode { Normal, Expanded, Full }
     public class ListPicker : System.Windows.Controls.Primitives.Selector
     {
         public object Header { get; set; }
-        public string FullModeHeader { get; set; }
-        public ListPickerMode ListPickerMode { get; set; }
-        public int ItemCountThreshold { get; set; }
-        public DataTemplate FullModeItemTemplate { get; set; }
         internal override void OnItemsChanged() { base.OnItemsChanged(); if (SelectedItem == null && Items.Count > 0) SelectedIndex = 0; }
     }
 
@@ -222,7 +216,7 @@ namespace Microsoft.Phone.Controls
         public object Header { get; set; }
         protected override void OnClick() { base.OnClick(); }
     }
-    public class ContextMenu : ItemsControl { public bool IsOpen { get; set; } public bool IsZoomEnabled { get; set; } }
+    public class ContextMenu : ItemsControl { }
     public static class ContextMenuService
     {
         static readonly DependencyProperty MenuProperty = DependencyProperty.RegisterAttached("ContextMenu", typeof(ContextMenu), typeof(ContextMenuService), null);
@@ -231,8 +225,7 @@ namespace Microsoft.Phone.Controls
     }
 
     public delegate bool AutoCompleteFilterPredicate<T>(string search, T item);
-    public enum AutoCompleteFilterMode { None, StartsWith, Contains, Custom }
-    /// <summary>A text box with a drop-down of the ItemsSource entries that ItemFilter keeps.</summary>
+    /// <summary>A text box with a drop-down of its ItemsSource entries.</summary>
     public class AutoCompleteBox : System.Windows.Controls.Primitives.Selector
     {
         string text = "";
@@ -244,13 +237,9 @@ namespace Microsoft.Phone.Controls
         }
         public event RoutedEventHandler TextChanged;
         public event RoutedPropertyChangingEventHandler<bool> DropDownOpening;
-        public event RoutedPropertyChangedEventHandler<bool> DropDownOpened, DropDownClosed;
+        public event RoutedPropertyChangedEventHandler<bool> DropDownClosed;
         public AutoCompleteFilterPredicate<object> ItemFilter { get; set; }
-        public AutoCompleteFilterMode FilterMode { get; set; }
-        public int MinimumPrefixLength { get; set; } = 1;
         public System.Windows.Input.InputScope InputScope { get; set; }
-        /// <summary>What the drop-down lists: the entries that pass the filter for the text.</summary>
-        public IEnumerable<object> View { get { return Items.Cast<object>().Where(i => ItemFilter == null || ItemFilter(text, i)).ToList(); } }
         public bool IsDropDownOpen
         {
             get { return open; }
@@ -264,8 +253,7 @@ namespace Microsoft.Phone.Controls
                     if (c.Cancel) return;
                 }
                 open = value;
-                var h = value ? DropDownOpened : DropDownClosed;
-                if (h != null) h(this, new RoutedPropertyChangedEventArgs<bool>(!value, value));
+                if (!value && DropDownClosed != null) DropDownClosed(this, new RoutedPropertyChangedEventArgs<bool>(!value, value));
             }
         }
         protected override void OnSelectionChanged(SelectionChangedEventArgs e)
@@ -294,8 +282,7 @@ namespace Microsoft.Phone.Shell
     public enum ApplicationBarMode { Default, Minimized }
     public class LaunchingEventArgs : EventArgs { }
     public class ActivatedEventArgs : EventArgs { public bool IsApplicationInstancePreserved { get; set; } }
-    public class DeactivatedEventArgs : EventArgs { public DeactivationReason Reason { get; set; } }
-    public enum DeactivationReason { ApplicationAction, PowerSavingModeOn, ResourcesUnavailable, UserAction }
+    public class DeactivatedEventArgs : EventArgs { }
     public class ClosingEventArgs : EventArgs { }
 
     public class PhoneApplicationService
@@ -304,7 +291,6 @@ namespace Microsoft.Phone.Shell
         public static PhoneApplicationService Current { get; private set; }
         public IDictionary<string, object> State { get; } = new Dictionary<string, object>();
         public IdleDetectionMode UserIdleDetectionMode { get; set; }
-        public IdleDetectionMode ApplicationIdleDetectionMode { get; set; }
         public event EventHandler<LaunchingEventArgs> Launching;
         public event EventHandler<ActivatedEventArgs> Activated;
         public event EventHandler<DeactivatedEventArgs> Deactivated;
@@ -335,8 +321,6 @@ namespace Microsoft.Phone.Shell
         public ApplicationBarMode Mode { get; set; }
         public IList Buttons { get; } = new List<object>();
         public IList MenuItems { get; } = new List<object>();
-        public System.Windows.Media.Color BackgroundColor { get; set; }
-        public System.Windows.Media.Color ForegroundColor { get; set; }
     }
     public class ApplicationBarMenuItem : IApplicationBarMenuItem
     {
@@ -358,8 +342,5 @@ namespace Microsoft.Phone.Shell
     {
         public static bool IsVisible { get; set; }
         public static void SetIsVisible(DependencyObject o, bool v) { IsVisible = v; }
-        public static ProgressIndicator ProgressIndicator { get; set; }
-        public static void SetProgressIndicator(DependencyObject o, ProgressIndicator p) { ProgressIndicator = p; }
     }
-    public class ProgressIndicator : DependencyObject { public bool IsVisible { get; set; } public bool IsIndeterminate { get; set; } public string Text { get; set; } public double Value { get; set; } }
 }

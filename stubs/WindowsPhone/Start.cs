@@ -53,7 +53,6 @@ namespace System.Windows
             if (closed.IsSet) return;
             Console.WriteLine("Closing");
             PhoneApplicationService.Current.RaiseClosing();
-            Application.Current.RaiseExit();
             closed.Set();
         }
     }
