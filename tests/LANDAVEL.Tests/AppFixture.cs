@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows;
 using LANDAVEL.Services;
@@ -55,6 +57,15 @@ namespace LANDAVEL.Tests
             Ui(() => Frame.Navigate(new Uri(uri, UriKind.Relative)));
             Wait(() => Frame.CurrentPage is T);
             return (T)Ui(() => Frame.CurrentPage);
+        }
+
+        /// <summary>Serves HTTP on a free loopback port, each request handled on its own thread until it stops; the prefix is "http://127.0.0.1:port/".</summary>
+        public static HttpListener Serve(Action<HttpListenerContext> handle)
+        {
+            var t = new TcpListener(IPAddress.Loopback, 0); t.Start();
+            var l = new HttpListener(); l.Prefixes.Add("http://127.0.0.1:" + ((IPEndPoint)t.LocalEndpoint).Port + "/"); t.Stop(); l.Start();
+            new Thread(() => { try { while (true) { var c = l.GetContext(); new Thread(() => handle(c)) { IsBackground = true }.Start(); } } catch (HttpListenerException) { } catch (ObjectDisposedException) { } }) { IsBackground = true }.Start();
+            return l;
         }
 
         /// <summary>The path on disk of a phone store path.</summary>

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Windows;
@@ -32,9 +31,7 @@ namespace LANDAVEL.Tests
             public readonly ManualResetEventSlim SlowGate = new ManualResetEventSlim();
             public Site()
             {
-                var t = new TcpListener(IPAddress.Loopback, 0); t.Start(); int port = ((IPEndPoint)t.LocalEndpoint).Port; t.Stop();
-                var h = new HttpListener(); h.Prefixes.Add(Root = "http://127.0.0.1:" + port + "/"); h.Start();
-                new Thread(() => { while (true) { var c = h.GetContext(); new Thread(() => Serve(c)) { IsBackground = true }.Start(); } }) { IsBackground = true }.Start();
+                Root = AppFixture.Serve(Serve).Prefixes.First();
             }
             static string Page(string title, string body) { return "<html><head><title>" + title + "</title></head><body>" + body + "</body></html>"; }
             void Serve(HttpListenerContext c)

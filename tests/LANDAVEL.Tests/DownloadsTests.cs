@@ -3,10 +3,8 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Phone.Shell;
@@ -20,17 +18,15 @@ namespace LANDAVEL.Tests
     {
         public const int Head = 20000;
         public static readonly byte[] Big = Enumerable.Range(0, 200000).Select(i => (byte)(i * 7 % 251)).ToArray();
-        readonly HttpListener l = new HttpListener();
+        readonly HttpListener l;
         readonly ConcurrentDictionary<string, ManualResetEventSlim> gates = new ConcurrentDictionary<string, ManualResetEventSlim>();
         public readonly ConcurrentQueue<string> Ranges = new ConcurrentQueue<string>();
         public readonly string Base;
 
         public FileServer()
         {
-            var t = new TcpListener(IPAddress.Loopback, 0); t.Start();
-            Base = "http://127.0.0.1:" + ((IPEndPoint)t.LocalEndpoint).Port + "/"; t.Stop();
-            l.Prefixes.Add(Base); l.Start();
-            Task.Run(async () => { while (true) { var c = await l.GetContextAsync(); new Thread(() => Serve(c)) { IsBackground = true }.Start(); } });
+            l = AppFixture.Serve(Serve);
+            Base = l.Prefixes.First();
         }
         ManualResetEventSlim Gate(string path) { return gates.GetOrAdd(path, _ => new ManualResetEventSlim()); }
         public void Release(string name) { Gate("/" + name).Set(); }

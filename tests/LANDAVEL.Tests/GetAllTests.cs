@@ -1,11 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using LANDAVEL.Controls;
@@ -28,37 +25,28 @@ namespace LANDAVEL.Tests
         /// style sheet pictures, a failing picture, 24 more, one in a frame), links of several kinds, and a slow page.</summary>
         static string Serve()
         {
-            var t = new TcpListener(IPAddress.Loopback, 0); t.Start();
-            string b = "http://127.0.0.1:" + ((IPEndPoint)t.LocalEndpoint).Port; t.Stop();
-            var l = new HttpListener(); l.Prefixes.Add(b + "/"); l.Start();
+            string b = null, page = null;
             var png = Picture(400, 200, false); var jpg = Picture(400, 200, true);
+            b = AppFixture.Serve(c =>
+            {
+                string p = c.Request.Url.AbsolutePath; byte[] body;
+                if (p == "/getall.html") body = Encoding.UTF8.GetBytes(page);
+                else if (p == "/slow.html") { Slow.Wait(30000); body = Encoding.UTF8.GetBytes("<html><body>slow</body></html>"); }
+                else if (p == "/frame.html") body = Encoding.UTF8.GetBytes("<img src=\"" + b + "/img/frame1.png\" alt=\"Frame pic\">\n<a href=\"frame-doc.doc\">Frame doc</a>");
+                else if (p == "/css/site.css") body = Encoding.UTF8.GetBytes(".a{background:url(" + b + "/img/css1.png)}\n.b{background:url(\"" + b + "/img/css2.jpg\")}");
+                else if (p.StartsWith("/img/") && !p.Contains("missing")) body = p.EndsWith(".jpg") ? jpg : png;
+                else if (p.StartsWith("/media/") || p.StartsWith("/files/") || p.StartsWith("/docs/")) body = new byte[3000];
+                else { c.Response.StatusCode = 404; body = new byte[0]; }
+                try { c.Response.ContentLength64 = body.Length; if (c.Request.HttpMethod != "HEAD") c.Response.OutputStream.Write(body, 0, body.Length); c.Response.Close(); } catch { }
+            }).Prefixes.First().TrimEnd('/');
             var pics = string.Concat(Enumerable.Range(1, 21).Select(i => string.Format("<img src=\"{0}/img/p{1:00}.{2}\" alt=\"Pic {1}\">\n", b, i, i % 3 == 0 ? "jpg" : "png")));
-            string page = "<html><head><title>Get all</title><link rel=\"stylesheet\" href=\"/css/site.css\">\n<style>.top{background:url('" + b + "/img/inline.png')}</style></head><body>\n"
+            page = "<html><head><title>Get all</title><link rel=\"stylesheet\" href=\"/css/site.css\">\n<style>.top{background:url('" + b + "/img/inline.png')}</style></head><body>\n"
                 + "<frameset><frame src=\"/frame.html\"></frameset>\n<img src=\"" + b + "/img/missing.png\" alt=\"gone\">\n"
                 + "<a href=\"/media/clip.mp4\">Clip</a>\n<a href=\"/media/song.mp3\">Song</a>\n<a href=\"/docs/paper.pdf\">Paper</a>\n"
                 + "<a href=\"/files/pack.zip\">Pack</a>\n<a href=\"/files/setup.exe\">Setup</a>\n<a href=\"/about.html\">About</a>\n<a href=\"#top\">Top</a>\n"
                 + "<a href=\"/gallery.html\"><img src=\"" + b + "/img/gallery.png\" alt=\"Gallery\"></a>\n<a href=\"/news.html\"><img src=\"" + b + "/img/news.jpg\" title=\"News\"></a>\n"
                 + "<a href=\"/plain.html\"><img src=\"" + b + "/img/plain.png\"></a>\n<a href=\"/bold.html\"><b>Bold</b></a>\n"
                 + "<video controls><source src=\"/media/movie.mov\" type=\"video/quicktime\"></video>\n" + pics + "</body></html>";
-            new Thread(() =>
-            {
-                while (true)
-                {
-                    var c = l.GetContext();
-                    Task.Run(() =>
-                    {
-                        string p = c.Request.Url.AbsolutePath; byte[] body;
-                        if (p == "/getall.html") body = Encoding.UTF8.GetBytes(page);
-                        else if (p == "/slow.html") { Slow.Wait(30000); body = Encoding.UTF8.GetBytes("<html><body>slow</body></html>"); }
-                        else if (p == "/frame.html") body = Encoding.UTF8.GetBytes("<img src=\"" + b + "/img/frame1.png\" alt=\"Frame pic\">\n<a href=\"frame-doc.doc\">Frame doc</a>");
-                        else if (p == "/css/site.css") body = Encoding.UTF8.GetBytes(".a{background:url(" + b + "/img/css1.png)}\n.b{background:url(\"" + b + "/img/css2.jpg\")}");
-                        else if (p.StartsWith("/img/") && !p.Contains("missing")) body = p.EndsWith(".jpg") ? jpg : png;
-                        else if (p.StartsWith("/media/") || p.StartsWith("/files/") || p.StartsWith("/docs/")) body = new byte[3000];
-                        else { c.Response.StatusCode = 404; body = new byte[0]; }
-                        try { c.Response.ContentLength64 = body.Length; if (c.Request.HttpMethod != "HEAD") c.Response.OutputStream.Write(body, 0, body.Length); c.Response.Close(); } catch { }
-                    });
-                }
-            }) { IsBackground = true }.Start();
             return b;
         }
 
