@@ -203,18 +203,20 @@ namespace LANDAVEL
             VID = item.VideoId;
             Description = item.Description;
             Rating = item.Rating;
+            YRating.Value = item.Rating;
             TotalView = item.ViewCount;
             tlToggleDesc.Visibility = string.IsNullOrEmpty(_desc) ? Visibility.Collapsed : System.Windows.Visibility.Visible;
                 
 
             // Votes cast earlier are stored in App.Ratings. When there is a stored entry, its
             // counts and vote replace the ones from the feed, and the matching button is
-            // highlighted.
+            // highlighted; without one both buttons are plain.
             if (!(App.Current as App).Ratings.GetItem(VID, ref _like, ref _dislike, ref voted))
             {
                 if (!int.TryParse(item.numLikes, out _like)) _like = 0;
                 if (!int.TryParse(item.numDislikes, out _dislike)) _dislike = 0;
                 voted = 0;
+                btnLike.Background = btnDislike.Background = DefBrush;
             }
             else
             {
@@ -574,6 +576,8 @@ namespace LANDAVEL
                     YouTubeItem item = (sender as ListBox).SelectedItem as YouTubeItem;
                     if (item != null)
                     {
+                        Items.Clear();
+                        NextVideo = string.Empty;
                         UpdateValues(item);
                         ScViewer.ScrollToVerticalOffset(0);
                         pivot.SelectedIndex = 0;
@@ -810,9 +814,9 @@ namespace LANDAVEL
                 }
 
             });
-            // The comment is percent-escaped before it is placed in the XML, so characters such as
-            // < and & cannot break the entry element.
-            client.UploadStringAsync(new Uri(string.Format("https://gdata.youtube.com/feeds/api/videos/{0}/comments", vid), UriKind.Absolute), "POST", string.Format(@"<?xml version=""1.0"" encoding=""UTF-8""?><entry xmlns=""http://www.w3.org/2005/Atom"" xmlns:yt=""http://gdata.youtube.com/schemas/2007""><content>{0}</content></entry>", ToUtf8(Uri.EscapeDataString(comment))));
+            // The comment is escaped for XML before it is placed in the entry, so characters such
+            // as < and & cannot break the entry element.
+            client.UploadStringAsync(new Uri(string.Format("https://gdata.youtube.com/feeds/api/videos/{0}/comments", vid), UriKind.Absolute), "POST", string.Format(@"<?xml version=""1.0"" encoding=""UTF-8""?><entry xmlns=""http://www.w3.org/2005/Atom"" xmlns:yt=""http://gdata.youtube.com/schemas/2007""><content>{0}</content></entry>", ToUtf8(System.Security.SecurityElement.Escape(comment))));
         }
         private void ReplyTo(string vid, string cid, string comment)
         {

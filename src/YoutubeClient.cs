@@ -415,7 +415,7 @@ namespace LANDAVEL
                 sIndex = sbstr.IndexOf("<content");
                 if (sIndex != -1)
                 {
-                    comment = ExtractBtw(sbstr, ">", "<", sIndex).Trim();
+                    comment = ExtractBtw(sbstr, ">", "<", sIndex).Trim().Replace("&amp;", "&");
                 }
                 // Entries with empty comment text are dropped.
                 if (!string.IsNullOrEmpty(comment))

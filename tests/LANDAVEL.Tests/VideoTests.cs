@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -22,12 +23,15 @@ namespace LANDAVEL.Tests
         string[] Feed(string path) { using (var h = new HttpClient()) return Regex.Matches(h.GetStringAsync(f.Services + path).Result, "<yt:videoid>(.*?)<").Select(m => m.Groups[1].Value).ToArray(); }
         string[] Ids(ListBox l) { return f.Ui(() => l.Items.Cast<YouTubeItem>().Select(i => i.VideoId).ToArray()); }
         static void ScrollToEnd(ListBox l) { var v = CustomListBox.FindChildOfType<ScrollViewer>(l); v.ScrollToVerticalOffset(v.ScrollableHeight); }
-        static Button Btn(DependencyObject o, string text)
+        static T Find<T>(DependencyObject o, Func<T, bool> ok) where T : DependencyObject
         {
-            if (o is Button && (string)((Button)o).Content == text) return (Button)o;
-            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(o); i++) { var b = Btn(VisualTreeHelper.GetChild(o, i), text); if (b != null) return b; }
+            if (o is T && ok((T)o)) return (T)o;
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(o); i++) { var b = Find(VisualTreeHelper.GetChild(o, i), ok); if (b != null) return b; }
             return null;
         }
+        static Button Btn(DependencyObject o, string text) { return Find<Button>(o, b => (string)b.Content == text); }
+        /// <summary>Taps the text of an item's row, as the user does.</summary>
+        static void TapRow(ListBox l, object item) { l.SelectedItem = item; Find<TextBlock>(l.ItemContainerGenerator.ContainerFromItem(item), t => true).RaiseTap(); }
 
         MainPage Search(string q)
         {
@@ -40,7 +44,7 @@ namespace LANDAVEL.Tests
         Youtube Show(string query, string id)
         {
             var p = Search(query);
-            f.Ui(() => { p.ResultsList.SelectedItem = p.ResultsList.Items.Cast<YouTubeItem>().First(i => i.VideoId == id); p.ResultsList.RaiseTap(new TextBlock()); });
+            f.Ui(() => TapRow(p.ResultsList, p.ResultsList.Items.Cast<YouTubeItem>().First(i => i.VideoId == id)));
             f.Wait(() => f.Frame.CurrentPage is Youtube);
             var y = f.Ui(() => (Youtube)f.Frame.CurrentPage);
             f.Wait(() => y.lpVideos.IsEnabled && !y.xprogress.isOpen);
@@ -85,6 +89,7 @@ namespace LANDAVEL.Tests
             {
                 Assert.Equal(new[] { "Funny cats compilation", "KittyTube", "05:12", "1.843.221", "9210", "310" }, new[] { y.VideoTitle, y.Author, y.Duration, y.TotalView, y.tlLiked.Text, y.tlDisLiked.Text });
                 Assert.Equal(4.87 / 5, y.Rating, 3);
+                Assert.Equal(4.87 / 5, y.YRating.Value, 3);
                 y.tlToggleDesc.RaiseTap();
                 Assert.Equal(Visibility.Visible, y.tlDesc.Visibility);
                 Assert.StartsWith("The funniest cats", y.Description);
@@ -140,10 +145,11 @@ namespace LANDAVEL.Tests
             var related = Feed("/feeds/api/videos/dQw4a1Xcat0/related?v=2");
             Assert.Equal(related, Ids(y.ResultsList));
             Assert.False(f.Ui(() => { ScrollToEnd(y.ResultsList); return y.xprogress.isOpen; }));
-            f.Ui(() => { y.ResultsList.SelectedIndex = 0; y.ResultsList.RaiseTap(new Image()); });
+            var first = f.Ui(() => (YouTubeItem)y.ResultsList.Items[0]);
+            f.Ui(() => TapRow(y.ResultsList, first));
             f.Wait(() => y.lpVideos.IsEnabled && !y.xprogress.isOpen);
             Assert.Equal(0, f.Ui(() => y.pivot.SelectedIndex));
-            Assert.Equal(f.Ui(() => ((YouTubeItem)y.ResultsList.Items[0]).Title), f.Ui(() => y.VideoTitle));
+            Assert.Equal(first.Title, f.Ui(() => y.VideoTitle));
             Assert.Equal(0, f.Ui(() => y.spCpmments.Children.Count));
         }
 
@@ -162,6 +168,16 @@ namespace LANDAVEL.Tests
             y = Show("mars", "Sp4cMars02b");
             Assert.Equal(Colors.Red, f.Ui(() => ((SolidColorBrush)y.btnDislike.Background).Color));
             Assert.Equal("302", f.Ui(() => y.tlDisLiked.Text));
+
+            f.Ui(() => y.pivot.SelectedIndex = 1);
+            f.Wait(() => y.ResultsList.Items.Count > 0 && !y.xprogress.isOpen);
+            var next = f.Ui(() => (YouTubeItem)y.ResultsList.Items[0]);
+            f.Ui(() => TapRow(y.ResultsList, next));
+            var plain = f.App.Resources["PhoneInactiveBrush"];
+            Assert.True(f.Ui(() => y.btnLike.Background == plain && y.btnDislike.Background == plain));
+            f.Ui(() => y.pivot.SelectedIndex = 1);
+            f.Wait(() => y.ResultsList.Items.Count > 0 && !y.xprogress.isOpen);
+            Assert.Equal(Feed("/feeds/api/videos/" + next.VideoId + "/related?v=2"), Ids(y.ResultsList));
         }
 
         [Fact]
@@ -172,10 +188,11 @@ namespace LANDAVEL.Tests
             f.Ui(() => Btn(y, "add comment").RaiseClick());
             SignInAndReturn(y);
             f.Wait(() => y.dlgComment.isOpen);
+            string text = "Nice trick, my dog & cat learned it!";
             int mark = f.Mark();
-            f.Ui(() => { y.dlgComment.txComment.Text = "ThanksFromTheTest"; y.dlgComment.btnOk.RaiseClick(); });
+            f.Ui(() => { y.dlgComment.txComment.Text = text; y.dlgComment.btnOk.RaiseClick(); });
             f.Wait(() => y.spCpmments.Children.Count == 8 && !y.xprogress.isOpen);
-            Assert.Equal("ThanksFromTheTest", f.Ui(() => ((TextBlock)y.spCpmments.Children[0]).Text));
+            Assert.Equal(text, f.Ui(() => ((TextBlock)y.spCpmments.Children[0]).Text));
             Assert.Contains("Done", f.ShownSince(mark));
             Assert.False(f.Ui(() => y.dlgComment.isOpen));
         }
