@@ -577,11 +577,12 @@ namespace LANDAVEL
             SetNavImage("/Images/appbar.close.rest.png");
             string strExt = Helper.GetFileExt(u.AbsolutePath);
             // A path whose extension counts as downloadable is reported as handled so the tab does
-            // not load it, and the file name prompt opens instead. Any other address is still
-            // loaded while a HEAD request checks its content type.
+            // not load it, the nav button shows idle and the file name prompt opens instead. Any
+            // other address is still loaded while a HEAD request checks its content type.
             if ((string.IsNullOrWhiteSpace(strExt) == false) && (Helper.isDownable(u.AbsolutePath) == true))
             {
                 retVal = true;
+                SetNavImage("/Images/appbar.sync.rest.png");
                 TaskHandler(u.AbsoluteUri, u.AbsolutePath);
             }
             if (!retVal)

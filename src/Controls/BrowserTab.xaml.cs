@@ -151,7 +151,7 @@ namespace LANDAVEL.Controls
 
         /// <summary>
         /// Shows the progress bar unless a visible tab's handler claims the navigation, which then
-        /// is cancelled.
+        /// is cancelled and leaves the tab not loading.
         /// </summary>
         private void OnNavigating(object sender, NavigatingEventArgs e)
         {
@@ -161,6 +161,8 @@ namespace LANDAVEL.Controls
                 dowait = !On_Navigating(e.Uri);
 
             e.Cancel = !dowait;
+            if (!dowait)
+                CanStopBrowsing = false;
             this.ProgBar.Visibility = dowait ? Visibility.Visible : Visibility.Collapsed;
         }
 
@@ -300,8 +302,8 @@ namespace LANDAVEL.Controls
 
         /// <summary>
         /// If the current page is on top of the history, it is dropped first so the next entry is
-        /// the previous page. The current page moves to the front of ForwardStack. Returns the link
-        /// navigated to, or empty when there is none.
+        /// the previous page, which stays on top as the page shown. The current page moves to the
+        /// front of ForwardStack. Returns the link navigated to, or empty when there is none.
         /// </summary>
         public string goBack()
         {
@@ -317,10 +319,7 @@ namespace LANDAVEL.Controls
 
                 string link = string.Empty;
                 if (NavigationStack.Count() > 0)
-                {
                     link = NavigationStack[0];
-                    NavigationStack.Remove(NavigationStack[0]);
-                }
 
                 if (!string.IsNullOrWhiteSpace(link))
                 {
@@ -350,8 +349,9 @@ namespace LANDAVEL.Controls
         }
 
         /// <summary>
-        /// Mirrors goBack, but BackNavigation stays false. OnNavigated may push the new page too,
-        /// and its top-entry check prevents a duplicate.
+        /// Mirrors goBack, but BackNavigation stays false. The current page is pushed unless it is
+        /// already on top; OnNavigated may push the new page too, and its top-entry check prevents
+        /// a duplicate.
         /// </summary>
         public string GoForward()
         {
@@ -364,7 +364,7 @@ namespace LANDAVEL.Controls
 
                 if (!string.IsNullOrWhiteSpace(link))
                 {
-                    if (!string.IsNullOrEmpty(FLocation))
+                    if (!string.IsNullOrEmpty(FLocation) && (NavigationStack.Count == 0 || !string.Equals(NavigationStack[0], FLocation, StringComparison.OrdinalIgnoreCase)))
                         NavigationStack.Insert(0, FLocation);
 
                     retlink = link;

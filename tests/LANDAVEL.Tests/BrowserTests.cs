@@ -117,6 +117,12 @@ namespace LANDAVEL.Tests
             f.Ui(() => Bar(p, 3).RaiseClick());
             f.Wait(() => Shows(p, U("b.html")));
             Assert.Equal("True/False", state());
+            f.Ui(() => Bar(p, 0).RaiseClick());
+            f.Wait(() => Shows(p, a));
+            Go(p, Unique("b.html"));
+            Assert.True(f.Ui(() => Bar(p, 0).IsEnabled));
+            f.Ui(() => Bar(p, 0).RaiseClick());
+            f.Wait(() => Shows(p, a));
         }
 
         [Fact]
@@ -238,8 +244,19 @@ namespace LANDAVEL.Tests
                 Assert.Equal(Visibility.Collapsed, f.Ui(() => p.iBox.Visibility));
             }
             Assert.Equal(before, f.Ui(() => D.Downloads.Count));
-            Go(p, Unique("b.html"));
+            string b = Unique("b.html"), pdf = U("docs/report.pdf");
+            Go(p, b);
             Assert.False(site.Gets.ContainsKey(new Uri(clip).AbsolutePath), "a file link is not loaded");
+            f.Ui(() => { p.tbxAddress.Text = pdf; p.tbxAddress.RaiseKeyUp(Key.Enter); });
+            f.Wait(() => p.iBox.Visibility == Visibility.Visible && p.iBox.StrTag == pdf);
+            f.Ui(() => p.iBox.btnancel.RaiseClick());
+            Assert.False(f.Ui(() => Tab(p).Navigating));
+            Assert.EndsWith("sync.rest.png", f.Ui(() => NavImage(p)));
+            f.Ui(() => Bar(p, 2).RaiseClick());
+            Page<pGetAll>();
+            Assert.Equal(b, f.App.LastNavigatedURL);
+            f.Ui(() => f.Frame.PressBack());
+            Page<BrowserPage>();
 
             string taken = f.OnDisk(f.Ui(() => D.BuildDefSavePath("video.mp4")));
             Directory.CreateDirectory(Path.GetDirectoryName(taken));
