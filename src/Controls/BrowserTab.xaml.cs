@@ -175,14 +175,7 @@ namespace LANDAVEL.Controls
                     FLocation = Browser.Source.AbsoluteUri;
 
                     if (!BackNavigation)
-                    {
-                        // Pushes only when the page differs from the top entry, ignoring case, so
-                        // reloads do not stack duplicates.
-                        if (NavigationStack.Count() > 0)
-                        { if (!string.Equals(NavigationStack[0], FLocation, StringComparison.OrdinalIgnoreCase)) NavigationStack.Insert(0, FLocation); }
-                        else
-                            NavigationStack.Add(FLocation);
-                    }
+                        PushLocation();
                     // Cleared on every navigation, so only the one navigation started by goBack
                     // skips the push.
                     BackNavigation = false;
@@ -196,6 +189,16 @@ namespace LANDAVEL.Controls
                         (App.Current as App).Report("BrowserTab.Navigated", ex.Message, e.ToString() + "\r\n" + FLocation);
                 }
             }
+        }
+
+        /// <summary>
+        /// Pushes the current page only when it differs from the top entry, ignoring case, so
+        /// reloads do not stack duplicates.
+        /// </summary>
+        private void PushLocation()
+        {
+            if (NavigationStack.Count == 0 || !string.Equals(NavigationStack[0], FLocation, StringComparison.OrdinalIgnoreCase))
+                NavigationStack.Insert(0, FLocation);
         }
 
         private void OnLoadCompleted(object sender, NavigationEventArgs e)
@@ -349,9 +352,8 @@ namespace LANDAVEL.Controls
         }
 
         /// <summary>
-        /// Mirrors goBack, but BackNavigation stays false. The current page is pushed unless it is
-        /// already on top; OnNavigated may push the new page too, and its top-entry check prevents
-        /// a duplicate.
+        /// Mirrors goBack, but BackNavigation stays false. The current page and, in OnNavigated, the
+        /// new page are pushed through PushLocation, whose top-entry check prevents a duplicate.
         /// </summary>
         public string GoForward()
         {
@@ -364,8 +366,8 @@ namespace LANDAVEL.Controls
 
                 if (!string.IsNullOrWhiteSpace(link))
                 {
-                    if (!string.IsNullOrEmpty(FLocation) && (NavigationStack.Count == 0 || !string.Equals(NavigationStack[0], FLocation, StringComparison.OrdinalIgnoreCase)))
-                        NavigationStack.Insert(0, FLocation);
+                    if (!string.IsNullOrEmpty(FLocation))
+                        PushLocation();
 
                     retlink = link;
 

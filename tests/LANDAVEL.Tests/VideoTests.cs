@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -23,15 +22,14 @@ namespace LANDAVEL.Tests
         string[] Feed(string path) { using (var h = new HttpClient()) return Regex.Matches(h.GetStringAsync(f.Services + path).Result, "<yt:videoid>(.*?)<").Select(m => m.Groups[1].Value).ToArray(); }
         string[] Ids(ListBox l) { return f.Ui(() => l.Items.Cast<YouTubeItem>().Select(i => i.VideoId).ToArray()); }
         static void ScrollToEnd(ListBox l) { var v = CustomListBox.FindChildOfType<ScrollViewer>(l); v.ScrollToVerticalOffset(v.ScrollableHeight); }
-        static T Find<T>(DependencyObject o, Func<T, bool> ok) where T : DependencyObject
+        static Button Btn(DependencyObject o, string text)
         {
-            if (o is T && ok((T)o)) return (T)o;
-            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(o); i++) { var b = Find(VisualTreeHelper.GetChild(o, i), ok); if (b != null) return b; }
+            if (o is Button && (string)((Button)o).Content == text) return (Button)o;
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(o); i++) { var b = Btn(VisualTreeHelper.GetChild(o, i), text); if (b != null) return b; }
             return null;
         }
-        static Button Btn(DependencyObject o, string text) { return Find<Button>(o, b => (string)b.Content == text); }
         /// <summary>Taps the text of an item's row, as the user does.</summary>
-        static void TapRow(ListBox l, object item) { l.SelectedItem = item; Find<TextBlock>(l.ItemContainerGenerator.ContainerFromItem(item), t => true).RaiseTap(); }
+        static void TapRow(ListBox l, object item) { l.SelectedItem = item; CustomListBox.FindChildOfType<TextBlock>(l.ItemContainerGenerator.ContainerFromItem(item)).RaiseTap(); }
 
         MainPage Search(string q)
         {
