@@ -731,13 +731,10 @@ namespace LANDAVEL
             if (MessageBox.Show(string.Format("Are you sure to delete {0}?", (lbFiles.Items[_fileIndex] as isoFileInfo).FileName), "Confirmation", MessageBoxButton.OKCancel) == MessageBoxResult.OK)
             {
                 isoBrowser.DeleteFile((lbFiles.Items[_fileIndex] as isoFileInfo));
-                if (lbFiles.Items.Count > 0)
-                {
-                    if (_fileIndex == lbFiles.Items.Count) _fileIndex--;
-                    _imageFile = (lbFiles.Items[_fileIndex] as isoFileInfo).FilePath;
-                    LoadImageFromIso(_imageFile, _fileIndex);
-                    return;
-                }
+                string image;
+                int next = _fileIndex - 1, previous = _fileIndex;
+                if (GetImageFile(true, out image, ref next)) { LoadImageFromIso(image, next); return; }
+                if (GetImageFile(false, out image, ref previous)) { LoadImageFromIso(image, previous); return; }
                 HideDialogs();
             }
         }

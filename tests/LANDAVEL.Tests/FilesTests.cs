@@ -197,6 +197,7 @@ namespace LANDAVEL.Tests
         public void PictureViewerSwipesSavesAndDeletes()
         {
             var a = Store()[0];
+            Picture(Disk(a, "w.jpg"), 0);
             var p = OpenIn(a);
             DoubleTap(p, "p1.jpg");
             Assert.True(f.Ui(() => p.ImageView.isOpen && p.ImageView.imgView.Source != null));
@@ -223,6 +224,14 @@ namespace LANDAVEL.Tests
             f.Ui(() => f.Frame.PressBack());
             Assert.False(f.Ui(() => p.ImageView.isOpen));
             Assert.True(f.Ui(() => Bar(p, "paste") != null));
+            DoubleTap(p, "p3.png");
+            Click(p, "delete");
+            Assert.EndsWith("w.jpg", f.Ui(() => p.ImageView.ImagePath));
+            Click(p, "delete");
+            Assert.EndsWith("p1.jpg", f.Ui(() => p.ImageView.ImagePath));
+            Click(p, "delete");
+            Assert.False(f.Ui(() => p.ImageView.isOpen));
+            Assert.Equal(new[] { "sub", "v.mp4 3 KB" }, Names(p));
         }
 
         [Fact]
