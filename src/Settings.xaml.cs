@@ -100,10 +100,8 @@ namespace LANDAVEL
                 Helper.CreateDirectory((Application.Current as App).downloader.GetSaveDir(tbDefaulDirectory.Text));
             }
 
-            if (!(txSyncPass.Text.Equals("Enter passcode here", StringComparison.OrdinalIgnoreCase)))
-            {
-                (Application.Current as App).settings.SyncPassword = txSyncPass.Text;
-            }
+            (Application.Current as App).settings.SyncPassword =
+                txSyncPass.Text.Equals("Enter passcode here", StringComparison.OrdinalIgnoreCase) ? string.Empty : txSyncPass.Text;
 
             if (_wifi != cbWifi.IsChecked.Value)
             {

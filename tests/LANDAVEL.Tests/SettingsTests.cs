@@ -80,6 +80,12 @@ namespace LANDAVEL.Tests
                 Assert.Equal(!over, next.uploadOverWrite);
                 Assert.Equal(f.PcAddress, next.SyncServer);
                 Assert.Equal(f.PcPasscode, next.SyncPassword);
+                page = OpenSettings();
+                f.Ui(() => { page.txSyncPass.Focus(); page.txSyncPass.Text = ""; page.tbDefaulDirectory.Focus(); });
+                Assert.Equal("enter passcode here", f.Ui(() => page.txSyncPass.Text.ToLower()));
+                AppBar(page, 1);
+                f.Wait(() => f.Frame.CurrentPage is MainPage);
+                Assert.Equal("", NextLaunchSettings().SyncPassword);
             }
             finally
             {
@@ -169,6 +175,7 @@ namespace LANDAVEL.Tests
             var main = f.Open<MainPage>("/MainPage.xaml");
             f.Ui(() => main.btnHelp.RaiseClick());
             f.Wait(() => f.Frame.CurrentPage is Help);
+            Assert.Contains("passcode", f.Ui(() => string.Join(" ", ((Help)f.Frame.CurrentPage).ContentPanel.Children.OfType<System.Windows.Controls.TextBlock>().Select(t => t.Text))));
             f.Ui(() => f.Frame.PressBack());
             f.Wait(() => f.Frame.CurrentPage == main);
             f.Ui(() => main.btnAbout.RaiseClick());
