@@ -140,7 +140,7 @@ namespace LANDAVEL
 
         /// <summary>
         /// Restores the queue saved by SaveTasks. Every restored item comes back as aborted, so
-        /// nothing starts until the user or Start/ReStart asks.
+        /// nothing starts until the user or Start asks.
         /// </summary>
         public void LoadTasks(String FileName)
         {        
@@ -375,6 +375,7 @@ namespace LANDAVEL
                             item.Start(this.Session, UploadMode);
                         else
                         {
+                            item.uStatus = eUploadStatus.usPending;
                             if (!SkyDriveCheck)                            
                                 GetSkyDriveFolderID();                                
                         }
@@ -414,6 +415,7 @@ namespace LANDAVEL
                                     item.Start(this.Session,UploadMode);
                                 else
                                 {
+                                    item.uStatus = eUploadStatus.usPending;
                                     if (!SkyDriveCheck)
                                         GetSkyDriveFolderID();     
                                 }                                
@@ -605,8 +607,8 @@ namespace LANDAVEL
         }
 
         /// <summary>
-        /// Gives the resolved folder to every idle item of that service and starts as many as the
-        /// slot limit lets.
+        /// Gives the resolved folder to every idle item of that service and starts as many waiting
+        /// ones as the slot limit lets.
         /// </summary>
         public void ReStart()
         {
@@ -624,7 +626,7 @@ namespace LANDAVEL
                                 // the right folder.
                                 item.UpdateFolder(SkyDriveFolder);
 
-                                if (GetActiveThreads() < UploadHelper.MaxThreads)
+                                if (item.uStatus == eUploadStatus.usPending && GetActiveThreads() < UploadHelper.MaxThreads)
                                 {
                                     item.Start(this.Session, UploadMode);
 

@@ -136,7 +136,8 @@ namespace DropBox
                 // agree on them.
                 path = path.Replace("(", "%28").Replace(")","%29");
             }
-            filename = filename.Replace("(","%28").Replace(")","%29");
+            // The name is escaped fully, so that a "#" or "?" in it stays part of the signed path.
+            filename = Uri.EscapeDataString(filename);
             var uri = new Uri(
                 string.Format("https://api-content.dropbox.com/1/files_put/{0}{1}{2}", path, filename, overwrite == true ? string.Empty : "?overwrite=false"));
             string url = OAuthHelper.GetRequestUri(uri, ApiToken.Token, ApiToken.Secret, AccessToken, "PUT");

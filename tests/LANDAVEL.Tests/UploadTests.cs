@@ -135,16 +135,17 @@ namespace LANDAVEL.Tests
         public void DropBoxSignInReturnsToTheFileManagerAndUploadsIntoTheAppFolder()
         {
             f.Ui(() => f.App.Uploader.DropBoxToken = null);
-            var a = Put("d.bin", 300000); var b = Put("e (1).txt", 77);
+            var a = Put("d.bin", 300000); var b = Put("e (1).txt", 77); var t = Put("track #1.mp3", 88);
             var p = Files();
             int m = f.Mark();
-            f.Ui(() => Send(p, 3, "d.bin", "e (1).txt"));
+            f.Ui(() => Send(p, 3, "d.bin", "e (1).txt", "track #1.mp3"));
             Current<DropBox>();
             f.Wait(() => f.Frame.CurrentPage == p && f.App.Uploader.DropBoxToken != null);
-            Assert.Equal("Uploading: 2", f.ShownSince(m).Last());
+            Assert.Equal("Uploading: 3", f.ShownSince(m).Last());
             Assert.Equal(Up.DropBoxToken.secret, f.Ui(() => f.App.settings.DropBoxToken.secret));
             Arrived("dropbox/user/dropbox" + Helper.DropBoxSaveDir + "/" + id + "d.bin", a);
             Arrived("dropbox/user/dropbox" + Helper.DropBoxSaveDir + "/" + id + "e (1).txt", b);
+            Arrived("dropbox/user/dropbox" + Helper.DropBoxSaveDir + "/" + id + "track #1.mp3", t);
         }
 
         [Fact]
@@ -239,6 +240,24 @@ namespace LANDAVEL.Tests
             Drained();
             f.Ui(() => { rows[0].selected = rows[1].selected = true; Menu(u, 2, true).RaiseClick(); });
             Assert.Empty(Up.Items.Where(i => i.FilePath.Contains(id)));
+        }
+
+        [Fact]
+        public void RestoredSkyDriveRowsTickedAndStartedGoUpOnceTheDriveFolderIsFound()
+        {
+            SignedIn();
+            SetMode(false);
+            var b = new[] { Put("sk1.bin", 11), Put("sk2.bin", 12), Put("sk3.bin", 13) };
+            var p = Files();
+            var rows = Relaunch(() => Send(p, 0, "sk1.bin", "sk2.bin", "sk3.bin"));
+            SignIn();
+            var u = f.Open<Uploading>("/Uploading.xaml");
+            f.Ui(() => { rows[1].selected = rows[2].selected = true; Menu(u, 1, true).RaiseClick(); });
+            Arrived(SkyDrive("sk2 (1).bin"), b[1]);
+            Arrived(SkyDrive("sk3 (1).bin"), b[2]);
+            Drained();
+            Assert.False(File.Exists(Path.Combine(f.ServiceState, SkyDrive("sk1 (1).bin"))));
+            Assert.Equal(new[] { rows[0] }, Up.Items.Where(i => i.FilePath.Contains(id)));
         }
     }
 }
