@@ -69,7 +69,8 @@ namespace LANDAVEL
             GetAllLinks(PageLink);
             GetAllMedia(PageLink);
             
-            // Frame search runs on the lower-cased text, so tag names match whatever their case.
+            // Frame search runs on the lower-cased text, so tag names match whatever their case;
+            // the address is read from SourceHTML as written.
             if (FindFrames(lsource))
             {
                 for (int i = 0; i < Frames.Count; i++)
@@ -116,7 +117,7 @@ namespace LANDAVEL
                     sc = p.IndexOf("src=\"");
                     if (sc != -1) {
                         c = p.IndexOf("\"", sc + 5);
-                        l = p.Substring(sc + 5, c - (sc + 5));
+                        l = SourceHTML.Substring(s + 7 + sc + 5, c - (sc + 5));
                         // Entities are decoded before unescaping so "a&amp;b%20c" becomes "a&b c".
                         l = Uri.UnescapeDataString(l.Replace("&amp;", "&"));
                         Frames.Add(Helper.GetFullLink(PageLink, l));
@@ -491,6 +492,7 @@ namespace LANDAVEL
 
         public ObservableCollection<RemotePicture> Refresh()
         {
+            _page = Math.Min(_page, (Pictures.Count - 1) / MaxThumb);
             return Items(_page); ;
         }
 

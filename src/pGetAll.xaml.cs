@@ -565,6 +565,7 @@ namespace LANDAVEL
             {
                 if (string.IsNullOrEmpty(imgSaveDlg.txFileName.Text))
                 {
+                    canclose = false;
                     MessageBox.Show("Please set file name?", "Error", MessageBoxButton.OK);
                 }
                 else

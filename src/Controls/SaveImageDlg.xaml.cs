@@ -35,7 +35,7 @@ namespace LANDAVEL.Controls
             {
                 _path = value;
                 BmpImage = null;
-                txFileName.Text = Helper.GetFileNameFromLink(value);
+                txFileName.Text = Helper.SetFileExt(Helper.GetFileNameFromLink(value), ".jpg");
                 BitmapImage bmp = new BitmapImage { CreateOptions = BitmapCreateOptions.None };
                 bmp.ImageOpened += (s, e) => { if (imgView.Source == bmp) BmpImage = bmp; };
                 imgView.Source = bmp;

@@ -22,7 +22,7 @@ namespace LANDAVEL.Tests
         static readonly ManualResetEventSlim Slow = new ManualResetEventSlim();
 
         /// <summary>The site: a page with 32 media (a video and an audio link, an HTML5 video, inline and linked
-        /// style sheet pictures, a failing picture, 24 more, one in a frame), links of several kinds, and a slow page.</summary>
+        /// style sheet pictures, a failing picture, 24 more, one in a frame at a mixed-case address), links of several kinds, and a slow page.</summary>
         static string Serve()
         {
             string b = null, page = null;
@@ -32,7 +32,7 @@ namespace LANDAVEL.Tests
                 string p = c.Request.Url.AbsolutePath; byte[] body;
                 if (p == "/getall.html") body = Encoding.UTF8.GetBytes(page);
                 else if (p == "/slow.html") { Slow.Wait(30000); body = Encoding.UTF8.GetBytes("<html><body>slow</body></html>"); }
-                else if (p == "/frame.html") body = Encoding.UTF8.GetBytes("<img src=\"" + b + "/img/frame1.png\" alt=\"Frame pic\">\n<a href=\"frame-doc.doc\">Frame doc</a>");
+                else if (p == "/frames/SideBar.html") body = Encoding.UTF8.GetBytes("<img src=\"" + b + "/img/frame1.png\" alt=\"Frame pic\">\n<a href=\"frame-doc.doc\">Frame doc</a>");
                 else if (p == "/css/site.css") body = Encoding.UTF8.GetBytes(".a{background:url(" + b + "/img/css1.png)}\n.b{background:url(\"" + b + "/img/css2.jpg\")}");
                 else if (p.StartsWith("/img/") && !p.Contains("missing")) body = p.EndsWith(".jpg") ? jpg : png;
                 else if (p.StartsWith("/media/") || p.StartsWith("/files/") || p.StartsWith("/docs/")) body = new byte[3000];
@@ -41,7 +41,7 @@ namespace LANDAVEL.Tests
             }).Prefixes.First().TrimEnd('/');
             var pics = string.Concat(Enumerable.Range(1, 21).Select(i => string.Format("<img src=\"{0}/img/p{1:00}.{2}\" alt=\"Pic {1}\">\n", b, i, i % 3 == 0 ? "jpg" : "png")));
             page = "<html><head><title>Get all</title><link rel=\"stylesheet\" href=\"/css/site.css\">\n<style>.top{background:url('" + b + "/img/inline.png')}</style></head><body>\n"
-                + "<frameset><frame src=\"/frame.html\"></frameset>\n<img src=\"" + b + "/img/missing.png\" alt=\"gone\">\n"
+                + "<frameset><frame src=\"/frames/SideBar.html\"></frameset>\n<img src=\"" + b + "/img/missing.png\" alt=\"gone\">\n"
                 + "<a href=\"/media/clip.mp4\">Clip</a>\n<a href=\"/media/song.mp3\">Song</a>\n<a href=\"/docs/paper.pdf\">Paper</a>\n"
                 + "<a href=\"/files/pack.zip\">Pack</a>\n<a href=\"/files/setup.exe\">Setup</a>\n<a href=\"/about.html\">About</a>\n<a href=\"#top\">Top</a>\n"
                 + "<a href=\"/gallery.html\"><img src=\"" + b + "/img/gallery.png\" alt=\"Gallery\"></a>\n<a href=\"/news.html\"><img src=\"" + b + "/img/news.jpg\" title=\"News\"></a>\n"
@@ -93,7 +93,7 @@ namespace LANDAVEL.Tests
             {
                 Assert.Equal("Total Links: 7", g.tblTotal.Text);
                 Assert.Equal(new[] { "Paper", "Pack", "Setup", "About", "Gallery", "News", "Frame doc" }, g.lbLinks.Items.Cast<LinkInfo>().Select(l => l.anchor));
-                Assert.Equal(B + "/frame-doc.doc", g.lbLinks.Items.Cast<LinkInfo>().Last().href);
+                Assert.Equal(B + "/frames/frame-doc.doc", g.lbLinks.Items.Cast<LinkInfo>().Last().href);
                 Assert.Equal("Total Media: 32, 1 - 15", g.tblTotalMedia.Text);
                 Assert.Equal(new[] { "song.mp3", "clip.mp4", "movie.mov", "inline.png", "missing.png", "gallery.png", "news.jpg", "plain.png", "p01.png" }, Media(g).Take(9).Select(m => m.filename));
                 Assert.Equal(B + "/media/movie.mov", Media(g)[2].href);
@@ -269,13 +269,19 @@ namespace LANDAVEL.Tests
                 Assert.Equal("Total Media: 31, 1 - 15", g.tblTotalMedia.Text);
                 Assert.DoesNotContain(pics[0], Media(g));
                 Assert.Contains(pics[4], Media(g));
+                Bar(g, "next").RaiseClick();
+                Bar(g, "next").RaiseClick();
+                Media(g).Single().selected = true;
+                Bar(g, "download selected").RaiseClick();
+                Assert.Equal("Total Media: 30, 16 - 30", g.tblTotalMedia.Text);
+                Assert.Equal(15, Media(g).Length);
                 g.gaPivot.SelectedIndex = 1;
                 g.lbLinks.Items.Cast<LinkInfo>().First(l => l.anchor == "Pack").selected = true;
                 Bar(g, "download selected").RaiseClick();
                 Assert.Equal("Total Links: 6", g.tblTotal.Text);
                 Assert.DoesNotContain("Pack", g.lbLinks.Items.Cast<LinkInfo>().Select(l => l.anchor));
             });
-            Assert.Equal(new[] { "Downloads started : 1 \r\nSaved in: 127.0.0.1", "1 Downloads started\r\nSaved in: 127.0.0.1" }, f.ShownSince(mark));
+            Assert.Equal(new[] { "Downloads started : 1 \r\nSaved in: 127.0.0.1", "Downloads started : 1 \r\nSaved in: 127.0.0.1", "1 Downloads started\r\nSaved in: 127.0.0.1" }, f.ShownSince(mark));
             foreach (var n in new[] { "\\song_(1).mp3", "\\pack.zip" })
                 f.Wait(() => File.Exists(f.OnDisk(dir + n)) && new FileInfo(f.OnDisk(dir + n)).Length == 3000);
             Assert.Equal("taken", File.ReadAllText(f.OnDisk(dir + "\\song.mp3")));
@@ -283,7 +289,7 @@ namespace LANDAVEL.Tests
         }
 
         [Fact]
-        public void TappingAPictureOpensTheSaveDialogWhichSavesItAsJpegUnderANewName()
+        public void TappingAPictureOpensTheSaveDialogWhichSavesItAsJpegThatTheFileManagerSavesToTheMediaLibrary()
         {
             var g = OpenGetAll();
             var pics = f.Ui(() => Media(g));
@@ -296,19 +302,14 @@ namespace LANDAVEL.Tests
                 g.lbMedia.SelectedItem = pics[8];
                 g.lbMedia.RaiseTap(new Image());
                 Assert.Equal(Visibility.Visible, g.imgSaveDlg.Visibility);
-                Assert.Equal("p01.png", g.imgSaveDlg.txFileName.Text);
-            });
-            f.Wait(() => g.imgSaveDlg.BmpImage != null);
-            string path = f.OnDisk("shared\\transfers\\127.0.0.1\\ga-one.jpg");
-            f.Ui(() =>
-            {
+                Assert.Equal("p01.jpg", g.imgSaveDlg.txFileName.Text);
                 g.imgSaveDlg.txFileName.Text = "";
                 g.imgSaveDlg.btnOk.RaiseClick();
-                Assert.False(File.Exists(path));
-                g.lbMedia.RaiseTap(new TextBlock());
-                g.imgSaveDlg.txFileName.Text = "ga-one.jpg";
+                Assert.Equal(Visibility.Visible, g.imgSaveDlg.Visibility);
+                g.imgSaveDlg.txFileName.Text = "p01.jpg";
             });
             f.Wait(() => g.imgSaveDlg.BmpImage != null);
+            string path = f.OnDisk("shared\\transfers\\127.0.0.1\\p01.jpg");
             f.Ui(() =>
             {
                 g.imgSaveDlg.btnOk.RaiseClick();
@@ -316,13 +317,19 @@ namespace LANDAVEL.Tests
                 var img = StbImageSharp.ImageResult.FromMemory(File.ReadAllBytes(path));
                 Assert.Equal(new[] { 400, 200 }, new[] { img.Width, img.Height });
                 Assert.Equal(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(path).Take(2));
-                g.lbMedia.RaiseTap(new Image());
-                g.imgSaveDlg.txFileName.Text = "ga-one.jpg";
+                g.lbMedia.RaiseTap(new TextBlock());
                 g.imgSaveDlg.btnOk.RaiseClick();
                 Assert.Equal(Visibility.Visible, g.imgSaveDlg.Visibility);
                 g.imgSaveDlg.btnancel.RaiseClick();
+                Bar(g, "file manager").RaiseClick();
             });
-            Assert.Equal(new[] { "Please set file name?", "File alredy exists" }, f.ShownSince(mark));
+            f.Wait(() => f.Frame.CurrentPage is pFiles);
+            var fm = (pFiles)f.Ui(() => f.Frame.CurrentPage);
+            foreach (var n in new[] { "127.0.0.1", "p01.jpg" })
+                f.Ui(() => { var row = fm.lbFiles.Items.Cast<isoFileInfo>().First(i => i.FileName == n); fm.lbFiles.SelectedItem = row; ((UIElement)fm.lbFiles.ItemContainerGenerator.ContainerFromItem(row)).RaiseDoubleTap(new TextBlock()); });
+            f.Ui(() => Bar(fm, "save to media library").RaiseClick());
+            Assert.Equal(new[] { "Please set file name?", "File alredy exists", "p01.jpg saved" }, f.ShownSince(mark));
+            Assert.Equal(File.ReadAllBytes(path), File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(f.Storage), "Pictures", "p01.jpg")));
         }
 
         [Fact]
