@@ -515,12 +515,13 @@ public void DownloadCompleted(DownloadItem item)
         if (item.CurrentState == DownloadState.canceled || item.CurrentState == DownloadState.error)
         {
             // Partial files from canceled or failed transfers are deleted, so a retry does not
-            // find a truncated file at the same path.
+            // find a truncated file at the same path. Only a file the transfer opened itself goes:
+            // before the answer, local may still name another download's finished file.
             using (IsolatedStorageFile shfile = IsolatedStorageFile.GetUserStoreForApplication())
             {
                 try
                 {
-                    if (shfile.FileExists(item.local))
+                    if (item.opened && shfile.FileExists(item.local))
                         shfile.DeleteFile(item.local);
                 }
                 catch { }
@@ -574,7 +575,7 @@ public void DownloadCompleted(DownloadItem item)
 
 public void Start()
 {
-    if (Tasks.Count > 0)
+    if (CanStart() && Tasks.Count > 0)
     {
         string dir = string.Empty;
         foreach (DownloadItem item in Tasks)

@@ -77,6 +77,8 @@ namespace LANDAVEL {
             }
         }
         public DateTime StartDate { get; set; }
+        /// <summary>True once local names the file this download opened itself (a restored partial file is its own).</summary>
+        public bool opened { get; private set; }
         public bool active {
             get {
                 return loading;
@@ -109,7 +111,7 @@ namespace LANDAVEL {
             filename = Helper.GetFileNameFromLink(local);
             // A saved pair of 0 and 0 means nothing was fetched; otherwise the download resumes
             // from the loaded byte count.
-            if (total + loaded == 0) { TotalSize = 0; LoadedSize = 0; StartFrom = 0; } else { TotalSize = total; LoadedSize = loaded; StartFrom = loaded; }
+            if (total + loaded == 0) { TotalSize = 0; LoadedSize = 0; StartFrom = 0; } else { TotalSize = total; LoadedSize = loaded; StartFrom = loaded; opened = loaded > 0; }
             StartDate = date;
             RequestID = "";
             currentState = DownloadState.waiting;
@@ -303,6 +305,7 @@ namespace LANDAVEL {
                     if (totalValue > -1) {
                         using (IsolatedStorageFile isf = IsolatedStorageFile.GetUserStoreForApplication()) {
                             using (IsolatedStorageFileStream SaveFile = new IsolatedStorageFileStream(local, StartFrom == 0 ? FileMode.Create : FileMode.OpenOrCreate, isf)) {
+                                opened = true;
                                 if (StartFrom != 0 && SaveFile.CanSeek)
                                     SaveFile.Seek(StartFrom, SeekOrigin.Begin);
                                 int count;

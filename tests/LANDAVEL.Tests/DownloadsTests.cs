@@ -182,6 +182,16 @@ namespace LANDAVEL.Tests
         }
 
         [Fact]
+        public void ADeadLinkNamedLikeAFinishedDownloadLeavesItWhole()
+        {
+            Assert.True(Add("clash.mp4"));
+            f.Wait(() => Item("clash.mp4") == null);
+            Assert.True(Add("clash.bin", "clash.mp4"));
+            f.Wait(() => Item("clash.bin") == null);
+            Assert.Equal(FileServer.Big, Disk(Local("clash.mp4")));
+        }
+
+        [Fact]
         public void TappingARowPausesItAndTappingAgainResumesByRange()
         {
             var page = DownloadsPage();
@@ -314,6 +324,23 @@ namespace LANDAVEL.Tests
             Assert.Contains("/r1.mp4 bytes=" + got1 + "-", srv.Ranges);
             Assert.Equal(FileServer.Big, Disk(Local("r0.mp4")));
             Assert.Equal(FileServer.Big, Disk(Local("r1.mp4")));
+        }
+
+        [Fact]
+        public void TheRestoredQueueWaitsWhileWifiOnlyHasNoWifi()
+        {
+            var type = typeof(App).GetField("NetworkType", BindingFlags.NonPublic | BindingFlags.Instance);
+            object was = f.Ui(() => type.GetValue(f.App));
+            f.Ui(() => { f.App.settings.WifiChecked = true; type.SetValue(f.App, Microsoft.Phone.Net.NetworkInformation.NetworkInterfaceType.MobileBroadbandGsm); });
+            try
+            {
+                Assert.True(Add("n.mp4"));
+                f.Ui(() => D.SaveState());
+                var next = f.Ui(() => new Downloader());
+                f.Ui(() => next.Start());
+                Assert.Equal(DownloadState.waiting, f.Ui(() => next.Downloads.Single().CurrentState));
+            }
+            finally { f.Ui(() => { f.App.settings.WifiChecked = false; type.SetValue(f.App, was); }); }
         }
         System.Collections.Generic.List<TaskItem> Saved()
         {
