@@ -340,7 +340,7 @@ namespace LANDAVEL.Tests
                 f.Ui(() => next.Start());
                 Assert.Equal(DownloadState.waiting, f.Ui(() => next.Downloads.Single().CurrentState));
             }
-            finally { f.Ui(() => { f.App.settings.WifiChecked = false; type.SetValue(f.App, was); }); }
+            finally { var n = Item("n.mp4"); f.Ui(() => { f.App.settings.WifiChecked = false; type.SetValue(f.App, was); D.RemoveDownload(n); }); }
         }
         System.Collections.Generic.List<TaskItem> Saved()
         {
