@@ -68,6 +68,12 @@ namespace LANDAVEL.Tests
             return l;
         }
 
+        /// <summary>Double-taps the file manager's row of that name, as opening a folder or file does.</summary>
+        public void DoubleTap(pFiles p, string name)
+        {
+            Ui(() => { var row = p.lbFiles.Items.Cast<isoFileInfo>().First(i => i.FileName == name); p.lbFiles.SelectedItem = row; ((UIElement)p.lbFiles.ItemContainerGenerator.ContainerFromItem(row)).RaiseDoubleTap(new System.Windows.Controls.TextBlock()); });
+        }
+
         /// <summary>The path on disk of a phone store path.</summary>
         public string OnDisk(string phonePath) { return Path.Combine(Storage, phonePath.Replace('\\', '/').TrimStart('/')); }
 

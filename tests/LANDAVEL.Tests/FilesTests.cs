@@ -42,11 +42,6 @@ namespace LANDAVEL.Tests
         }
         string[] Names(pFiles p) { return f.Ui(() => p.lbFiles.Items.Cast<isoFileInfo>().Select(i => i.FileName + (i.isFile ? " " + i.Size : "")).ToArray()); }
         isoFileInfo Row(pFiles p, string name) { return f.Ui(() => p.lbFiles.Items.Cast<isoFileInfo>().First(i => i.FileName == name)); }
-        void DoubleTap(pFiles p, string name)
-        {
-            var row = Row(p, name);
-            f.Ui(() => { p.lbFiles.SelectedItem = row; ((UIElement)p.lbFiles.ItemContainerGenerator.ContainerFromItem(row)).RaiseDoubleTap(new TextBlock()); });
-        }
         void Menu(pFiles p, string handler, string name)
         {
             var row = Row(p, name);
@@ -63,7 +58,7 @@ namespace LANDAVEL.Tests
         pFiles OpenIn(string folder)
         {
             var p = f.Open<pFiles>("/pFiles.xaml");
-            if (folder != null) DoubleTap(p, folder);
+            if (folder != null) f.DoubleTap(p, folder);
             return p;
         }
 
@@ -76,10 +71,10 @@ namespace LANDAVEL.Tests
             Assert.Contains(s[0], root);
             var kinds = f.Ui(() => p.lbFiles.Items.Cast<isoFileInfo>().Select(i => i.isFile).ToArray());
             Assert.Equal(kinds.OrderBy(k => k), kinds);
-            DoubleTap(p, s[0]);
+            f.DoubleTap(p, s[0]);
             Assert.Equal(s[0], f.Ui(() => p.ApplicationTitle.Text).TrimStart('\\', '/'));
             Assert.Equal(new[] { "sub", "p1.jpg " + Row(p, "p1.jpg").Size, "p2.jpg " + Row(p, "p2.jpg").Size, "p3.png " + Row(p, "p3.png").Size, "v.mp4 3 KB" }, Names(p));
-            DoubleTap(p, "sub");
+            f.DoubleTap(p, "sub");
             Assert.Equal(new[] { "note.txt 1 b" }, Names(p));
             f.Ui(() => f.Frame.PressBack());
             f.Wait(() => Names(p).Contains("v.mp4 3 KB"));
@@ -132,7 +127,7 @@ namespace LANDAVEL.Tests
             f.Ui(() => f.Frame.PressBack());
             f.Wait(() => p.ApplicationTitle.Text == "\\");
             Assert.False(f.Ui(() => Bar(p, "paste").IsEnabled));
-            DoubleTap(p, s[1]);
+            f.DoubleTap(p, s[1]);
             Click(p, "paste");
             Assert.Equal(new[] { "p1.jpg", "p1_(1).jpg", "v.mp4" }, Directory.GetFiles(Disk(s[1])).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
             Assert.False(File.Exists(Disk(s[0], "p1.jpg")) || File.Exists(Disk(s[0], "v.mp4")));
@@ -148,10 +143,10 @@ namespace LANDAVEL.Tests
             var m = f.Mark();
             Menu(p, "OnMenuCut_Click", "p1.jpg");
             f.Ui(() => f.Frame.PressBack());
-            DoubleTap(p, s[1]);
+            f.DoubleTap(p, s[1]);
             Assert.False(f.Ui(() => Bar(p, "paste").IsEnabled));
             f.Ui(() => f.Frame.PressBack());
-            DoubleTap(p, s[0]);
+            f.DoubleTap(p, s[0]);
             Menu(p, "OnMenuCut_Click", "sub");
             Assert.Equal(new[] { "You can't cut directory" }, f.ShownSince(m));
             Click(p, "paste");
@@ -199,7 +194,7 @@ namespace LANDAVEL.Tests
             var a = Store()[0];
             Picture(Disk(a, "w.jpg"), 0);
             var p = OpenIn(a);
-            DoubleTap(p, "p1.jpg");
+            f.DoubleTap(p, "p1.jpg");
             Assert.True(f.Ui(() => p.ImageView.isOpen && p.ImageView.imgView.Source != null));
             Assert.EndsWith("p1.jpg", f.Ui(() => p.ImageView.ImagePath));
             f.Ui(() => p.ImageView.LayoutRoot.RaiseManipulation(-50, 0));
@@ -224,7 +219,7 @@ namespace LANDAVEL.Tests
             f.Ui(() => f.Frame.PressBack());
             Assert.False(f.Ui(() => p.ImageView.isOpen));
             Assert.True(f.Ui(() => Bar(p, "paste") != null));
-            DoubleTap(p, "p3.png");
+            f.DoubleTap(p, "p3.png");
             Click(p, "delete");
             Assert.EndsWith("w.jpg", f.Ui(() => p.ImageView.ImagePath));
             Click(p, "delete");
@@ -239,7 +234,7 @@ namespace LANDAVEL.Tests
         {
             var a = Store()[0];
             var p = OpenIn(a);
-            DoubleTap(p, "v.mp4");
+            f.DoubleTap(p, "v.mp4");
             Assert.Equal(Row(p, "v.mp4").FilePath, MediaPlayerLauncher.LastShown.OriginalString);
         }
 

@@ -326,7 +326,7 @@ namespace LANDAVEL.Tests
             f.Wait(() => f.Frame.CurrentPage is pFiles);
             var fm = (pFiles)f.Ui(() => f.Frame.CurrentPage);
             foreach (var n in new[] { "127.0.0.1", "p01.jpg" })
-                f.Ui(() => { var row = fm.lbFiles.Items.Cast<isoFileInfo>().First(i => i.FileName == n); fm.lbFiles.SelectedItem = row; ((UIElement)fm.lbFiles.ItemContainerGenerator.ContainerFromItem(row)).RaiseDoubleTap(new TextBlock()); });
+                f.DoubleTap(fm, n);
             f.Ui(() => Bar(fm, "save to media library").RaiseClick());
             Assert.Equal(new[] { "Please set file name?", "File alredy exists", "p01.jpg saved" }, f.ShownSince(mark));
             Assert.Equal(File.ReadAllBytes(path), File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(f.Storage), "Pictures", "p01.jpg")));
