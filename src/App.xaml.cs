@@ -167,6 +167,7 @@ public class RemotePicture : INotifyPropertyChanged
             // The decoded picture is re-encoded as a small JPEG at quality 95, and bmp is swapped
             // to that thumbnail. The full image is then not kept in memory for the list.
             map.SaveJpeg(stream, nw, nh, 0, 95);
+            stream.Position = 0;
             bmp.SetSource(stream);
         }
 

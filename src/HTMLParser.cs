@@ -115,7 +115,7 @@ namespace LANDAVEL
                 if (i != -1) {
                     p = source.Substring(s + 7, i - (s + 7));
                     sc = p.IndexOf("src=\"");
-                    if (sc != -1) {
+                    if (sc != -1 && p.IndexOf("\"", sc + 5) != -1) {
                         c = p.IndexOf("\"", sc + 5);
                         l = SourceHTML.Substring(s + 7 + sc + 5, c - (sc + 5));
                         // Entities are decoded before unescaping so "a&amp;b%20c" becomes "a&b c".
@@ -124,7 +124,7 @@ namespace LANDAVEL
                     }
                 }
                 // Resumes from the tag's closing '>' so the same frame tag is not found again.
-                s = source.IndexOf("<frame ", i);
+                s = i == -1 ? -1 : source.IndexOf("<frame ", i);
             }
             return Frames.Count > 0;
         }
@@ -147,7 +147,7 @@ namespace LANDAVEL
                         Styles.Add(l);
                     }
                 }
-                s = source.IndexOf("<link ", i);
+                s = i == -1 ? -1 : source.IndexOf("<link ", i);
             }
             return Styles.Count > 0;
         }
@@ -306,7 +306,7 @@ namespace LANDAVEL
             // Returns an empty string for a null or empty url instead of making a request.
             HttpWebRequest myrequest = WebRequest.CreateHttp(url);
 
-            System.Net.WebResponse resp = myrequest.GetResponse();
+            using (System.Net.WebResponse resp = myrequest.GetResponse())
             if (resp != null)
             {
                 StringBuilder sb = new StringBuilder(100000);
@@ -346,7 +346,7 @@ namespace LANDAVEL
             int sc, c;
             while (i != -1 && Pictures.Count < MaxPics)
             {
-                e = lsource.IndexOf(")", i + 5);
+                e = lsource.IndexOf(")", i + 4);
                 if (e != -1)
                 {
                     l = SourceHTML.Substring(i + 4, e - (i + 4));
@@ -379,7 +379,7 @@ namespace LANDAVEL
                     }
                 }
 
-                i = lsource.IndexOf("url(", e);
+                i = e == -1 ? -1 : lsource.IndexOf("url(", e);
             }
             //end css images
 
@@ -396,7 +396,7 @@ namespace LANDAVEL
                     if (sc != -1)
                     {
                         c = cl.IndexOf("\"", sc + 5);
-                        l = t.Substring(sc + 5, c - (sc + 5));
+                        l = c == -1 ? "" : t.Substring(sc + 5, c - (sc + 5));
                         l = l.Replace("&amp;", "&");
                         l = l.Replace("\"", string.Empty).Replace("'", string.Empty).Trim();
                         // img sources without a dot or "//", inline data, gif and css files, and
@@ -417,7 +417,7 @@ namespace LANDAVEL
                             if (sc != -1)
                             {
                                 c = cl.IndexOf("\"", sc + 5);
-                                text = t.Substring(sc + 5, c - (sc + 5));
+                                text = c == -1 ? "" : t.Substring(sc + 5, c - (sc + 5));
                             }
                             
                             // Falls back to the file name when the alt text is missing or blank.
@@ -435,7 +435,7 @@ namespace LANDAVEL
                     }
                 }
 
-                i = lsource.IndexOf("<img ", e);
+                i = e == -1 ? -1 : lsource.IndexOf("<img ", e);
             }
             //end images
         }

@@ -579,7 +579,7 @@ namespace LANDAVEL
 		public static string GetShortUrl(string link){
 			string s = link;
 			var i = link.LastIndexOf("/");
-			if( i > 6 )
+			if( i > link.IndexOf("://") + 2 )
 			{
 				s = link.Substring(0, i);
 			}
@@ -765,8 +765,8 @@ namespace LANDAVEL
 		}
 
 		/// <summary>
-		/// The caller's thread blocks on the wait handle until the download event fires. e.Result
-		/// is read inside the handler, so a failed download throws there.
+		/// The caller's thread blocks on the wait handle until the download event fires; a failed
+		/// download gives "".
 		/// </summary>
 		public static string GetSyncString(string url)
 		{
@@ -776,10 +776,11 @@ namespace LANDAVEL
 			AutoResetEvent mre = new AutoResetEvent(false);
 			wc.DownloadStringCompleted += (sender, e) =>
 			{
-				s = e.Result;
+				if (e.Error == null) s = e.Result;
 				mre.Set();
 			};
-			wc.DownloadStringAsync(new Uri(url));
+			// Started from a pool thread, so the completion is not posted to a caller's blocked UI thread.
+			ThreadPool.QueueUserWorkItem(o => wc.DownloadStringAsync((Uri)o), new Uri(url));
 			mre.WaitOne();
 			return s;
 		}

@@ -266,6 +266,7 @@ namespace LANDAVEL
         private void sb_Completed(object sender, EventArgs e)
         {
             Storyboard sb = sender as Storyboard;
+            sb.Completed -= sb_Completed;
             sb.Stop();
         }
 
@@ -497,7 +498,7 @@ namespace LANDAVEL
                         }
                         Items.Clear();
                     }
-                    tblTotalMedia.Text = string.Format("Total Media: {0}", Parser.GetStringStatus());
+                    if (Parser != null) tblTotalMedia.Text = string.Format("Total Media: {0}", Parser.GetStringStatus());
                     break;
 
             }

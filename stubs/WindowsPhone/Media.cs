@@ -40,9 +40,9 @@ namespace System.Windows.Media.Imaging
             return p;
         }
         internal void Set(int[] p, int w, int h) { px = p; PixelWidth = w; PixelHeight = h; }
+        /// <summary>Reads the picture from the stream's current position, as the phone does.</summary>
         public void SetSource(Stream streamSource)
         {
-            if (streamSource.CanSeek) streamSource.Position = 0;
             var m = new MemoryStream();
             streamSource.CopyTo(m);
             int w, h;

@@ -342,6 +342,30 @@ namespace LANDAVEL.Tests
             Assert.Equal(new[] { "http://site.example/dir/a.html Alt cap", "http://site.example/t.html Title cap", "http://site.example/s.html Span cap", "http://other.example/x.zip Zip" },
                 p.Links.Select(l => l.href + " " + l.anchor));
             Assert.Equal("1", p.GetStringStatus());
+            var bare = new HTMLParser("https://site.example", "<a href=\"a.html\">A</a>");
+            bare.ParseAll();
+            Assert.Equal("https://site.example/a.html", bare.Links.Single().href);
+        }
+
+        [Fact]
+        public void ParserSkipsTagsAndValuesLeftOpenAndKeepsTheRest()
+        {
+            string h = "http://pics.example/", a = "<img src=\"" + h + "a.png\">";
+            foreach (var s in new[] { a + "<style>.x{background:url(", a + "<img ", a + "<frame src=\"f.html\"", a + "<link href=\"s.css\"",
+                "<img src=\"" + h + "b.png>" + a, "<img src=\"" + h + "a.png\" alt=\"A>", a + "<frame src=\"f.html>" })
+            {
+                var p = new HTMLParser(h + "p.html", s);
+                p.ParseAll();
+                Assert.Equal(new[] { "a.png" }, f.Ui(() => p.Items(0)).Select(m => m.filename));
+            }
+        }
+
+        [Fact]
+        public void GetAllOpenedWithoutAPageSourceDownloadsNothing()
+        {
+            f.Ui(() => f.App.downloader.PageSource = "");
+            var g = f.Open<pGetAll>("/pGetAll.xaml");
+            f.Ui(() => { Bar(g, "download selected").RaiseClick(); Assert.Equal("Total Media: 0", g.tblTotalMedia.Text); });
         }
 
         [Fact]
