@@ -82,9 +82,11 @@ namespace LANDAVEL {
                 Items.Add(new BookmarkItem(href, anchor,0));
 				isAdd = true;
 				// A MaxCount of zero means no cap; past the cap the last entry is dropped, which
-				// for Add is the one just appended, so a full list refuses new links.
+				// for Add is the one just appended, so a full list refuses new links and Add
+				// returns false.
 				if ((MaxCount != 0) && (Items.Count > MaxCount)) {
                     Items.RemoveAt(Items.Count - 1);
+                    isAdd = false;
                 }
 			}
 			else
@@ -169,7 +171,7 @@ namespace LANDAVEL {
 			// The list is emptied first, so a missing or unreadable file leaves it empty rather
 			// than keeping the old entries.
 			Items.Clear();
-			IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication();
+			using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
 			if (store.FileExists(FileName)) {
                 using (IsolatedStorageFileStream stream = store.OpenFile(FileName, System.IO.FileMode.Open)) {
 					try

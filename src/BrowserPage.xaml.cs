@@ -76,8 +76,8 @@ namespace LANDAVEL
             OrientationChanged += ((object s, OrientationChangedEventArgs e) =>
             {
                 iView.Height = base.ActualHeight;
-                if ((e.Orientation == PageOrientation.PortraitDown) ||
-                    (e.Orientation == PageOrientation.PortraitUp) &&
+                if (((e.Orientation == PageOrientation.PortraitDown) ||
+                    (e.Orientation == PageOrientation.PortraitUp)) &&
                     (iView.Height < 768))
                     iView.Height = iView.Height + 40;
             });
@@ -194,9 +194,8 @@ namespace LANDAVEL
                         Storyboard sb = (Application.Current as App).Resources["SlideUpFadeIn"] as Storyboard;
                         bShow = true;
                         Storyboard.SetTarget(sb, favEdit);
-                        // A handler is added on each showing of the shared storyboard resource, so
-                        // the completion handler can run several times per animation after
-                        // repeated opens.
+                        // A handler is added on each showing of the shared storyboard resource;
+                        // sb_Completed removes it again.
                         sb.Completed += new EventHandler(sb_Completed);
                         sb.Begin();
                         }
@@ -241,6 +240,7 @@ namespace LANDAVEL
             try
             {
                 Storyboard sb = sender as Storyboard;
+                sb.Completed -= sb_Completed;
                 // Stopping the storyboard releases the animated values, leaving the dialog at its
                 // normal layout values once the slide-in is done.
                 sb.Stop();
@@ -530,16 +530,18 @@ namespace LANDAVEL
                         try
                         {
                             HttpWebResponse response = (HttpWebResponse)req.EndGetResponse(result);
-                            if (!String.IsNullOrEmpty(response.ContentType))
-                                if (!response.ContentType.StartsWith("text/", StringComparison.OrdinalIgnoreCase))
+                            string contentType = response.ContentType;
+                            response.Close();
+                            if (!String.IsNullOrEmpty(contentType))
+                                if (!contentType.StartsWith("text/", StringComparison.OrdinalIgnoreCase))
                                     {
                                     Deployment.Current.Dispatcher.BeginInvoke(() =>
                                         {
                                         DoStop();
-                                        string strExt = Helper.GetExtByContentType(response.ContentType);
+                                        string strExt = Helper.GetExtByContentType(contentType);
                                         if (!string.IsNullOrEmpty(strExt))
                                             {
-                                            string[] Parameters = response.ContentType.Split('/');                                            
+                                            string[] Parameters = contentType.Split('/');                                            
                                             // The suggested name is the major type followed by the
                                             // mapped extension. Example: for a content type
                                             // "video/mp4" mapped to ".mp4" the prompt shows

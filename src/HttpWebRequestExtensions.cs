@@ -25,13 +25,19 @@ namespace LANDAVEL
             var asyncCallback = new AsyncCallback(
                 asynchronousResult =>
                 {
-                    response = (HttpWebResponse)request.EndGetResponse(asynchronousResult);
+                    try
+                    {
+                        response = (HttpWebResponse)request.EndGetResponse(asynchronousResult);
+                    }
+                    catch (WebException) { }
                     dataReady.Set();
                 });
             request.BeginGetResponse(asyncCallback, request);
-            // After a 5000 ms timeout the result is null and the request keeps running; an
-            // exception thrown in the callback leaves the wait to time out.
-            return dataReady.WaitOne(DefaultRequestTimeout) ? response : null;
+            // After a 5000 ms timeout the request is aborted and the result is null; a failed
+            // request gives null at once.
+            if (dataReady.WaitOne(DefaultRequestTimeout)) return response;
+            request.Abort();
+            return null;
         }
 
         /// <summary>
@@ -44,12 +50,18 @@ namespace LANDAVEL
             var asyncCallback = new AsyncCallback(
                 asynchronousResult =>
                 {
-                    stream = request.EndGetRequestStream(asynchronousResult);
+                    try
+                    {
+                        stream = request.EndGetRequestStream(asynchronousResult);
+                    }
+                    catch (WebException) { }
                     dataReady.Set();
                 });
             request.BeginGetRequestStream(asyncCallback, request);
-            // Same timeout behavior as GetResponse: null after 5000 ms.
-            return dataReady.WaitOne(DefaultRequestTimeout) ? stream : null;
+            // Same timeout behavior as GetResponse: aborted and null after 5000 ms.
+            if (dataReady.WaitOne(DefaultRequestTimeout)) return stream;
+            request.Abort();
+            return null;
         }
     }
 }
