@@ -537,7 +537,8 @@ namespace LANDAVEL
 		public static string GetFullLink(string u1, string u2)
 		{
 			string s = "";
-			if (!u2.Contains("://"))
+			// "://" counts only before any '/', '?' or '#', so "/go?u=http://x" is still relative.
+			if (!u2.Contains("://") || u2.IndexOf("://") > u2.IndexOfAny(new char[] { '/', '?', '#' }))
 			{
 				var u1s = GetShortUrl(u1);
 				var uri = new Uri(u1);

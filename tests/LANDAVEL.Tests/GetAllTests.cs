@@ -337,9 +337,9 @@ namespace LANDAVEL.Tests
         {
             var p = new HTMLParser("http://site.example/dir/page.html", "<a href=\"a.html\"><img src=\"x.png\" alt=\"Alt cap\"></a>\n<a href=\"/t.html\"><img src=\"x.png\" title=\"Title cap\"></a>\n"
                 + "<a href=\"/n.html\"><img src=\"x.png\"></a>\n<a href=\"/s.html\"><span class=\"c\">\"Span cap\"</span></a>\n<a href=\"/b.html\"><b>Bold</b></a>\n"
-                + "<a href=\"javascript:go()\">Js</a>\n<a href=\"/h.html#part\">Hash</a>\n<a href=\"a.html\">Again</a>\n<A HREF='http://other.example/x.zip'>Zip</A>\n<a href=\"/v.flv\">Clip</a>");
+                + "<a href=\"javascript:go()\">Js</a>\n<a href=\"/h.html#part\">Hash</a>\n<a href=\"a.html\">Again</a>\n<A HREF='http://other.example/x.zip'>Zip</A>\n<a href=\"/v.flv\">Clip</a>\n<a href=\"/go?to=http://x.example/\">Go</a>");
             p.ParseAll();
-            Assert.Equal(new[] { "http://site.example/dir/a.html Alt cap", "http://site.example/t.html Title cap", "http://site.example/s.html Span cap", "http://other.example/x.zip Zip" },
+            Assert.Equal(new[] { "http://site.example/dir/a.html Alt cap", "http://site.example/t.html Title cap", "http://site.example/s.html Span cap", "http://other.example/x.zip Zip", "http://site.example/go?to=http://x.example/ Go" },
                 p.Links.Select(l => l.href + " " + l.anchor));
             Assert.Equal("1", p.GetStringStatus());
             var bare = new HTMLParser("https://site.example", "<a href=\"a.html\">A</a>");
