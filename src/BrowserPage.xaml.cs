@@ -1126,7 +1126,7 @@ namespace LANDAVEL
         private void cp(object s, OrientationChangedEventArgs e)
         {
             iView.Height = base.ActualHeight;
-            if ((e.Orientation == PageOrientation.PortraitDown) || (e.Orientation == PageOrientation.PortraitUp) && (iView.Height < 768))
+            if (((e.Orientation == PageOrientation.PortraitDown) || (e.Orientation == PageOrientation.PortraitUp)) && (iView.Height < 768))
                 iView.Height = iView.Height + 40;
         }
 
