@@ -6,7 +6,8 @@ using System.IO;
 namespace LANDAVEL {
     /// <summary>
     /// Posts one bug report to a web form as soon as it is constructed; the request runs
-    /// asynchronously and the reply body is read and discarded.
+    /// asynchronously and the reply body is read and discarded. A report that cannot be sent is
+    /// dropped.
     /// </summary>
     public class BugReporter {
         const string mail = "postbox@mail.example";
@@ -24,7 +25,13 @@ namespace LANDAVEL {
         }
         private void GetRequestStreamCallback(IAsyncResult asynchronousResult) {
             HttpWebRequest webRequest = (HttpWebRequest)asynchronousResult.AsyncState;
-            Stream postStream = webRequest.EndGetRequestStream(asynchronousResult);
+            Stream postStream;
+            try {
+                postStream = webRequest.EndGetRequestStream(asynchronousResult);
+            } catch (WebException) {
+                // No network: the report is dropped, as nothing waits for it.
+                return;
+            }
             string postData = "";
             // Every free-text value is percent-escaped so an '&' or '=' in the subject or body
             // cannot split into extra form fields.
@@ -38,7 +45,15 @@ namespace LANDAVEL {
         }
         private void GetResponseCallback(IAsyncResult asynchronousResult) {
             HttpWebRequest webRequest = (HttpWebRequest)asynchronousResult.AsyncState;
-            HttpWebResponse resp = (HttpWebResponse)webRequest.EndGetResponse(asynchronousResult);
+            HttpWebResponse resp;
+            try {
+                resp = (HttpWebResponse)webRequest.EndGetResponse(asynchronousResult);
+            } catch (WebException we) {
+                // The form is out of reach or answers with an error: the report is dropped and an
+                // error response is closed.
+                if (we.Response != null) we.Response.Close();
+                return;
+            }
             Stream streamResponse = resp.GetResponseStream();
             StreamReader streamRead = new StreamReader(streamResponse);
             streamRead.ReadToEnd();

@@ -86,13 +86,14 @@ namespace LANDAVEL
 
         private void OnCancel_Click(object sender, EventArgs e)
         {
+            _cancel = true;
             NavigationService.GoBack();
         }
 
         protected override void OnNavigatedFrom(System.Windows.Navigation.NavigationEventArgs e)
         {
-            // OnNavigatedFrom runs after Save and Cancel as well, so a changed folder name is
-            // stored and created even when leaving by Cancel.
+            // Leaving by Save or the Back key stores the page; leaving by Cancel stores nothing.
+            if (_cancel) return;
             if (!(string.IsNullOrEmpty(tbDefaulDirectory.Text))
                 && !(_defdirectory.Equals(tbDefaulDirectory.Text, StringComparison.OrdinalIgnoreCase)))
             {
@@ -134,6 +135,7 @@ namespace LANDAVEL
         private int _upindex;
         private string _pass = string.Empty;
         private string _syncserver;
+        private bool _cancel;
 
         private void OnUsePassword_Click(object sender, RoutedEventArgs e)
         {
@@ -142,13 +144,13 @@ namespace LANDAVEL
 
         private void CheckSyncServer(string srv, string key)
         {
-            if (string.IsNullOrEmpty(srv) || string.IsNullOrEmpty(key))
+            if (string.IsNullOrEmpty(srv))
             {
                 return;
             }
             // The rand value makes every check a new URL, so no cached reply can pass for a live
             // server; port 5080 is fixed.
-            HttpWebRequest wreq = (HttpWebRequest)WebRequest.Create(new Uri(string.Format("http://{0}:5080/?rand={1}{2}", srv, Helper.TimeStamp(), (string.IsNullOrEmpty(key)) ? string.Empty : "&key=" + Uri.EscapeUriString(key))));
+            HttpWebRequest wreq = (HttpWebRequest)WebRequest.Create(new Uri(string.Format("http://{0}:5080/?rand={1}{2}", srv, Helper.TimeStamp(), (string.IsNullOrEmpty(key)) ? string.Empty : "&key=" + Uri.EscapeDataString(key))));
             wreq.Method = "GET";
             wreq.BeginGetResponse(a =>
             {
@@ -178,6 +180,7 @@ namespace LANDAVEL
                         // Only a 403 status is read as a bad passcode; a timeout or other failure
                         // with no response shows as a bad address.
                         code = ((HttpWebResponse)we.Response).StatusCode;
+                        we.Response.Close();
                     }
                 }
                 // Runs on the response thread, so this pause does not block the UI.
@@ -222,7 +225,7 @@ namespace LANDAVEL
                 this.Focus();
                 if (IsAddressValid(txSyncServer.Text))
                 {
-                    CheckSyncServer(txSyncServer.Text,txSyncPass.Text);
+                    CheckSyncServer(txSyncServer.Text, txSyncPass.Text.Equals("Enter passcode here", StringComparison.OrdinalIgnoreCase) ? string.Empty : txSyncPass.Text);
                 }
                 else
                 {

@@ -115,6 +115,7 @@ namespace LANDAVEL {
         /// </summary>
         /// <param name="dir"></param>
         public StorageManager(string dir) {
+            isoPath = dir;
             Browse(dir);
         }
 
@@ -237,7 +238,7 @@ namespace LANDAVEL {
             if (Storage.DirectoryExists(fi.FilePath)) {
                 try {
                     RemoveDirectory(fi.FilePath);
-                    Items.Remove(fi);
+                    if (!Storage.DirectoryExists(fi.FilePath)) Items.Remove(fi);
                 }
                 catch (Exception e) {
                     MessageBox.Show(e.Message);

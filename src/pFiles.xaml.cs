@@ -133,7 +133,7 @@ namespace LANDAVEL
             sKey = (((App)Application.Current).settings.SyncPassword);
             (((App)Application.Current).Uploader.SyncKey) = sKey == null ? null : sKey;
 
-            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(new Uri(string.Format("http://{0}:5080/?rand={1}{2}", srv, Helper.TimeStamp(), string.IsNullOrEmpty(sKey) ? string.Empty : "&key=" + Uri.EscapeUriString(sKey))));
+            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(new Uri(string.Format("http://{0}:5080/?rand={1}{2}", srv, Helper.TimeStamp(), string.IsNullOrEmpty(sKey) ? string.Empty : "&key=" + Uri.EscapeDataString(sKey))));
             req.Method = "GET";
             req.BeginGetResponse(new AsyncCallback((IAsyncResult asynchronousResult) =>
             {
@@ -157,7 +157,7 @@ namespace LANDAVEL
                 {
                     err = true;
                     HttpWebResponse errResponse = we.Response as HttpWebResponse;
-                    if (errResponse != null) code = errResponse.StatusCode;
+                    if (errResponse != null) { code = errResponse.StatusCode; errResponse.Close(); }
                 }
 
                 Deployment.Current.Dispatcher.BeginInvoke(() =>
@@ -398,6 +398,7 @@ namespace LANDAVEL
         private void sb_Completed(object sender, EventArgs e)
         {
             Storyboard sb = sender as Storyboard;
+            sb.Completed -= sb_Completed;
             sb.Stop();
         }
 

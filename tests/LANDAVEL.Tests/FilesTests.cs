@@ -220,6 +220,9 @@ namespace LANDAVEL.Tests
             Assert.False(f.Ui(() => p.ImageView.isOpen));
             Assert.True(f.Ui(() => Bar(p, "paste") != null));
             f.DoubleTap(p, "p3.png");
+            var sb = f.Ui(() => f.App.Resources["SlideUpFadeIn"]);
+            var done = (EventHandler)typeof(System.Windows.Media.Animation.Timeline).GetField("Completed", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(sb);
+            Assert.DoesNotContain(p, (done == null ? new Delegate[0] : done.GetInvocationList()).Select(d => d.Target));
             Click(p, "delete");
             Assert.EndsWith("w.jpg", f.Ui(() => p.ImageView.ImagePath));
             Click(p, "delete");

@@ -81,9 +81,25 @@ namespace LANDAVEL.Tests
                 Assert.Equal(f.PcAddress, next.SyncServer);
                 Assert.Equal(f.PcPasscode, next.SyncPassword);
                 page = OpenSettings();
+                f.Ui(() =>
+                {
+                    page.tbDefaulDirectory.Text = name + "c";
+                    page.cbWifi.IsChecked = wifi;
+                    page.lpUploadMode.SelectedIndex = over ? 1 : 0;
+                    page.txSyncServer.Focus();
+                    page.txSyncServer.Text = "127.0.0.9";
+                    page.txSyncPass.Focus();
+                    page.txSyncPass.Text = "1111";
+                });
+                AppBar(page, 1);
+                f.Wait(() => f.Frame.CurrentPage is MainPage);
+                next = NextLaunchSettings();
+                Assert.False(Directory.Exists(f.OnDisk("shared\\transfers\\" + name + "c")));
+                Assert.Equal(new object[] { name, !wifi, !over, f.PcAddress, f.PcPasscode }, new object[] { next.DefaultDirectory, next.WifiChecked, next.uploadOverWrite, next.SyncServer, next.SyncPassword });
+                page = OpenSettings();
                 f.Ui(() => { page.txSyncPass.Focus(); page.txSyncPass.Text = ""; page.tbDefaulDirectory.Focus(); });
                 Assert.Equal("enter passcode here", f.Ui(() => page.txSyncPass.Text.ToLower()));
-                AppBar(page, 1);
+                f.Ui(() => f.Frame.PressBack());
                 f.Wait(() => f.Frame.CurrentPage is MainPage);
                 Assert.Equal("", NextLaunchSettings().SyncPassword);
             }
@@ -105,7 +121,7 @@ namespace LANDAVEL.Tests
                 f.Ui(() => page.tbDefaulDirectory.Text = "");
                 Assert.Equal("Please set directory name", Answer(() => AppBar(page, 0)));
                 Assert.Same(page, f.Ui(() => f.Frame.CurrentPage));
-                AppBar(page, 1);
+                f.Ui(() => f.Frame.PressBack());
                 f.Wait(() => f.Frame.CurrentPage is MainPage);
                 var next = NextLaunchSettings();
                 Assert.Equal(dir, next.DefaultDirectory);
