@@ -210,7 +210,7 @@ namespace LANDAVEL
 
             // Votes cast earlier are stored in App.Ratings. When there is a stored entry, its
             // counts and vote replace the ones from the feed, and the matching button is
-            // highlighted; without one both buttons are plain.
+            // highlighted; the other button, and both without a stored entry, are plain.
             if (!(App.Current as App).Ratings.GetItem(VID, ref _like, ref _dislike, ref voted))
             {
                 if (!int.TryParse(item.numLikes, out _like)) _like = 0;
@@ -220,6 +220,7 @@ namespace LANDAVEL
             }
             else
             {
+                btnLike.Background = btnDislike.Background = DefBrush;
                 if (voted == 1)
                     btnLike.Background = Green;
                 else if (voted == -1)
@@ -523,19 +524,23 @@ namespace LANDAVEL
         }
         private void GetComments(string query, bool clear = true)
         {
-            // cbusy stops a second comment request from starting while one is in flight, for
+            // cbusy stops a second comment page from being requested while one is in flight, for
             // example when a scroll reaches the end again. It is reset only in the completion
-            // callback, so a request that never completes blocks later comment loads.
-            if (!cbusy)
+            // callback, so a request that never completes blocks later pages. A load that clears
+            // (another video, or a reload after posting) starts anyway, and the reply of the
+            // request it replaces is dropped.
+            if (!cbusy || clear)
             {
                 cbusy = true;
-                YoutubeClient client = new YoutubeClient(Auth);
+                YoutubeClient client = cclient = new YoutubeClient(Auth);
                 if (clear)
                     spCpmments.Children.Clear();
                 if (xprogress.Visibility != Visibility.Visible)
                     xprogress.Show();
                 client.ReqestComplete = (s) =>
                 {
+                    if (s != cclient)
+                        return;
                     if (xprogress.Visibility != Visibility.Collapsed)
                         xprogress.Hide();
                     // An empty NextUri ends paging, because the scroll handler only asks for more
@@ -613,7 +618,9 @@ namespace LANDAVEL
                 Helper.CreateDirectory(path);
                 // Removes characters that are not allowed in file names.
                 string filename = Regex.Replace(_title, @"[\\/:'*?""<>|]", "", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
-                string uniqueFileName = Helper.GetUniqueFileName(path, filename, Helper.GetFileExt(filename));
+                // The extension comes from the stream's type, e.g. ".mp4" for "MP4, HD 720".
+                string ext = "." + (lpVideos.SelectedItem as YoutubeVideo).type.Split(',')[0].ToLower();
+                string uniqueFileName = Helper.GetUniqueFileName(path, filename + ext, ext);
                 if ((App.Current as App).downloader.AddTask((lpVideos.SelectedItem as YoutubeVideo).Url, uniqueFileName))
                     MessageBox.Show("Download started");
 
@@ -628,6 +635,7 @@ namespace LANDAVEL
         }
         private bool playing = false;
         private bool cbusy = false;
+        private YoutubeClient cclient;
         private void OnPlay_Click(object sender, RoutedEventArgs e)
         {
             if (lpVideos.IsEnabled && lpVideos.SelectedItem != null)
@@ -799,12 +807,13 @@ namespace LANDAVEL
                                 PhoneApplicationService.Current.State["VideoID"] = vid;
                                 NavigationService.Navigate(new Uri("/DropBox.xaml?service=Google", UriKind.Relative));
                             }
-                            else if (response.StatusDescription.StartsWith("NoLinkedYou"))
+                            else // "NoLinkedYou..." or any other reason: the comment is not posted
                             {
+                                MessageBox.Show("Comment was not posted: " + response.StatusDescription);
                             }
                         }
                         else if ((int)response.StatusCode == (int)HttpStatusCode.Forbidden)
-                        { }
+                        { MessageBox.Show("Comment was not posted: " + response.StatusDescription); }
                     }
                 }
                 else
@@ -861,8 +870,8 @@ namespace LANDAVEL
                         dlgComment.Visibility = System.Windows.Visibility.Visible;
                         sb = (App.Current as App).Resources["SlideUpFadeIn"] as Storyboard;
                         Storyboard.SetTarget(sb, dlgComment);
-                        // A new Completed handler is added every time the dialog opens, because
-                        // the storyboard is a shared application resource.
+                        // The storyboard is a shared application resource, so sb_Completed
+                        // detaches its handler again.
                         sb.Completed += new EventHandler(sb_Completed);
                         sb.Begin();
                     }
@@ -874,6 +883,7 @@ namespace LANDAVEL
             try
             {
                 Storyboard s = sender as Storyboard;
+                s.Completed -= sb_Completed;
                 s.Stop();
             }
             catch (Exception ex)

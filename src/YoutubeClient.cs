@@ -108,7 +108,7 @@ namespace LANDAVEL
 
         public void GetComments(string vid)
         {
-            Items.Clear();
+            comments.Clear();
             string url = vid.Contains("://") ? vid : string.Format("http://gdata.youtube.com/feeds/api/videos/{0}/comments", vid);
 
             //Create a network request to the API URL.
@@ -236,6 +236,8 @@ namespace LANDAVEL
             sIndex = source.IndexOf("<link rel='next'");
             if (sIndex != -1)
                 NextUri = ExtractBtw(source, "href='", "'", sIndex).Replace("&amp;", "&");
+            else
+                NextUri = string.Empty;
 
             //handle each entry
             int i2, t, ti = source.IndexOf("<entry");
@@ -317,8 +319,10 @@ namespace LANDAVEL
                         break;
                     t = sbstr.IndexOf("<media:thumbnail", t + 1);
                 }
-                int secTime = int.Parse(ExtractBtw(sbstr, "<yt:duration seconds='", "'", t));
-                item.Duration = FormatTime(secTime);
+                // The duration is looked up from the start of the entry, since the loop above can
+                // end at -1; an entry without one gets an empty duration.
+                int secTime;
+                item.Duration = int.TryParse(ExtractBtw(sbstr, "<yt:duration seconds='", "'", 0), out secTime) ? FormatTime(secTime) : string.Empty;
 
                 //get views and rate
                 sIndex = sbstr.IndexOf("<yt:statistics");
@@ -380,6 +384,8 @@ namespace LANDAVEL
             sIndex = source.IndexOf("<link rel='next'");
             if (sIndex != -1)
                 NextUri = ExtractBtw(source, "href='", "'", sIndex).Replace("&amp;", "&");
+            else
+                NextUri = string.Empty;
             // TagStr holds the total result count reported by the feed, as text.
             TagStr = ExtractBtw(source,"<openSearch:totalResults>", "<", 0);
 

@@ -38,7 +38,8 @@ static class Program
     }
 }
 
-class V { public string id, title, author, description, published, fmts; public int duration, views, likes, dislikes; public string[] comments; }
+// live: a live broadcast, whose feed entry has no duration; commentsOff: comments are turned off, so a post is refused (403).
+class V { public string id, title, author, description, published, fmts; public int duration, views, likes, dislikes; public string[] comments; public bool live, commentsOff; }
 class Tok { public string s, k, uid; }
 class Cm { public string id, author, text, published; }
 class St
@@ -187,6 +188,7 @@ public static class ServiceStandIn
             return Xml(Ns("entry") + $"<id>http://{g}/feeds/api/videos/{v.id}/ratings/{Hx(user)[..12]}</id><author><name>{X(user)}</name></author><yt:rating value='{val}'/></entry>", 201);
         }
         if (s[4] != "comments") return Results.NotFound();
+        if (v.commentsOff) return Deny(c, 403, "Forbidden");
         string text = e.FirstOrDefault(x => x.Name.LocalName == "content")?.Value;
         if (string.IsNullOrWhiteSpace(text)) return Results.Text("empty comment", statusCode: 400);
         var cm = new Cm { id = Rnd(12), author = user, text = text, published = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.000Z") };
@@ -216,7 +218,7 @@ public static class ServiceStandIn
         return $"<entry><id>tag:youtube.com,2008:video:{v.id}</id><published>{v.published}</published><updated>{v.published}</updated><title>{X(v.title)}</title>"
             + $"<link rel='alternate' type='text/html' href='http://{y}/watch?v={v.id}'/><author><name>{a}</name><uri>http://{g}/feeds/api/users/{a}</uri></author>"
             + $"<media:group><media:description type='plain'>{X(v.description)}</media:description><media:thumbnail url='http://{i}/vi/{v.id}/default.jpg' height='90' width='120'/>"
-            + $"<media:thumbnail url='http://{i}/vi/{v.id}/hqdefault.jpg' height='360' width='480'/><yt:duration seconds='{v.duration}'/><yt:videoid>{v.id}</yt:videoid></media:group>"
+            + $"<media:thumbnail url='http://{i}/vi/{v.id}/hqdefault.jpg' height='360' width='480'/>{(v.live ? "" : $"<yt:duration seconds='{v.duration}'/>")}<yt:videoid>{v.id}</yt:videoid></media:group>"
             + (l + d > 0 ? $"<gd:rating average='{(1 + 4.0 * l / (l + d)).ToString("0.##", CultureInfo.InvariantCulture)}' max='5' min='1' numRaters='{l + d}' rel='http://schemas.google.com/g/2005#overall'/>" : "")
             + $"<yt:statistics favoriteCount='0' viewCount='{v.views}'/><yt:rating numDislikes='{d}' numLikes='{l}'/></entry>";
     }

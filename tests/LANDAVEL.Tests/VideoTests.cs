@@ -80,6 +80,14 @@ namespace LANDAVEL.Tests
         }
 
         [Fact]
+        public void SearchKeepsAnEntryWithoutADuration()
+        {
+            var p = Search("relaxing");
+            Assert.Equal(new[] { "Mu5cPiano01", "Mu5cRain02x" }, Ids(p.ResultsList));
+            Assert.Equal(new[] { "01:00:00", "" }, f.Ui(() => p.ResultsList.Items.Cast<YouTubeItem>().Select(i => i.Duration).ToArray()));
+        }
+
+        [Fact]
         public void VideoPageShowsDetailsPlaysAndDownloadsTheDefaultStream()
         {
             var y = Show("cats", "dQw4a1Xcat0");
@@ -105,6 +113,11 @@ namespace LANDAVEL.Tests
             Assert.Contains("Download started", f.ShownSince(mark));
             var file = f.OnDisk("shared\\transfers\\YouTube\\Funny cats compilation.mp4");
             f.Wait(() => File.Exists(file) && new FileInfo(file).Length == 312 * 1000, 60);
+
+            y = Show("tokyo", "Tr4vTokyo01");
+            f.Ui(() => Btn(y, "download").RaiseClick());
+            file = f.OnDisk("shared\\transfers\\YouTube\\Tokyo travel guide vol. 2.mp4");
+            f.Wait(() => File.Exists(file) && new FileInfo(file).Length == 1122 * 1000, 60);
         }
 
         [Fact]
@@ -152,6 +165,25 @@ namespace LANDAVEL.Tests
         }
 
         [Fact]
+        public void AnotherVideoChosenWhileACommentPageLoadsShowsOnlyItsOwnComments()
+        {
+            var y = Show("compilation", "dQw4a1Xcat0");
+            f.Wait(() => y.spCpmments.Children.Count == 50 && !y.xprogress.isOpen);
+            f.Ui(() => y.pivot.SelectedIndex = 1);
+            f.Wait(() => y.ResultsList.Items.Count > 0 && !y.xprogress.isOpen);
+            f.Ui(() =>
+            {
+                y.ScViewer.ScrollToVerticalOffset(y.ScViewer.ScrollableHeight);
+                Assert.True(y.xprogress.isOpen);
+                TapRow(y.ResultsList, y.ResultsList.Items[0]);
+            });
+            f.Wait(() => y.lpVideos.IsEnabled && !y.xprogress.isOpen);
+            Assert.Equal("Cats versus cucumbers", f.Ui(() => y.VideoTitle));
+            Assert.Equal(0, f.Ui(() => y.spCpmments.Children.Count));
+            Assert.Equal("0", f.Ui(() => y.TotalComments));
+        }
+
+        [Fact]
         public void LikeWithoutTokenSignsInSendsTheKeptVoteAndIsRemembered()
         {
             f.Ui(() => f.App.settings.YouTubeToken = "");
@@ -176,6 +208,16 @@ namespace LANDAVEL.Tests
             f.Ui(() => y.pivot.SelectedIndex = 1);
             f.Wait(() => y.ResultsList.Items.Count > 0 && !y.xprogress.isOpen);
             Assert.Equal(Feed("/feeds/api/videos/" + next.VideoId + "/related?v=2"), Ids(y.ResultsList));
+
+            // A like on that one, then back from the disliked video to it: only the like is lit.
+            f.Ui(() => y.btnLike.RaiseClick());
+            f.Wait(() => y.tlLiked.Text == (int.Parse(next.numLikes) + 1).ToString());
+            y = Show("mars", "Sp4cMars02b");
+            f.Ui(() => y.pivot.SelectedIndex = 1);
+            f.Wait(() => y.ResultsList.Items.Count > 0 && !y.xprogress.isOpen);
+            f.Ui(() => TapRow(y.ResultsList, y.ResultsList.Items.Cast<YouTubeItem>().First(i => i.VideoId == next.VideoId)));
+            Assert.Equal(Colors.Green, f.Ui(() => ((SolidColorBrush)y.btnLike.Background).Color));
+            Assert.Same(plain, f.Ui(() => y.btnDislike.Background));
         }
 
         [Fact]
@@ -193,6 +235,14 @@ namespace LANDAVEL.Tests
             Assert.Equal(text, f.Ui(() => ((TextBlock)y.spCpmments.Children[0]).Text));
             Assert.Contains("Done", f.ShownSince(mark));
             Assert.False(f.Ui(() => y.dlgComment.isOpen));
+
+            y = Show("chocolate", "Ck8cCake03x");
+            mark = f.Mark();
+            f.Ui(() => Btn(y, "add comment").RaiseClick());
+            f.Wait(() => y.dlgComment.isOpen);
+            f.Ui(() => { y.dlgComment.txComment.Text = text; y.dlgComment.btnOk.RaiseClick(); });
+            f.Wait(() => f.ShownSince(mark).Length > 0);
+            Assert.Equal(new[] { "Comment was not posted: Forbidden" }, f.ShownSince(mark));
         }
 
         [Fact]
