@@ -800,6 +800,9 @@ private void Application_Activated(object sender, ActivatedEventArgs e)
 {
    try
    {
+    // After tombstoning the instance is new and Launching did not run, so the helpers are made here.
+    if (!e.IsApplicationInstancePreserved)
+        Application_Launching(sender, null);
     if(networkWorker != null)
         if(!networkWorker.IsBusy)
             networkWorker.RunWorkerAsync(); 

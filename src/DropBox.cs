@@ -107,8 +107,8 @@ namespace LANDAVEL
                                     this.NavigationService.GoBack();
                             }, ((error) =>
                             {
-                                // Error callbacks may arrive off the UI thread, so the message box
-                                // and navigation are marshalled to the dispatcher.
+                                // The message box and navigation run through the dispatcher, on
+                                // the UI thread.
                                 Deployment.Current.Dispatcher.BeginInvoke(() =>
                                 {
                                     MessageBox.Show(error);
@@ -163,10 +163,9 @@ namespace LANDAVEL
                 {
                     if (e.Uri.AbsoluteUri.Contains("code="))
                     {
-                        // Everything after "code=" is taken as the code, so any parameters after
-                        // it in the address would end up inside the code.
+                        // The code runs from "code=" to the next parameter, if any.
                         int index = e.Uri.AbsoluteUri.IndexOf("code=") + 5;
-                        string code = e.Uri.AbsoluteUri.Substring(index);
+                        string code = e.Uri.AbsoluteUri.Substring(index).Split('&')[0];
 
                         WebClient client = new System.Net.WebClient();
                         client.Headers["Content-Type"] = "application/x-www-form-urlencoded";
@@ -179,10 +178,10 @@ namespace LANDAVEL
                             {
                                 string res = a.Result.ToString();
                                 // The access token is located by text search in the JSON reply;
-                                // the offset 17 lands on the opening quote of the value, which
-                                // ExtractStr then reads up to the next quote.
-                                int codeIndex = res.IndexOf("\"access_token\" : \"");
-                                string val = Helper.ExtractStr(res, "\"", "\"", codeIndex + 17);
+                                // the offset 14 lands after the quoted key, whatever the spacing
+                                // around the colon, and ExtractStr reads the next quoted value.
+                                int codeIndex = res.IndexOf("\"access_token\"");
+                                string val = Helper.ExtractStr(res, "\"", "\"", codeIndex + 14);
                                 val = val.Trim();
 
                                 (Application.Current as App).settings.YouTubeToken = val;

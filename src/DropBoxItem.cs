@@ -172,7 +172,7 @@ namespace LANDAVEL
 
         /// <summary>
         /// session must be a Token and mode an eUploadMode. A null session does nothing. A wrong or
-        /// missing token throws inside and ends in a message box.
+        /// missing token throws inside and ends in a message box and an Error status.
         /// </summary>
         public override void Start(object session, object mode)
         {
@@ -267,10 +267,22 @@ namespace LANDAVEL
                             }
                             catch (System.Exception ex1)
                             {
-                                // Any failure while opening the file or starting the upload only
-                                // shows the message. The status may already be usProcess at that
-                                // point.
+                                // Any failure while opening the file or starting the upload shows
+                                // the message, releases the file and ends the item as an error; the
+                                // owner is told once the caller's loop over the queue is done.
                                 MessageBox.Show(ex1.Message);
+                                if (fileStream != null)
+                                {
+                                    fileStream.Close();
+                                    fileStream = null;
+                                }
+                                uStatus = eUploadStatus.usError;
+                                OnPropertyChanged("Status");
+                                Deployment.Current.Dispatcher.BeginInvoke(() =>
+                                {
+                                    if (OnUploadComplete != null)
+                                        OnUploadComplete(this);
+                                });
                             }
                         }
                     }

@@ -138,11 +138,11 @@ namespace LANDAVEL
                 }
             }
 
-            // Only an upload still in progress becomes Complete. An item that Stop marked as
-            // aborted keeps its Canceled status.
+            // Only an upload still in progress becomes Complete, or Error when the client reports
+            // one. An item that Stop marked as aborted keeps its Canceled status.
             if (uStatus == eUploadStatus.usProcess)
             {
-                uStatus = eUploadStatus.usComplete;
+                uStatus = e.Error == null ? eUploadStatus.usComplete : eUploadStatus.usError;
                 OnPropertyChanged("Status");
             }
 

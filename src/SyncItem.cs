@@ -203,13 +203,18 @@ namespace LANDAVEL
                             // start=1048576 and total=3000000. The key is added only when one was
                             // given. The rand timestamp makes every URL distinct.
                             string requestUrl = string.Format("http://{0}:5080/upload/{1}?mode={2}&start={3}&total={4}{5}{6}", server,
-                                   string.IsNullOrEmpty(fileId) ? Uri.EscapeUriString(FileName) : fileId, mode, fileStream.Position, fileStream.Length,
-                                   string.IsNullOrEmpty(Key) ? string.Empty : "&key=" + System.Uri.EscapeUriString(Key), "&rand=" + Helper.TimeStamp());
+                                   string.IsNullOrEmpty(fileId) ? Uri.EscapeDataString(FileName) : fileId, mode, fileStream.Position, fileStream.Length,
+                                   string.IsNullOrEmpty(Key) ? string.Empty : "&key=" + System.Uri.EscapeDataString(Key), "&rand=" + Helper.TimeStamp());
                             HttpWebRequest httpRequest = (HttpWebRequest)WebRequest.Create(requestUrl);
                             httpRequest.Method = "POST";
                             httpRequest.BeginGetRequestStream(new AsyncCallback(ReadChunk), httpRequest);
                         }
-                        catch { }
+                        catch
+                        {
+                            // With no result GetResponse takes its error path, so the item ends
+                            // as an error on the UI thread.
+                            GetResponse(null);
+                        }
                     }
                 }
             }
@@ -223,29 +228,38 @@ namespace LANDAVEL
         {
             int rd;
             HttpWebRequest httpRequest = (HttpWebRequest)result.AsyncState;
-            Stream reqStream = httpRequest.EndGetRequestStream(result);
-            // Up to 1 MiB is read in 256 KiB pieces, so one request holds at most four reads. The
-            // loop also stops early at end of file.
-            const int chunkSize = 256 * 1024;
-            byte[] bytes = new byte[chunkSize];
-            rd = 0;
-            long TotalSize = 1024 * 1024;
-            long writed = 0;
-            while (writed < TotalSize && (rd = fileStream.Read(bytes, 0, bytes.Length)) != 0)
+            try
             {
-                reqStream.Write(bytes, 0, rd);
-                writed += rd;
-                Deployment.Current.Dispatcher.BeginInvoke(() =>
+                Stream reqStream = httpRequest.EndGetRequestStream(result);
+                // Up to 1 MiB is read in 256 KiB pieces, so one request holds at most four reads. The
+                // loop also stops early at end of file.
+                const int chunkSize = 256 * 1024;
+                byte[] bytes = new byte[chunkSize];
+                rd = 0;
+                long TotalSize = 1024 * 1024;
+                long writed = 0;
+                while (writed < TotalSize && (rd = fileStream.Read(bytes, 0, bytes.Length)) != 0)
                 {
-                    // Progress is measured against this request's 1 MiB, not against the whole
-                    // file. For example, three full reads give 75%, and a last chunk of 200 KiB
-                    // gives about 20%.
-                    _progress = TotalSize == 0 ? 0 : (int)Math.Round(((100.0 * writed) / TotalSize));
-                    OnPropertyChanged("Progress");
-                });
+                    reqStream.Write(bytes, 0, rd);
+                    writed += rd;
+                    Deployment.Current.Dispatcher.BeginInvoke(() =>
+                    {
+                        // Progress is measured against this request's 1 MiB, not against the whole
+                        // file. For example, three full reads give 75%, and a last chunk of 200 KiB
+                        // gives about 20%.
+                        _progress = TotalSize == 0 ? 0 : (int)Math.Round(((100.0 * writed) / TotalSize));
+                        OnPropertyChanged("Progress");
+                    });
+                }
+                reqStream.Close();
+                httpRequest.BeginGetResponse(new AsyncCallback(GetResponse), httpRequest);
             }
-            reqStream.Close();
-            httpRequest.BeginGetResponse(new AsyncCallback(GetResponse), httpRequest);
+            catch
+            {
+                // A failed connection, or a stream that Stop closed, ends the item through the
+                // error path of GetResponse.
+                GetResponse(null);
+            }
         }
 
         private void GetResponse(IAsyncResult result)
@@ -260,21 +274,17 @@ namespace LANDAVEL
                 complete = fileStream.Position == fileStream.Length;
 
                 HttpWebRequest httpRequest = (HttpWebRequest)result.AsyncState;
-                HttpWebResponse response = (HttpWebResponse)httpRequest.EndGetResponse(result);
-
-                Stream resStream = response.GetResponseStream();
-                StreamReader sr = new StreamReader(resStream);
-
-                string answer = sr.ReadToEnd();
-                if (answer.Contains("id="))
+                using (HttpWebResponse response = (HttpWebResponse)httpRequest.EndGetResponse(result))
+                using (Stream resStream = response.GetResponseStream())
+                using (StreamReader sr = new StreamReader(resStream))
                 {
-                    // For an answer of "id=abc", Substring(3) yields "abc".
-                    fileId = answer.Substring(3).Trim();
+                    string answer = sr.ReadToEnd();
+                    if (answer.Contains("id="))
+                    {
+                        // For an answer of "id=abc", Substring(3) yields "abc".
+                        fileId = answer.Substring(3).Trim();
+                    }
                 }
-
-                resStream.Close();
-                sr.Close();
-                response.Close();
             }
             catch
             {
@@ -288,7 +298,14 @@ namespace LANDAVEL
                     if (err)
                     {
                         // Any exception while reading the response ends the upload as an error. No
-                        // further chunk is requested.
+                        // further chunk is requested, and the file is released.
+                        if (fileStream != null)
+                        {
+                            fileStream.Close();
+                            fileStream = null;
+                        }
+                        _uploading = false;
+                        OnPropertyChanged("Uploading");
                         uStatus = eUploadStatus.usError;
                         if (OnUploadComplete != null)
                         {
@@ -304,6 +321,9 @@ namespace LANDAVEL
                             if (complete)
                             {
                                 fileStream.Close();
+                                fileStream = null;
+                                _uploading = false;
+                                OnPropertyChanged("Uploading");
                                 uStatus = eUploadStatus.usComplete;
                                 if (OnUploadComplete != null)
                                 {

@@ -191,7 +191,7 @@ namespace LANDAVEL
                 }
                 
             }                           
-                                    
+            store.Dispose();
         }
 
         public void SetOverWrite(Boolean b)
@@ -386,7 +386,7 @@ namespace LANDAVEL
                         item.Start(this.syncServer, UploadMode);
                 }                
             }
-            else
+            else if (item.uStatus != eUploadStatus.usProcess)
             {
                 item.uStatus = eUploadStatus.usPending;
             }
@@ -426,7 +426,7 @@ namespace LANDAVEL
                                 item.Start(this.syncServer, UploadMode);
                         }                        
                     }
-                    else
+                    else if (item.uStatus != eUploadStatus.usProcess)
                     {
                         item.uStatus = eUploadStatus.usPending;
                     }

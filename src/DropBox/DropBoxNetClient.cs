@@ -47,8 +47,8 @@ namespace DropBox
             {
                 try
                 {
-                    // The callback runs on a background thread, so success is sent to the UI
-                    // dispatcher; failure is called on that background thread.
+                    // The callback runs on a background thread, so success and failure are both
+                    // sent to the UI dispatcher.
                     var req = (HttpWebRequest)a.AsyncState;
                     var response = (HttpWebResponse)req.EndGetResponse(a);
                     var Result = string.Empty;
@@ -66,7 +66,7 @@ namespace DropBox
                 }
                 catch (Exception e)
                 {
-                    failure(e.Message);
+                    Deployment.Current.Dispatcher.BeginInvoke(() => failure(e.Message));
                 }
             }, request);
         }
@@ -109,7 +109,7 @@ namespace DropBox
                 }
                 catch (Exception e)
                 {
-                    failure(e.Message);
+                    Deployment.Current.Dispatcher.BeginInvoke(() => failure(e.Message));
                 }
             }, request);
         }
@@ -153,7 +153,10 @@ namespace DropBox
 
             client.WriteStreamClosed += (s, e) =>
             {
-                success("done");
+                if (e.Error != null)
+                    failure(e.Error.Message);
+                else
+                    success("done");
             };
 
             client.OpenWriteCompleted += new OpenWriteCompletedEventHandler((sender, e) =>
@@ -168,6 +171,7 @@ namespace DropBox
                     }
                     catch (Exception ex)
                     {
+                        fileStream.Close();
                         failure(ex.Message);
                     }
                 });
@@ -189,8 +193,8 @@ namespace DropBox
             {
                 throw new ArgumentNullException("userLogin");
             }
-            // The callback is appended without URL encoding.
-            return string.Format("https://www.dropbox.com/1/oauth/authorize?oauth_token={0}{1}", userLogin.Token, string.IsNullOrEmpty(callback) ? string.Empty : "&oauth_callback=" + callback);
+            // The callback is URL encoded, so that its own query stays inside it.
+            return string.Format("https://www.dropbox.com/1/oauth/authorize?oauth_token={0}{1}", userLogin.Token, string.IsNullOrEmpty(callback) ? string.Empty : "&oauth_callback=" + Uri.EscapeDataString(callback));
         }
 
         private UserLogin GetUserLoginFromParams(string urlParams)

@@ -15,10 +15,10 @@ namespace SocketClient
 		private const int TIMEOUT_MILLISECONDS = 5000;
 		private const int MAX_BUFFER_SIZE = 2048;
 		/// <summary>
-		/// The wait handle is static, so it is shared by every instance; two clients working at
-		/// once can wake each other.
+		/// Each instance has its own wait handle, so two clients working at once do not wake each
+		/// other.
 		/// </summary>
-		private static ManualResetEvent clientDone = new ManualResetEvent(false);
+		private ManualResetEvent clientDone = new ManualResetEvent(false);
 		private Socket socketClient;
 
 		public bool Connect(string hostName, int portNumber) {

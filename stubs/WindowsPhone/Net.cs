@@ -136,6 +136,7 @@ namespace System.Net
         }
         void Send(Uri u, string method, byte[] body, SynchronizationContext c)
         {
+            Exception err = null;
             try
             {
                 var r = Make(u, method);
@@ -154,8 +155,8 @@ namespace System.Net
                 }
                 r.GetResponse().Close();
             }
-            catch { }
-            Raise(c, () => { var h = WriteStreamClosed; if (h != null) h(this, new WriteStreamClosedEventArgs()); });
+            catch (Exception e) { err = e; }
+            Raise(c, () => { var h = WriteStreamClosed; if (h != null) h(this, new WriteStreamClosedEventArgs(err)); });
         }
     }
 
@@ -187,7 +188,11 @@ namespace System.Net
     {
         internal UploadProgressChangedEventArgs(int percent) : base(percent, null) { }
     }
-    public class WriteStreamClosedEventArgs : EventArgs { }
+    public class WriteStreamClosedEventArgs : EventArgs
+    {
+        internal WriteStreamClosedEventArgs(Exception e) { Error = e; }
+        public Exception Error { get; private set; }
+    }
 
     public static class HttpUtility
     {

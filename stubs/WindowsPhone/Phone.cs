@@ -296,7 +296,7 @@ namespace Microsoft.Phone.Shell
         public event EventHandler<DeactivatedEventArgs> Deactivated;
         public event EventHandler<ClosingEventArgs> Closing;
         public void RaiseLaunching() { if (Launching != null) Launching(this, new LaunchingEventArgs()); }
-        public void RaiseActivated() { if (Activated != null) Activated(this, new ActivatedEventArgs { IsApplicationInstancePreserved = true }); }
+        public void RaiseActivated(bool preserved = true) { if (Activated != null) Activated(this, new ActivatedEventArgs { IsApplicationInstancePreserved = preserved }); }
         public void RaiseDeactivated() { if (Deactivated != null) Deactivated(this, new DeactivatedEventArgs()); }
         public void RaiseClosing() { if (Closing != null) Closing(this, new ClosingEventArgs()); }
     }

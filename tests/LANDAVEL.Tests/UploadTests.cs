@@ -152,12 +152,15 @@ namespace LANDAVEL.Tests
         public void PcReceivesFilesOneAtATimeInChunksOnceTheReceiverAnswers()
         {
             SetPc(f.PcPasscode);
-            var big = Put("big.bin", 2 * 1048576 + 5000); var small = Put("s.bin", 10);
+            var big = Put("big.bin", 2 * 1048576 + 5000); var small = Put("s #1&2?.bin", 10);
             var p = Files(true);
-            var st = f.Ui(() => { Send(p, 1, "big.bin", "s.bin"); return f.App.Uploader.Items.Where(i => i.FilePath.Contains(id)).Select(i => i.uStatus).ToArray(); });
+            var st = f.Ui(() => { Send(p, 1, "big.bin", "s #1&2?.bin"); return f.App.Uploader.Items.Where(i => i.FilePath.Contains(id)).Select(i => i.uStatus).ToArray(); });
             Assert.Equal(new[] { eUploadStatus.usProcess, eUploadStatus.usPending }, st);
+            // Starting again, all or the running row, leaves the running row running and the other waiting.
+            var again = f.Ui(() => { var r = Up.Items.Where(i => i.FilePath.Contains(id)).ToArray(); Up.Start(); Up.StartUpload(r[0]); return r.Select(i => i.uStatus).ToArray(); });
+            Assert.Equal(st, again);
             Arrived("receiver/" + id + "big.bin", big);
-            Arrived("receiver/" + id + "s.bin", small);
+            Arrived("receiver/" + id + "s #1&2?.bin", small);
         }
 
         [Fact]
@@ -258,6 +261,51 @@ namespace LANDAVEL.Tests
             Drained();
             Assert.False(File.Exists(Path.Combine(f.ServiceState, SkyDrive("sk1 (1).bin"))));
             Assert.Equal(new[] { rows[0] }, Up.Items.Where(i => i.FilePath.Contains(id)));
+        }
+
+        [Fact]
+        public void PcUploadThatCannotStartEndsAsErrorAndOneStoppedAtOnceLeavesTheAppRunning()
+        {
+            Put("bad.bin", 10); Put("stop.bin", 3 * 1048576); var c = Put("after.bin", 20);
+            SetPc(f.PcPasscode);
+            Files(true);
+            var bad = f.Ui(() => { Up.SyncServer = "no such host"; Up.AddTask(Dir + "/" + id + "bad.bin", "", 2); return Up.Items.Last(); });
+            f.Wait(() => bad.uStatus == eUploadStatus.usError);
+            Assert.DoesNotContain(bad, Up.Items);
+            f.Ui(() => { Up.SyncServer = f.PcAddress; Up.AddTask(Dir + "/" + id + "stop.bin", "", 2); Up.Remove(Up.Items.Last()); Up.AddTask(Dir + "/" + id + "after.bin", "", 2); });
+            Arrived("receiver/" + id + "after.bin", c);
+        }
+
+        [Fact]
+        public void FailedUploadsToSkyDriveAndDropBoxEndAsErrors()
+        {
+            SignedIn();
+            Put("f.bin", 10);
+            UploadItem done = null;
+            var sky = new SkyDriveItem(Dir + "/" + id + "f.bin", "folder.0000000000000000", i => done = i);
+            f.Ui(() => sky.Start(Up.Session, eUploadMode.Rename));
+            f.Wait(() => done == sky);
+            Assert.Equal("SkyDrive.Error", sky.Status);
+            var drop = new DropBoxItem(Dir + "/" + id + "f.bin", "", i => done = i);
+            f.Ui(() => drop.Start("not a token", eUploadMode.Rename));
+            f.Wait(() => done == drop);
+            Assert.Equal("DropBox.Error", drop.Status);
+            var token = Up.DropBoxToken;
+            var p = Files();
+            var row = f.Ui(() => { Up.DropBoxToken = new Token { token = "x", secret = "y" }; Send(p, 3, "f.bin"); Up.DropBoxToken = token; return Up.Items.Last(); });
+            f.Wait(() => row.uStatus > eUploadStatus.usProcess);
+            Assert.Equal("DropBox.Error", row.Status);
+        }
+
+        [Fact]
+        public void QueueKeptWhenTheAppComesBackFromTombstoning()
+        {
+            SetPc(f.PcPasscode);
+            Put("t.bin", 10);
+            var p = Files(true);
+            var rows = Relaunch(() => Send(p, 1, "t.bin"));
+            var kept = f.Ui(() => { var d = f.App.downloader; f.App.Uploader = null; f.App.downloader = null; PhoneApplicationService.Current.RaiseActivated(false); f.App.downloader = d; return f.App.Uploader.Items.Where(i => i.FilePath.Contains(id)).Select(i => i.FilePath).ToArray(); });
+            Assert.Equal(rows.Select(r => r.FilePath), kept);
         }
     }
 }
