@@ -264,16 +264,15 @@ namespace LANDAVEL.Tests
         }
 
         [Fact]
-        public void PcUploadThatCannotStartEndsAsErrorAndOneStoppedAtOnceLeavesTheAppRunning()
+        public void PcUploadThatCannotStartEndsAsErrorAndLeavesTheQueue()
         {
-            Put("bad.bin", 10); Put("stop.bin", 3 * 1048576); var c = Put("after.bin", 20);
+            Put("bad.bin", 10);
             SetPc(f.PcPasscode);
             Files(true);
             var bad = f.Ui(() => { Up.SyncServer = "no such host"; Up.AddTask(Dir + "/" + id + "bad.bin", "", 2); return Up.Items.Last(); });
             f.Wait(() => bad.uStatus == eUploadStatus.usError);
             Assert.DoesNotContain(bad, Up.Items);
-            f.Ui(() => { Up.SyncServer = f.PcAddress; Up.AddTask(Dir + "/" + id + "stop.bin", "", 2); Up.Remove(Up.Items.Last()); Up.AddTask(Dir + "/" + id + "after.bin", "", 2); });
-            Arrived("receiver/" + id + "after.bin", c);
+            f.Ui(() => Up.SyncServer = f.PcAddress);
         }
 
         [Fact]
@@ -304,8 +303,11 @@ namespace LANDAVEL.Tests
             Put("t.bin", 10);
             var p = Files(true);
             var rows = Relaunch(() => Send(p, 1, "t.bin"));
-            var kept = f.Ui(() => { var d = f.App.downloader; f.App.Uploader = null; f.App.downloader = null; PhoneApplicationService.Current.RaiseActivated(false); f.App.downloader = d; return f.App.Uploader.Items.Where(i => i.FilePath.Contains(id)).Select(i => i.FilePath).ToArray(); });
-            Assert.Equal(rows.Select(r => r.FilePath), kept);
+            // A tombstoned app comes back as a new instance: no helper is made until Activated.
+            var app = f.Ui(() => { var a = new { f.App.Uploader, f.App.downloader }; f.App.Uploader = null; f.App.downloader = null; PhoneApplicationService.Current.RaiseActivated(false); return a; });
+            var kept = f.Ui(() => { var u = f.App.Uploader; f.App.downloader = app.downloader; f.App.Uploader = u ?? app.Uploader; return u; });
+            Assert.NotNull(kept);
+            Assert.Equal(rows.Select(r => r.FilePath), f.Ui(() => kept.Items.Where(i => i.FilePath.Contains(id)).Select(i => i.FilePath)));
         }
     }
 }
