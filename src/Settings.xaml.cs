@@ -101,8 +101,7 @@ namespace LANDAVEL
                 Helper.CreateDirectory((Application.Current as App).downloader.GetSaveDir(tbDefaulDirectory.Text));
             }
 
-            (Application.Current as App).settings.SyncPassword =
-                txSyncPass.Text.Equals("Enter passcode here", StringComparison.OrdinalIgnoreCase) ? string.Empty : txSyncPass.Text;
+            (Application.Current as App).settings.SyncPassword = Passcode;
 
             if (_wifi != cbWifi.IsChecked.Value)
             {
@@ -136,6 +135,12 @@ namespace LANDAVEL
         private string _pass = string.Empty;
         private string _syncserver;
         private bool _cancel;
+
+        /// <summary>The passcode typed, or empty while the box shows its prompt.</summary>
+        private string Passcode
+        {
+            get { return txSyncPass.Text.Equals("Enter passcode here", StringComparison.OrdinalIgnoreCase) ? string.Empty : txSyncPass.Text; }
+        }
 
         private void OnUsePassword_Click(object sender, RoutedEventArgs e)
         {
@@ -225,7 +230,7 @@ namespace LANDAVEL
                 this.Focus();
                 if (IsAddressValid(txSyncServer.Text))
                 {
-                    CheckSyncServer(txSyncServer.Text, txSyncPass.Text.Equals("Enter passcode here", StringComparison.OrdinalIgnoreCase) ? string.Empty : txSyncPass.Text);
+                    CheckSyncServer(txSyncServer.Text, Passcode);
                 }
                 else
                 {
