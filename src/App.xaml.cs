@@ -447,7 +447,7 @@ public void RemoveItem(DownloadItem item)
     try
     {
         string dir = Helper.GetFileDirectory(item.local);
-        GuardDirectories.Remove(dir);
+        GuardDirectories.Remove(dir.ToLower());
         Tasks.Remove(item);
     }catch{}
 }
@@ -532,7 +532,7 @@ public void DownloadCompleted(DownloadItem item)
         if (Tasks.Contains(item))
         { 
             dir = Helper.GetFileDirectory(item.local);
-            GuardDirectories.Remove(dir);
+            GuardDirectories.Remove(dir.ToLower());
             // A user-paused item stays in the queue so it can be resumed, but its directory is no
             // longer guarded.
             if(item.CurrentState != DownloadState.UserPaused)
@@ -692,6 +692,7 @@ public void LoadTasks(string FileName, bool clear)
     {
         shfile.DeleteFile(FileName);
     }
+    shfile.Dispose();
 }
 
 

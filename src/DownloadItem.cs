@@ -273,8 +273,8 @@ namespace LANDAVEL {
                 HttpWebRequest rq = (HttpWebRequest)result.AsyncState;
                 string tmp_file = local;
                 try {
-                    HttpWebResponse response = (HttpWebResponse)rq.EndGetResponse(result);
-                    Stream stream = response.GetResponseStream();
+                    using HttpWebResponse response = (HttpWebResponse)rq.EndGetResponse(result);
+                    using Stream stream = response.GetResponseStream();
                     // A missing or unknown extension is taken from the response Content-Type.
                     if (!Path.HasExtension(local) || !Helper.isDownable(local)) {
                         string ext = Helper.GetExtByContentType(response.ContentType.ToString().ToLower());
@@ -293,6 +293,9 @@ namespace LANDAVEL {
                             this.FileName = Helper.GetFileNameFromLink(this.local);
                         });
                     }
+                    // A server that ignores the Range header sends the whole file, which is then
+                    // written again from its start.
+                    if (response.StatusCode != HttpStatusCode.PartialContent) StartFrom = 0;
                     byte[] chuck = new byte[16384];
                     long totalValue = response.ContentLength;
                     Deployment.Current.Dispatcher.BeginInvoke(delegate() {
@@ -301,8 +304,8 @@ namespace LANDAVEL {
                         this.TotalBytesToReceive = StartFrom + totalValue;
                     });
                     long localValue = 0;
-                    // A length of -1 means the size is unknown, and then nothing is written.
-                    if (totalValue > -1) {
+                    // A length of -1 means the size is unknown; the body is then read to its end.
+                    {
                         using (IsolatedStorageFile isf = IsolatedStorageFile.GetUserStoreForApplication()) {
                             using (IsolatedStorageFileStream SaveFile = new IsolatedStorageFileStream(local, StartFrom == 0 ? FileMode.Create : FileMode.OpenOrCreate, isf)) {
                                 opened = true;
@@ -324,8 +327,8 @@ namespace LANDAVEL {
                             }
                         }
                         // Ending short of the total counts as a system pause unless the user
-                        // aborted, canceled or paused.
-                        if (LoadedSize < StartFrom + totalValue) {
+                        // aborted, canceled or paused; with no total, only those end it short.
+                        if (LoadedSize < StartFrom + totalValue || (totalValue < 0 && (abort || currentState == DownloadState.canceled || currentState == DownloadState.UserPaused))) {
                             if (abort) currentState = DownloadState.abort;
                             else if (currentState != DownloadState.canceled && currentState != DownloadState.SystemPaused && currentState != DownloadState.UserPaused) currentState = DownloadState.SystemPaused;
                         } else {

@@ -13,7 +13,8 @@ using Xunit;
 namespace LANDAVEL.Tests
 {
     /// <summary>Files served from this machine: *.mp4 is Big with Range/206 ("?hold" stops a plain GET after Head bytes
-    /// until Release, "?late" answers only then, "?cut" drops the link there), /clip has no extension and a Content-Type, anything else is 404.</summary>
+    /// until Release, "?late" answers only then, "?cut" drops the link there, "?whole" ignores Range), /clip has no extension and a Content-Type,
+    /// /stream is Big sent chunked with no length, anything else is 404.</summary>
     public sealed class FileServer : IDisposable
     {
         public const int Head = 20000;
@@ -37,11 +38,12 @@ namespace LANDAVEL.Tests
             try
             {
                 if (path == "/clip") { r.ContentType = "video/mp4"; r.ContentLength64 = 5000; r.OutputStream.Write(Big, 0, 5000); }
+                else if (path == "/stream") { r.ContentType = "video/mp4"; r.SendChunked = true; r.OutputStream.Write(Big, 0, Big.Length); }
                 else if (path.EndsWith(".mp4"))
                 {
                     r.ContentType = "video/mp4";
                     int from = 0;
-                    if (range != null)
+                    if (range != null && q != "?whole")
                     {
                         Ranges.Enqueue(path + " " + range);
                         from = int.Parse(range.Substring(6).TrimEnd('-'));
@@ -153,11 +155,12 @@ namespace LANDAVEL.Tests
         {
             Directory.CreateDirectory(Path.GetDirectoryName(f.OnDisk(Local("u.mp4"))));
             File.WriteAllText(f.OnDisk(Local("u.mp4")), "taken");
-            foreach (var n in new[] { "u.mp4", "clip" }) Assert.True(Add(n));
-            f.Wait(() => Item("u.mp4") == null && Item("clip") == null);
+            foreach (var n in new[] { "u.mp4", "clip", "stream" }) Assert.True(Add(n));
+            f.Wait(() => Item("u.mp4") == null && Item("clip") == null && Item("stream") == null);
             Assert.Equal("taken", File.ReadAllText(f.OnDisk(Local("u.mp4"))));
             Assert.Equal(FileServer.Big, Disk(Local("u_(1).mp4")));
             Assert.Equal(FileServer.Big.Take(5000), Disk(Local("clip.mp4")));
+            Assert.Equal(FileServer.Big, Disk(Local("stream.mp4")));
         }
 
         [Fact]
@@ -206,6 +209,17 @@ namespace LANDAVEL.Tests
             f.Wait(() => Item("p.mp4?hold") == null);
             Assert.Contains("/p.mp4 bytes=" + got + "-", srv.Ranges);
             Assert.Equal(FileServer.Big, Disk(Local("p.mp4")));
+        }
+
+        [Fact]
+        public void AResumeAnsweredWithTheWholeFileWritesItFromItsStart()
+        {
+            var page = DownloadsPage();
+            Assert.True(Add("all.mp4?whole"));
+            PauseHeld(page, "all.mp4?whole");
+            TapRow(page, "all.mp4?whole");
+            f.Wait(() => Item("all.mp4?whole") == null);
+            Assert.Equal(FileServer.Big, Disk(Local("all.mp4")));
         }
 
         [Fact]
