@@ -442,7 +442,7 @@ namespace LANDAVEL
 				var j = text.IndexOf(sto, i + sfrom.Length);
 				if (j != -1)
 				{
-					s = text.Substring(i + sfrom.Length, j - i - sfrom.Length); ;
+					s = text.Substring(i + sfrom.Length, j - i - sfrom.Length);
 				}
 			}
 			return s;
@@ -460,7 +460,7 @@ namespace LANDAVEL
 				var j = text.IndexOf(sto, i + sfrom.Length);
 				if (j != -1)
 				{
-					s = text.Substring(i + sfrom.Length, j - i - sfrom.Length); ;
+					s = text.Substring(i + sfrom.Length, j - i - sfrom.Length);
 				}
 			}
 			return s;
@@ -632,13 +632,13 @@ namespace LANDAVEL
 			{
 				// A whole number of KB is shown, rounded: 1536 bytes gives "2 KB". Larger ranges
 				// keep up to two decimals, so 1572864 bytes gives "1.5 MB".
-				return String.Format(KBFormatPattern, size / 1024f);
+				return String.Format(KBFormatPattern, size / (float)KB);
 			}
 			if (size >= MB && size < GB)
 			{
-				return String.Format(MBFormatPattern, size / 1048576f);//1048576
+				return String.Format(MBFormatPattern, size / (float)MB);
 			}
-			return String.Format(GBFormatPattern, size / 1073741824f);
+			return String.Format(GBFormatPattern, size / (float)GB);
 		}
 
 		public static bool FileExists(string fileName)
@@ -844,10 +844,10 @@ namespace LANDAVEL
             // UTF-16 whatever the platform.
             for (int i = 0; i < str.Length; i++)
             {
-                char highByte = (char)(str[i] & 0xff);
-                char lowByte = (char)((str[i] & 0xff00) >> 8);
-                bytes[i * 2] = (byte)highByte;
-                bytes[i * 2 + 1] = (byte)lowByte;
+                char lowByte = (char)(str[i] & 0xff);
+                char highByte = (char)((str[i] & 0xff00) >> 8);
+                bytes[i * 2] = (byte)lowByte;
+                bytes[i * 2 + 1] = (byte)highByte;
             }
 
             return bytes;
