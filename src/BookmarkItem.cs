@@ -12,13 +12,7 @@ namespace LANDAVEL
     /// </summary>
     public class BookmarkItem : INotifyPropertyChanged
     {
-        private PropertyChangedEventHandler dt;
-        public event PropertyChangedEventHandler PropertyChanged
-        {
-            // The same lock-free CompareExchange retry is used for add and remove.
-            add { PropertyChangedEventHandler handler = dt; PropertyChangedEventHandler prev; do { prev = handler; PropertyChangedEventHandler next = (PropertyChangedEventHandler)Delegate.Combine(prev, value); handler = System.Threading.Interlocked.CompareExchange<PropertyChangedEventHandler>(ref dt, next, prev); } while (handler != prev); }
-            remove { PropertyChangedEventHandler handler = dt; PropertyChangedEventHandler prev; do { prev = handler; PropertyChangedEventHandler next = (PropertyChangedEventHandler)Delegate.Remove(prev, value); handler = System.Threading.Interlocked.CompareExchange<PropertyChangedEventHandler>(ref dt, next, prev); } while (handler != prev); }
-        }
+        public event PropertyChangedEventHandler PropertyChanged;
         private string fLink;
         public int count { get; set; }
         public string Link
@@ -59,7 +53,7 @@ namespace LANDAVEL
             count = c;
         }
 
-        protected virtual void OnPropertyChanged(string propChanged) { if (dt != null) dt(this, new PropertyChangedEventArgs(propChanged)); }
+        protected virtual void OnPropertyChanged(string propChanged) { if (PropertyChanged != null) PropertyChanged(this, new PropertyChangedEventArgs(propChanged)); }
     }
     /// <summary>
     /// LiteBookmarkItem is simpler than BookmarkItem, because no INotifyPropertyChanged is supported and used.

@@ -13,12 +13,7 @@ namespace LANDAVEL {
     /// exposing bindable progress and state.
     /// </summary>
     public class DownloadItem : INotifyPropertyChanged {
-        private PropertyChangedEventHandler dp;
-        public event PropertyChangedEventHandler PropertyChanged {
-            // Lock-free add and remove: retry until CompareExchange installs the combined delegate
-            // against the unchanged previous value.
-            add { PropertyChangedEventHandler handler = dp; PropertyChangedEventHandler prev; do { prev = handler; PropertyChangedEventHandler next = (PropertyChangedEventHandler)Delegate.Combine(prev, value); handler = System.Threading.Interlocked.CompareExchange<PropertyChangedEventHandler>(ref dp, next, prev); } while (handler != prev); } remove { PropertyChangedEventHandler handler = dp; PropertyChangedEventHandler prev; do { prev = handler; PropertyChangedEventHandler next = (PropertyChangedEventHandler)Delegate.Remove(prev, value); handler = System.Threading.Interlocked.CompareExchange<PropertyChangedEventHandler>(ref dp, next, prev); } while (handler != prev); }
-        }
+        public event PropertyChangedEventHandler PropertyChanged;
         public string remote { get; set; }
         public string local { get; set; }
         public string FileName {
@@ -135,7 +130,7 @@ namespace LANDAVEL {
             BackgroundTransfer.TransferStatusChanged += new EventHandler<BackgroundTransferEventArgs>(TransferStatusChanged);
             BackgroundTransfer.TransferProgressChanged += new EventHandler<BackgroundTransferEventArgs>(TransferProgressChanged);
         }
-        protected virtual void OnPropertyChanged(string propChanged) { if (dp != null) dp(this, new PropertyChangedEventArgs(propChanged)); }
+        protected virtual void OnPropertyChanged(string propChanged) { if (PropertyChanged != null) PropertyChanged(this, new PropertyChangedEventArgs(propChanged)); }
         private void StopBackgroundDownload() {
             if (BackgroundTransfer != null)
                 BackgroundTransferService.Remove(BackgroundTransfer);
