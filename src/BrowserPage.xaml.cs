@@ -475,18 +475,18 @@ namespace LANDAVEL
         {
             ImageBrush ic = new System.Windows.Media.ImageBrush();
             System.Uri resourceUri = new System.Uri(image, UriKind.RelativeOrAbsolute);
-            ic.ImageSource = (System.Windows.Media.ImageSource)new
+            ic.ImageSource = new
             System.Windows.Media.Imaging.BitmapImage(resourceUri);
             ic.Stretch = System.Windows.Media.Stretch.None;
             btnNavigate.Content = ic;            
         }
 
-        private void SetTabBtnImage(int index)
+        private void SetTabBtnImage(int count)
         {
-            string strTile = string.Format("/Images/appbar.page.{0}.png", index);
+            string strImage = string.Format("/Images/appbar.page.{0}.png", count);
             ImageBrush ic = new System.Windows.Media.ImageBrush();
-            System.Uri resourceUri = new System.Uri(strTile, UriKind.RelativeOrAbsolute);
-            ic.ImageSource = (System.Windows.Media.ImageSource)new
+            System.Uri resourceUri = new System.Uri(strImage, UriKind.RelativeOrAbsolute);
+            ic.ImageSource = new
             System.Windows.Media.Imaging.BitmapImage(resourceUri);
             ic.Stretch = System.Windows.Media.Stretch.None;
             btnAdvanced.Content = ic;
@@ -494,8 +494,7 @@ namespace LANDAVEL
 
         private bool DomainIsSupported(string dom)
         {
-            bool retVal = false;
-            return retVal;
+            return false;
         }
 
         private void TaskHandler(string link, string path)
@@ -683,8 +682,7 @@ namespace LANDAVEL
 
         private bool BrowseBack()
         {
-            bool retVal = false;
-            return retVal;
+            return false;
         }
 
         private void bar_goBack_Click(object sender, EventArgs e)
@@ -738,7 +736,7 @@ namespace LANDAVEL
                         // visual tree. This depends on the toolkit template layout and is cached
                         // after the first success; a failure leaves it null and the text is not
                         // selected.
-                        textBox = VisualTreeHelper.GetChild(VisualTreeHelper.GetChild((tbxAddress as System.Windows.DependencyObject), 0), 0) as TextBox;
+                        textBox = VisualTreeHelper.GetChild(VisualTreeHelper.GetChild(tbxAddress, 0), 0) as TextBox;
                     }
                     catch (Exception exp)
                     {
@@ -1000,9 +998,9 @@ namespace LANDAVEL
             bool ret = false;
             // Only the host part before the first slash is tested, and text with a space or
             // backslash is never treated as a host.
-            int pos2 = s.IndexOf('/');
-            if (pos2 != -1)
-                s = s.Substring(0, pos2);
+            int pos = s.IndexOf('/');
+            if (pos != -1)
+                s = s.Substring(0, pos);
             if (s.IndexOfAny(new char[] { ' ', '\\' }) == -1)
             {
                 string ext = Helper.GetFileExt(s);
@@ -1063,11 +1061,11 @@ namespace LANDAVEL
 
         public static void SaveToMediaLibrary(FrameworkElement element, string title)
             {
-            string vidDir = (Application.Current as App).downloader.GetSaveDir("images");
-            Helper.CreateDirectory(vidDir);
+            string imageDir = (Application.Current as App).downloader.GetSaveDir("images");
+            Helper.CreateDirectory(imageDir);
             using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
                 {
-                using (IsolatedStorageFileStream stream = new IsolatedStorageFileStream(Helper.BuildPath(vidDir, title), FileMode.Create, store))
+                using (IsolatedStorageFileStream stream = new IsolatedStorageFileStream(Helper.BuildPath(imageDir, title), FileMode.Create, store))
                     {
                     // Using one possible way of capturing the image. 
                     WriteableBitmap bitmap = new WriteableBitmap(element, null);
@@ -1092,10 +1090,10 @@ namespace LANDAVEL
         {
             // At most MaxTabs entries are read back, so a larger saved list cannot exceed the tab
             // limit.
-            Bookmarks newfeed = new Bookmarks(filename, MaxTabs, false);
+            Bookmarks tabs = new Bookmarks(filename, MaxTabs, false);
             BrowserTab newtab;
 
-            foreach (BookmarkItem item in newfeed.ListItems)
+            foreach (BookmarkItem item in tabs.ListItems)
             {
                 newtab = new BrowserTab();
 
@@ -1123,7 +1121,7 @@ namespace LANDAVEL
             NavigationService.Navigate(new Uri("/pFiles.xaml", UriKind.RelativeOrAbsolute));
         }
 
-        private void cp(object s, OrientationChangedEventArgs e)
+        private void BrowserPage_OrientationChanged(object s, OrientationChangedEventArgs e)
         {
             iView.Height = base.ActualHeight;
             if (((e.Orientation == PageOrientation.PortraitDown) || (e.Orientation == PageOrientation.PortraitUp)) && (iView.Height < 768))

@@ -32,10 +32,9 @@ namespace LANDAVEL {
                 // No network: the report is dropped, as nothing waits for it.
                 return;
             }
-            string postData = "";
             // Every free-text value is percent-escaped so an '&' or '=' in the subject or body
             // cannot split into extra form fields.
-            postData = "email=" + Uri.EscapeDataString("reporter@mail.example") + "&text=" +Uri.EscapeDataString( _body +"\r\n\r\nSystem: WP") + "&type=(Bug Report)&subj=" + Uri.EscapeDataString(_subj);
+            string postData = "email=" + Uri.EscapeDataString("reporter@mail.example") + "&text=" +Uri.EscapeDataString( _body +"\r\n\r\nSystem: WP") + "&type=(Bug Report)&subj=" + Uri.EscapeDataString(_subj);
             // UTF-8 can yield more bytes than characters, so the byte array may be longer than
             // postData.Length for non-ASCII text.
             byte[] byteArray = Encoding.UTF8.GetBytes(postData);

@@ -137,8 +137,7 @@ namespace LANDAVEL
                 // pending.
                 this.ResultsList.ScrollListen = true;
                 this.xprogress.Hide();
-                int count = 0;
-                count = ((App)App.Current).downloader.TasksCount;
+                int count = ((App)App.Current).downloader.TasksCount;
                 if (count > 0)
                     this.btnDownloading.Tag = string.Format("downloading ({0})", count);
                 else

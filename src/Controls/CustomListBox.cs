@@ -28,7 +28,7 @@ namespace LANDAVEL.Controls {
             listBox.Loaded -= OnListBoxLoaded;
 
             // Find the ScrollViewer that is part of the ListBox's template
-            ScrollViewer scrollViewer = (ScrollViewer)FindChildOfType<ScrollViewer>(listBox);
+            ScrollViewer scrollViewer = FindChildOfType<ScrollViewer>(listBox);
             if (scrollViewer == null)
                 throw new InvalidOperationException("ScrollViewer not found.");
 

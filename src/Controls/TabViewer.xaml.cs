@@ -51,7 +51,7 @@ namespace LANDAVEL.Controls
         private void OnDeleteBtn_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             BookmarkItem it = (sender as Button).DataContext as BookmarkItem;
-            int idx = lbTabs.Items.IndexOf((object)it);
+            int idx = lbTabs.Items.IndexOf(it);
             if (idx != -1)
             {
                 IntTag = idx;
