@@ -580,7 +580,7 @@ namespace LANDAVEL
             // A path whose extension counts as downloadable is reported as handled so the tab does
             // not load it, the nav button shows idle and the file name prompt opens instead. Any
             // other address is still loaded while a HEAD request checks its content type.
-            if ((string.IsNullOrWhiteSpace(strExt) == false) && (Helper.isDownable(u.AbsolutePath) == true))
+            if ((string.IsNullOrWhiteSpace(strExt) == false) && (Helper.isDownloadable(u.AbsolutePath) == true))
             {
                 retVal = true;
                 SetNavImage("/Images/appbar.sync.rest.png");

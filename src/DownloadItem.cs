@@ -271,7 +271,7 @@ namespace LANDAVEL {
                     using HttpWebResponse response = (HttpWebResponse)rq.EndGetResponse(result);
                     using Stream stream = response.GetResponseStream();
                     // A missing or unknown extension is taken from the response Content-Type.
-                    if (!Path.HasExtension(local) || !Helper.isDownable(local)) {
+                    if (!Path.HasExtension(local) || !Helper.isDownloadable(local)) {
                         string ext = Helper.GetExtByContentType(response.ContentType.ToString().ToLower());
                         if (!string.IsNullOrEmpty(ext)) {
                             tmp_file = Helper.SetFileExt(tmp_file, ext);

@@ -424,7 +424,7 @@ namespace LANDAVEL
 		/// Files that count as downloadable are media, archives and documents. HTML and executables
 		/// are left out.
 		/// </summary>
-		public static bool isDownable(string file)
+		public static bool isDownloadable(string file)
 		{
 			return isMedia(file) || isArch(file) || isDoc(file);
 		}
