@@ -247,7 +247,7 @@ public class Downloader
    /// A lazy single instance. App builds its own Downloader separately, so the instance returned
    /// here is a different object.
    /// </summary>
-   public static Downloader getInstances() { 
+   public static Downloader GetInstance() { 
        if(_inst == null) {
             _inst = new Downloader();
             } return _inst; }

@@ -65,7 +65,7 @@ namespace LANDAVEL
         public void ParseAll()
         {
             string page = SourceHTML;
-            GetHT5Video(PageLink);
+            GetHtml5Video(PageLink);
             GetAllLinks(PageLink);
             GetAllMedia(PageLink);
             
@@ -79,7 +79,7 @@ namespace LANDAVEL
                     // out of ParseAll.
                     SourceHTML = GetSyncString(Frames[i]);
                     lsource = SourceHTML.ToLower();
-                    GetHT5Video(Frames[i]);
+                    GetHtml5Video(Frames[i]);
                     GetAllLinks(Frames[i]);
                     GetAllMedia(Frames[i]);
                 }
@@ -253,7 +253,7 @@ namespace LANDAVEL
             usedLinks.Clear();
         }
 
-        private void GetHT5Video(string LinkToWork)
+        private void GetHtml5Video(string LinkToWork)
         {
             string p = string.Empty;
             string w = string.Empty;
@@ -318,8 +318,7 @@ namespace LANDAVEL
 
                 while ((read = br.Read(buffer, 0, buffer.Length)) != 0)
                 {
-                    string str2 = enc.GetString(buffer, 0, read);
-                    sb.Append(str2);
+                    sb.Append(enc.GetString(buffer, 0, read));
                 }
 
                 br.Close();
@@ -493,7 +492,7 @@ namespace LANDAVEL
         public ObservableCollection<RemotePicture> Refresh()
         {
             _page = Math.Min(_page, (Pictures.Count - 1) / MaxThumb);
-            return Items(_page); ;
+            return Items(_page);
         }
 
         /// <summary>

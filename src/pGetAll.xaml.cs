@@ -295,28 +295,28 @@ namespace LANDAVEL
             this.ApplicationBar.IsVisible = true;
             if (args.Cancel)
                 return;
-            bool chA = linksFilter.chbAll.IsChecked.Value;
-            bool ch1 = linksFilter.chbHtml.IsChecked.Value;
-            bool ch2 = linksFilter.chbSoftware.IsChecked.Value;
-            bool ch3 = linksFilter.chbArchives.IsChecked.Value;
-            bool ch4 = linksFilter.chbDocs.IsChecked.Value;
+            bool chAll = linksFilter.chbAll.IsChecked.Value;
+            bool chHtml = linksFilter.chbHtml.IsChecked.Value;
+            bool chSoftware = linksFilter.chbSoftware.IsChecked.Value;
+            bool chArchives = linksFilter.chbArchives.IsChecked.Value;
+            bool chDocs = linksFilter.chbDocs.IsChecked.Value;
             //----
             bool ch;
             for (int i = 0; i < AllLinks.Count; i++)
             {
                 ch = false;
-                if (!chA)
+                if (!chAll)
                 {
-                    if (ch1)
+                    if (chHtml)
                         if (Helper.isHtml(AllLinks[i].href)) ch = true;
                     //----
-                    if (ch2)
+                    if (chSoftware)
                         if (Helper.isExe(AllLinks[i].href)) ch = true;
                     //----
-                    if (ch3)
+                    if (chArchives)
                         if (Helper.isArch(AllLinks[i].href)) ch = true;
                     //----
-                    if (ch4)
+                    if (chDocs)
                         if (Helper.isDoc(AllLinks[i].href)) ch = true;
                 }
                 else ch = true;
@@ -334,23 +334,23 @@ namespace LANDAVEL
             if (args.Cancel)
                 return;
             bool chk = false;
-            bool chV = mediaFilter.chbAll.IsChecked.Value;
-            bool ch1 = mediaFilter.chbVideo.IsChecked.Value;
-            bool ch2 = mediaFilter.chbAudio.IsChecked.Value;
-            bool ch3 = mediaFilter.chbImages.IsChecked.Value;
+            bool chAll = mediaFilter.chbAll.IsChecked.Value;
+            bool chVideo = mediaFilter.chbVideo.IsChecked.Value;
+            bool chAudio = mediaFilter.chbAudio.IsChecked.Value;
+            bool chImages = mediaFilter.chbImages.IsChecked.Value;
 
             for (int i = 0; i < lbMedia.Items.Count; i++)
             {
                 chk = false;
-                if (!chV)
+                if (!chAll)
                 {
-                    if (ch1)
+                    if (chVideo)
                         if (Helper.isVideo((lbMedia.Items[i] as RemotePicture).filename)) chk = true;
                     //----
-                    if (ch2)
+                    if (chAudio)
                         if (Helper.isAudio((lbMedia.Items[i] as RemotePicture).filename)) chk = true;
                     //----
-                    if (ch3)
+                    if (chImages)
                         if (Helper.isImage((lbMedia.Items[i] as RemotePicture).filename)) chk = true;
                 }
                 else chk = true;
@@ -402,7 +402,7 @@ namespace LANDAVEL
         }
         #endregion
 
-        #region Save image to ISOastt
+        #region Save image to isolated storage
         private void SavePictureToISO(BitmapImage bmp, string filename, IsolatedStorageFile isoFile)
         {
             using (IsolatedStorageFileStream fileStream = new IsolatedStorageFileStream(filename, FileMode.Create,isoFile))
@@ -421,14 +421,14 @@ namespace LANDAVEL
             Helper.CreateDirectory(SaveDir);
             //-----------------
             int downloaded = 0;
-            int succFn = 0;
+            int started = 0;
             string resultmsg = "";
             switch (gaPivot.SelectedIndex)
             {
                 case 1: //LINKS
                     string outFileName = string.Empty;
                     int ndownloads = 0;
-                    List<LinkInfo> List = new List<LinkInfo>();
+                    List<LinkInfo> selectedLinks = new List<LinkInfo>();
                     foreach (LinkInfo li in AllLinks)
                     {
                         if (li.selected)
@@ -436,62 +436,62 @@ namespace LANDAVEL
                             outFileName = Helper.GetFileNameFromLink(li.href);
                             if ((Application.Current as App).downloader.AddTask(li.href, Helper.BuildPath(SaveDir, outFileName)))
                                 ndownloads++;
-                            List.Add(li);
+                            selectedLinks.Add(li);
                         }
                     }
                     if (ndownloads > 0)
                     {
                         MessageBox.Show(String.Format("{0} Downloads started\r\nSaved in: {1}",ndownloads,Path.GetFileName(SaveDir)));
                     }
-                    if (List.Count > 0)
+                    if (selectedLinks.Count > 0)
                     {
-                        foreach (LinkInfo li in List) AllLinks.Remove(li);
+                        foreach (LinkInfo li in selectedLinks) AllLinks.Remove(li);
                     }
-                    List.Clear();
+                    selectedLinks.Clear();
                     tblTotal.Text = string.Format("Total Links: {0}", AllLinks.Count());
                     break;
 
                 case 0: //MEDIA
-                    bool flag = false;
+                    bool added = false;
                     using (IsolatedStorageFile isolatedFile = IsolatedStorageFile.GetUserStoreForApplication())
                     {
                         List<RemotePicture> Items = new List<RemotePicture>();
                         foreach (RemotePicture media in this.lbMedia.Items)
                         {
-                            if ((media as RemotePicture).selected)
+                            if (media.selected)
                             {
-                                (media as RemotePicture).selected = false;
-                                if ((media as RemotePicture).CanDownload)
+                                media.selected = false;
+                                if (media.CanDownload)
                                 {
-                                    Items.Add(media as RemotePicture);
-                                    flag = true;
+                                    Items.Add(media);
+                                    added = true;
                                     
-                                    if ((media as RemotePicture).isMedia)
+                                    if (media.isMedia)
                                     {
                                         if ((Application.Current as App).downloader.AddTask(
-                                            (media as RemotePicture).href,
-                                            Helper.GetUniqueFileName(SaveDir, (media as RemotePicture).filename, Helper.GetFileExt((media as RemotePicture).filename))
+                                            media.href,
+                                            Helper.GetUniqueFileName(SaveDir, media.filename, Helper.GetFileExt(media.filename))
                                             ))
-                                            succFn++;
+                                            started++;
                                     }
                                     else if ((Application.Current as App).downloader.AddTask(
-                                            (media as RemotePicture).href,
-                                            Helper.GetUniqueFileName(SaveDir, (media as RemotePicture).filename, Helper.GetFileExt((media as RemotePicture).filename))
+                                            media.href,
+                                            Helper.GetUniqueFileName(SaveDir, media.filename, Helper.GetFileExt(media.filename))
                                             ))
-                                        succFn++;
+                                        started++;
                                 }
                             }
                         }
-                        if (flag)
+                        if (added)
                         {
                             foreach (RemotePicture rp in Items) this.Parser.RemovePicture(rp);
                             //---
-                            if (downloaded + succFn > 0)
+                            if (downloaded + started > 0)
                             {
                                 lbMedia.ItemsSource = Parser.Refresh();
                                 tblTotalMedia.Text = string.Format("Total Media: {0}", Parser.GetStringStatus());
                                 resultmsg = downloaded>0? String.Format("Downloaded : {0} \r\n",downloaded):"";
-                                resultmsg += succFn > 0 ? String.Format("Downloads started : {0} ", succFn) : "";
+                                resultmsg += started > 0 ? String.Format("Downloads started : {0} ", started) : "";
                                 resultmsg += String.Format("\r\nSaved in: {0}", Path.GetFileName(SaveDir));
                                 MessageBox.Show(resultmsg);
                             }

@@ -50,15 +50,14 @@ namespace LANDAVEL.Controls
         /// </summary>
         private void OnOptionsCheckBox_Click(object sender, RoutedEventArgs e)
         {
-            bool a = true;
-            bool b = (chbDate.IsChecked.Value || chbDomain.IsChecked.Value);
-            txFolderName.IsEnabled = !b;
+            bool anyChecked = (chbDate.IsChecked.Value || chbDomain.IsChecked.Value);
+            txFolderName.IsEnabled = !anyChecked;
 
-            if (!b)
+            if (!anyChecked)
             {
                 txFolderName.Text = defsavedir;
             }
-            else if (b == a)
+            else if (anyChecked)
             {
                 string folder = string.Empty;
                 if (chbDomain.IsChecked.Value)
@@ -83,16 +82,14 @@ namespace LANDAVEL.Controls
         /// </summary>
         private void SetSavingOptions()
         {
-            bool a = true;
-                        
-            bool b = (chbDate.IsChecked.Value || chbDomain.IsChecked.Value);
-            txFolderName.IsEnabled = !b;
+            bool anyChecked = (chbDate.IsChecked.Value || chbDomain.IsChecked.Value);
+            txFolderName.IsEnabled = !anyChecked;
 
-            if (!b)
+            if (!anyChecked)
             {
                 txFolderName.Text = defsavedir;
             }
-            else if (b == a)
+            else if (anyChecked)
             {
                 string folder = string.Empty;
                 if (chbDomain.IsChecked.Value)
