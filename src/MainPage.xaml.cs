@@ -58,7 +58,7 @@ namespace LANDAVEL
                     // ScrollListen stays false until the reply arrives, so repeated end-of-scroll
                     // events do not start overlapping page loads.
                     this.ResultsList.ScrollListen = false;
-                    client.ReqestComplete = new YoutubeClient.On_RequestComplete((ss) =>
+                    client.RequestComplete = new YoutubeClient.On_RequestComplete((ss) =>
                     {
                         this.xprogress.Hide();
                         foreach (YouTubeItem y in ss.Tubes)
@@ -86,7 +86,7 @@ namespace LANDAVEL
                 this.xprogress.Show();
                 YoutubeClient client = new YoutubeClient(GoogleAuth);
                 this.ResultsList.ScrollListen = false;
-                client.ReqestComplete = new YoutubeClient.On_RequestComplete((s) =>
+                client.RequestComplete = new YoutubeClient.On_RequestComplete((s) =>
                 {
                     this.xprogress.Hide();
                     // A new search swaps in a fresh collection and rebinds ItemsSource; appending

@@ -56,7 +56,7 @@ namespace LANDAVEL
                         xprogress.Show();
                         YoutubeClient client = new YoutubeClient(Auth);
                         ResultsList.ScrollListen = false;
-                        client.ReqestComplete = (ss) =>
+                        client.RequestComplete = (ss) =>
                         {
                             foreach (var tube in ss.Tubes)
                                 Items.Add(tube);
@@ -72,8 +72,6 @@ namespace LANDAVEL
             ScViewer.Loaded += new RoutedEventHandler(OnScrollLoaded);
                 BmpCache.ImageOpened += (s, e) =>
                 {
-                    int src_height = (s as BitmapImage).PixelHeight;
-                    int src_width = (s as BitmapImage).PixelWidth;
                     WriteableBitmap bmp_src = new WriteableBitmap(s as BitmapImage);
                     
                     imgThumb.Source = ClipImage(bmp_src, 5, 50);
@@ -310,7 +308,7 @@ namespace LANDAVEL
                             // wins and stops the scan; otherwise the last MP4 seen, then the last
                             // 3GPP seen. If nothing matches, SelectedIndex is left as the picker
                             // set it.
-                            int _320res = -1, _3res = -1, _mp4 = -1, _720 = -1;
+                            int _3gpp = -1, _mp4 = -1, _720 = -1;
                             if (Videos.Count > 0)
                             {
                                 for (int i = 0; i < Videos.Count; i++)
@@ -328,15 +326,15 @@ namespace LANDAVEL
                                         }
                                     }
                                     else if (Videos[i].type.Contains("3GPP"))
-                                        _3res = i;
+                                        _3gpp = i;
                                 }
                             }
                             if (_720 != -1)
                                 lpVideos.SelectedIndex = _720;
                             else if (_mp4 != -1)
                                 lpVideos.SelectedIndex = _mp4;
-                            else if (_3res != -1)
-                                lpVideos.SelectedIndex = _3res;
+                            else if (_3gpp != -1)
+                                lpVideos.SelectedIndex = _3gpp;
                             lpVideos.IsEnabled = true;
                         });
 
@@ -409,21 +407,21 @@ namespace LANDAVEL
                     if (e != -1)
                     {
 
-                        var vid = videos.Split(new char[] { ',' });
-                        foreach (string v1 in vid)
+                        var streams = videos.Split(new char[] { ',' });
+                        foreach (string stream in streams)
                         {
-                            url = System.Uri.UnescapeDataString(Helper.TryGetSubstr(v1, "url=", "\\u0026"));
-                            itag = Helper.TryGetSubstr(v1, "itag=", "\\u0026");
-                            signature = Helper.TryGetSubstr(v1, "sig=", "\\u0026");
+                            url = System.Uri.UnescapeDataString(Helper.TryGetSubstr(stream, "url=", "\\u0026"));
+                            itag = Helper.TryGetSubstr(stream, "itag=", "\\u0026");
+                            signature = Helper.TryGetSubstr(stream, "sig=", "\\u0026");
                             // Removes "x-" so that a type such as "video/x-flv" becomes
                             // "video/flv"; the "/" to ";" cut below then keeps only the subtype,
                             // e.g. "mp4" from "video/mp4; codecs=...".
-                            ttype = System.Uri.UnescapeDataString(Helper.TryGetSubstr(v1, "type=", "\\u0026").Replace("x-", string.Empty));
+                            ttype = System.Uri.UnescapeDataString(Helper.TryGetSubstr(stream, "type=", "\\u0026").Replace("x-", string.Empty));
                             if (!string.IsNullOrEmpty(ttype))
                             {
                                 ttype = Helper.TryGetSubstr(ttype, "/", ";");
                             }
-                            quality = Helper.TryGetSubstr(v1, "quality=", "\\u0026");
+                            quality = Helper.TryGetSubstr(stream, "quality=", "\\u0026");
                             if (!string.IsNullOrEmpty(quality))
                             {
                                 // Turns the quality names into display words, e.g. "hd720" becomes
@@ -454,19 +452,19 @@ namespace LANDAVEL
                 s = src.IndexOf("fmt_stream_map");
                 if (s != -1)
                 {
-                    var eelem = ExtractBtw(src, "[", "]", s);
-                            if (!string.IsNullOrEmpty(eelem))
+                    var streamMap = ExtractBtw(src, "[", "]", s);
+                            if (!string.IsNullOrEmpty(streamMap))
                             {
-                                eelem = eelem.Replace("\\", "").Replace("u0026", "&");
-                                var vid = eelem.Split(new char[] { '}' });
-                                foreach (string v1 in vid)
+                                streamMap = streamMap.Replace("\\", "").Replace("u0026", "&");
+                                var streams = streamMap.Split(new char[] { '}' });
+                                foreach (string stream in streams)
                                 {
-                                    if (!string.IsNullOrEmpty(v1))
+                                    if (!string.IsNullOrEmpty(stream))
                                     {
-                                        url = System.Uri.UnescapeDataString(Helper.TryGetSubstr(v1, "url\":", ",")).Trim().Replace("\"", string.Empty);
-                                        itag = Helper.TryGetSubstr(v1, "itag\":", ",").Trim().Replace("\"", string.Empty);
-                                        ttype = Helper.TryGetSubstr(v1, "type\":", ",").Trim().Replace("\"", string.Empty);
-                                        quality = Helper.TryGetSubstr(v1, "quality\":", ",").Trim().Replace("\"", string.Empty);
+                                        url = System.Uri.UnescapeDataString(Helper.TryGetSubstr(stream, "url\":", ",")).Trim().Replace("\"", string.Empty);
+                                        itag = Helper.TryGetSubstr(stream, "itag\":", ",").Trim().Replace("\"", string.Empty);
+                                        ttype = Helper.TryGetSubstr(stream, "type\":", ",").Trim().Replace("\"", string.Empty);
+                                        quality = Helper.TryGetSubstr(stream, "quality\":", ",").Trim().Replace("\"", string.Empty);
                                         // In this branch the label holds only the itag, so the
                                         // MP4, 3GPP and 720 checks in QueryComplete will not match
                                         // these entries.
@@ -497,7 +495,7 @@ namespace LANDAVEL
                             // Reaching the bottom of the details scroller loads the next page of
                             // comments. The cast to int avoids a missed match when the offset
                             // stops a fraction short of ScrollableHeight.
-                            bool endScrolling = (int)(ScViewer.VerticalOffset + 0) >= (int)ScViewer.ScrollableHeight;
+                            bool endScrolling = (int)ScViewer.VerticalOffset >= (int)ScViewer.ScrollableHeight;
                             if (endScrolling)
                             {
                                 if (!string.IsNullOrEmpty(NextComment))
@@ -512,7 +510,7 @@ namespace LANDAVEL
             YoutubeClient client = new YoutubeClient(Auth);
             ResultsList.ScrollListen = false;
             xprogress.Show();
-            client.ReqestComplete = (s) =>
+            client.RequestComplete = (s) =>
             {
                 xprogress.Hide();
                 Items = s.Tubes;
@@ -537,7 +535,7 @@ namespace LANDAVEL
                     spCpmments.Children.Clear();
                 if (xprogress.Visibility != Visibility.Visible)
                     xprogress.Show();
-                client.ReqestComplete = (s) =>
+                client.RequestComplete = (s) =>
                 {
                     if (s != cclient)
                         return;
@@ -546,19 +544,19 @@ namespace LANDAVEL
                     // An empty NextUri ends paging, because the scroll handler only asks for more
                     // when NextComment is non-empty.
                     NextComment = s.NextUri;
-                    TotalComments = s.TagStr;
-                    foreach (var Comment in s.Comments)
+                    TotalComments = s.TotalResults;
+                    foreach (var comment in s.Comments)
                     {
-                        TextBlock tx3 = new TextBlock
+                        TextBlock text = new TextBlock
                         {
-                            Text = Comment.Comment,
+                            Text = comment.Comment,
                             FontSize = 17,
                             TextWrapping = TextWrapping.Wrap
                         };
-                        spCpmments.Children.Add(tx3);
+                        spCpmments.Children.Add(text);
                         TextBlock author = new TextBlock
                         {
-                            Text = Comment.Author,
+                            Text = comment.Author,
                             FontSize = 17,
                             FontWeight = FontWeights.Bold,
                             Foreground = new SolidColorBrush(Colors.DarkGray),
@@ -575,7 +573,7 @@ namespace LANDAVEL
         {
             // Only taps on the text, image or border of a row count, so taps elsewhere in the list
             // do not change the current video.
-            if (((e.OriginalSource as FrameworkElement) is TextBlock) || ((e.OriginalSource as FrameworkElement) is Image) || ((e.OriginalSource as FrameworkElement) is Border))
+            if ((e.OriginalSource is TextBlock) || (e.OriginalSource is Image) || (e.OriginalSource is Border))
                 if ((sender as ListBox).SelectedItem != null)
                 {
                     YouTubeItem item = (sender as ListBox).SelectedItem as YouTubeItem;
@@ -756,7 +754,7 @@ namespace LANDAVEL
                         HttpWebResponse response = (HttpWebResponse)tw.Response;
                         if (response == null)
                             return;
-                        if ((int)response.StatusCode == (int)System.Net.HttpStatusCode.Unauthorized)
+                        if (response.StatusCode == HttpStatusCode.Unauthorized)
                         {
                             // A 401 with any other description changes nothing.
                             if (response.StatusDescription.Equals("token invalid", StringComparison.OrdinalIgnoreCase))
@@ -770,7 +768,7 @@ namespace LANDAVEL
                                 UpdateRatings(vote);
                             }
                         }
-                        else if ((int)response.StatusCode == (int)HttpStatusCode.Forbidden)
+                        else if (response.StatusCode == HttpStatusCode.Forbidden)
                             UpdateRatings(vote);
                     }
                 }
@@ -799,7 +797,7 @@ namespace LANDAVEL
                         HttpWebResponse response = (HttpWebResponse)tw.Response;
                         if (response == null)
                             return;
-                        if ((int)response.StatusCode == (int)System.Net.HttpStatusCode.Unauthorized)
+                        if (response.StatusCode == HttpStatusCode.Unauthorized)
                         {
                             if (response.StatusDescription.Equals("token invalid", StringComparison.OrdinalIgnoreCase))
                             {
@@ -812,7 +810,7 @@ namespace LANDAVEL
                                 MessageBox.Show("Comment was not posted: " + response.StatusDescription);
                             }
                         }
-                        else if ((int)response.StatusCode == (int)HttpStatusCode.Forbidden)
+                        else if (response.StatusCode == HttpStatusCode.Forbidden)
                         { MessageBox.Show("Comment was not posted: " + response.StatusDescription); }
                     }
                 }

@@ -13,7 +13,7 @@ using Microsoft.Phone.Shell;
 namespace LANDAVEL
 {
     /// <summary>
-    /// Client for one feed at a time. Parsed results go into Tubes or Comments, and ReqestComplete
+    /// Client for one feed at a time. Parsed results go into Tubes or Comments, and RequestComplete
     /// is raised on the UI dispatcher when a request ends.
     /// </summary>
     public class YoutubeClient
@@ -36,11 +36,11 @@ namespace LANDAVEL
         /// Tubes, Comments or NextUri to see what arrived.
         /// </summary>
         public delegate void On_RequestComplete(YoutubeClient client);
-        public On_RequestComplete ReqestComplete;
+        public On_RequestComplete RequestComplete;
 
         public string SelfUri { get; internal set; }
         public string NextUri { get; internal set; }
-        public string TagStr { get; internal set; }
+        public string TotalResults { get; internal set; }
         private ObservableCollection<YouTubeItem> Items = new ObservableCollection<YouTubeItem>();
         private ObservableCollection<YouTubeCommentItem> comments = new ObservableCollection<YouTubeCommentItem>();
         string Auth = string.Empty;
@@ -91,7 +91,7 @@ namespace LANDAVEL
         /// <param name="sto"></param>
         /// <param name="start"></param>
         /// <returns></returns>
-        public static string ExtractBtw(string text, string sfrom, string sto, int start = 0x0)
+        public static string ExtractBtw(string text, string sfrom, string sto, int start = 0)
         {
             string res = "";
             int i = text.IndexOf(sfrom, start);
@@ -171,8 +171,8 @@ namespace LANDAVEL
                     GetYoutubeComments(str);
                     Deployment.Current.Dispatcher.BeginInvoke(() =>
                     {
-                        if (ReqestComplete != null)
-                            ReqestComplete(this);
+                        if (RequestComplete != null)
+                            RequestComplete(this);
                     });
                 }
 
@@ -181,8 +181,8 @@ namespace LANDAVEL
             {
                 Deployment.Current.Dispatcher.BeginInvoke(() =>
                 {
-                    if (ReqestComplete != null)
-                        ReqestComplete(this);
+                    if (RequestComplete != null)
+                        RequestComplete(this);
                 });
             }
         }
@@ -207,8 +207,8 @@ namespace LANDAVEL
                     GetYoutubeItems(str);
                     Deployment.Current.Dispatcher.BeginInvoke(() =>
                     {
-                        if (ReqestComplete != null)
-                            ReqestComplete(this);
+                        if (RequestComplete != null)
+                            RequestComplete(this);
                     });
                 }
 
@@ -217,8 +217,8 @@ namespace LANDAVEL
             {
                 Deployment.Current.Dispatcher.BeginInvoke(() =>
                 {
-                    if (ReqestComplete != null)
-                        ReqestComplete(this);
+                    if (RequestComplete != null)
+                        RequestComplete(this);
                 });
             }
         }
@@ -243,8 +243,8 @@ namespace LANDAVEL
             int i2, t, ti = source.IndexOf("<entry");
 
             string sbstr = string.Empty;
-            string sbstr2 = string.Empty;
-            string desc = string.Empty;
+            string thumbTag = string.Empty;
+            string thumbUrl = string.Empty;
             string s = "";
             while (ti != -1)
             {
@@ -290,30 +290,30 @@ namespace LANDAVEL
                     item.Description = ExtractBtw(sbstr, ">", "<", sIndex);
 
                 //thumbnail + duration
-                desc = string.Empty;
+                thumbUrl = string.Empty;
                 t = sbstr.IndexOf("<media:thumbnail");
                 // The first 90-high thumbnail becomes NormalThumb and the first 360-high one
                 // becomes LargeThumb. The loop stops once both are set. The url value runs up to
                 // the next space, and its quotes are stripped.
                 while (t != -1)
                 {
-                    sbstr2 = ExtractBtw(sbstr, "<media:thumbnail", "/>", t);
-                    desc = ExtractBtw(sbstr, "url=", " ", t);
+                    thumbTag = ExtractBtw(sbstr, "<media:thumbnail", "/>", t);
+                    thumbUrl = ExtractBtw(sbstr, "url=", " ", t);
 
-                    if (desc.Contains("'"))
-                        desc = desc.Replace("'",string.Empty);
-                    else if (desc.Contains("\""))
-                        desc = desc.Replace("\"", string.Empty);
+                    if (thumbUrl.Contains("'"))
+                        thumbUrl = thumbUrl.Replace("'",string.Empty);
+                    else if (thumbUrl.Contains("\""))
+                        thumbUrl = thumbUrl.Replace("\"", string.Empty);
 
-                    if (sbstr2.Contains("height='90'"))
+                    if (thumbTag.Contains("height='90'"))
                     {
                         if (string.IsNullOrEmpty(item.NormalThumb))
-                            item.NormalThumb = desc;
+                            item.NormalThumb = thumbUrl;
                     }
-                    else if (sbstr2.Contains("height='360'"))
+                    else if (thumbTag.Contains("height='360'"))
                     {
                         if (string.IsNullOrEmpty(item.LargeThumb))
-                            item.LargeThumb = desc;
+                            item.LargeThumb = thumbUrl;
                     }
                     if (!string.IsNullOrEmpty(item.NormalThumb) && !string.IsNullOrEmpty(item.LargeThumb))
                         break;
@@ -386,14 +386,13 @@ namespace LANDAVEL
                 NextUri = ExtractBtw(source, "href='", "'", sIndex).Replace("&amp;", "&");
             else
                 NextUri = string.Empty;
-            // TagStr holds the total result count reported by the feed, as text.
-            TagStr = ExtractBtw(source,"<openSearch:totalResults>", "<", 0);
+            // TotalResults holds the total result count reported by the feed, as text.
+            TotalResults = ExtractBtw(source,"<openSearch:totalResults>", "<", 0);
 
 
             int i2, ti = source.IndexOf("<entry");
 
             string sbstr = string.Empty;
-            string sbstr2 = string.Empty;
             string s = "";
             while (ti != -1)
             {
@@ -404,7 +403,6 @@ namespace LANDAVEL
                 string author= string.Empty;
                 string authorUri= string.Empty;
                 string comment = string.Empty;
-                string s2 = string.Empty;
 
                 // The comment ID is the last path segment of the entry id.
                 s = ExtractBtw(sbstr, "<id>", "</id>", 0);
@@ -447,8 +445,7 @@ namespace LANDAVEL
                 {
                     if (e.Error == null)
                     {
-                        string res = e.Result.ToString();
-                        var a = Helper.TryGetSubstr(res, "Auth=", "\n");
+                        var a = Helper.TryGetSubstr(e.Result, "Auth=", "\n");
                         if (!string.IsNullOrEmpty(a))
                         {
                             if (success != null)
