@@ -15,7 +15,7 @@ namespace LANDAVEL
     /// <summary>
     /// Download states of a client item.
     /// </summary>
-    public enum eClientDownd { cdPending, cdDownloading, cdCompleted, cdStopped, cdCanceled }
+    public enum eClientDownload { cdPending, cdDownloading, cdCompleted, cdStopped, cdCanceled }
     public enum eUploadService { YouTube, SkyDrive, DropBox, WpSync };
     public enum eUploadStatus { usPending, usProcess, usComplete, usError, usAbort };
 

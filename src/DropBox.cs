@@ -75,7 +75,7 @@ namespace LANDAVEL
             // again adds a second set to the same Login browser.
             DropNet.GetTokenAsync(userToken =>
             {
-                string FurlString = DropNet.BuildAuthorizeUrl("http://local/cb");
+                string authorizeUrl = DropNet.BuildAuthorizeUrl("http://local/cb");
                 Login.LoadCompleted += (s, e) => { progress.Visibility = Visibility.Collapsed; };
                 Login.Navigating += (s, ee) =>
                 {
@@ -131,7 +131,7 @@ namespace LANDAVEL
 
                 progress.Visibility = Visibility.Visible;
                 Login.IsScriptEnabled = true;
-                Login.Navigate(new Uri(FurlString));
+                Login.Navigate(new Uri(authorizeUrl));
             }, (error =>
             {
                 Deployment.Current.Dispatcher.BeginInvoke(() =>
@@ -176,12 +176,12 @@ namespace LANDAVEL
                         {
                             if (a.Error == null)
                             {
-                                string res = a.Result.ToString();
+                                string res = a.Result;
                                 // The access token is located by text search in the JSON reply;
                                 // the offset 14 lands after the quoted key, whatever the spacing
                                 // around the colon, and ExtractStr reads the next quoted value.
-                                int codeIndex = res.IndexOf("\"access_token\"");
-                                string val = Helper.ExtractStr(res, "\"", "\"", codeIndex + 14);
+                                int tokenIndex = res.IndexOf("\"access_token\"");
+                                string val = Helper.ExtractStr(res, "\"", "\"", tokenIndex + 14);
                                 val = val.Trim();
 
                                 (Application.Current as App).settings.YouTubeToken = val;

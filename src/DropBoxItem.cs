@@ -237,7 +237,7 @@ namespace LANDAVEL
                                                               }
                                                               return;
                                                           },
-                                                          (string errpr) =>
+                                                          (string error) =>
                                                           {
                                                               // On error the stream is closed and the status
                                                               // becomes usError whatever it was before, including
@@ -265,12 +265,12 @@ namespace LANDAVEL
                                 _uploading = true;
                                 OnPropertyChanged("Uploading");
                             }
-                            catch (System.Exception ex1)
+                            catch (System.Exception ex)
                             {
                                 // Any failure while opening the file or starting the upload shows
                                 // the message, releases the file and ends the item as an error; the
                                 // owner is told once the caller's loop over the queue is done.
-                                MessageBox.Show(ex1.Message);
+                                MessageBox.Show(ex.Message);
                                 if (fileStream != null)
                                 {
                                     fileStream.Close();

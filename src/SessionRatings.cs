@@ -12,7 +12,7 @@ namespace LANDAVEL
     {
         public string VideoID { get; set; }
         public int numLikes { get; set; }
-        public int numDislike { get; set; }
+        public int numDislikes { get; set; }
         public UserRating Rating { get; set; }
     }
 
@@ -28,7 +28,7 @@ namespace LANDAVEL
         /// Returns the index of the first entry whose VideoID equals id, or -1 if none; a null id
         /// never matches, but an entry with a null VideoID would throw.
         /// </summary>
-        private int FoundItem(string id)
+        private int FindItem(string id)
         {
             int idx = -1;
             if (ratings.Count > 0)
@@ -51,11 +51,11 @@ namespace LANDAVEL
         public void SetRating(string id, int l, int d, int r)
         {
             // An existing entry is updated in place, so each id keeps at most one entry.
-            int idx = FoundItem(id);
+            int idx = FindItem(id);
             if (idx != -1)
             {
                 ratings[idx].numLikes = l;
-                ratings[idx].numDislike = d;
+                ratings[idx].numDislikes = d;
                 // Only 1 and -1 are mapped to like and dislike; any other value, such as 0 or 5,
                 // is stored as unrated.
                 if (r == 1)
@@ -82,7 +82,7 @@ namespace LANDAVEL
                 {
                     userR = UserRating.dislike;
                 }
-                ratings.Add(new RatingItem { VideoID = id, numLikes = l, numDislike = d, Rating = userR });
+                ratings.Add(new RatingItem { VideoID = id, numLikes = l, numDislikes = d, Rating = userR });
             }
         }
 
@@ -93,11 +93,11 @@ namespace LANDAVEL
         {
             // The ref arguments are left unchanged when the id is not found, so callers should
             // check the return value first.
-            int idx = FoundItem(id);
+            int idx = FindItem(id);
             if (idx != -1)
             {
                 l = ratings[idx].numLikes;
-                d = ratings[idx].numDislike;
+                d = ratings[idx].numDislikes;
                 // This is the reverse of the mapping in SetRating: like is 1, dislike is -1, and
                 // anything else is 0.
                 if (ratings[idx].Rating == UserRating.like)

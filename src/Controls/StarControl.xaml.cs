@@ -26,7 +26,7 @@ namespace LANDAVEL.Controls
             gdStar.Width = STAR_SIZE;
             gdStar.Height = STAR_SIZE;
 
-            gdStar.Clip = new RectangleGeometry { Rect = new Rect(0, 0, STAR_SIZE, STAR_SIZE) } as Geometry;
+            gdStar.Clip = new RectangleGeometry { Rect = new Rect(0, 0, STAR_SIZE, STAR_SIZE) };
 
             mask.Width = STAR_SIZE;
             mask.Height = STAR_SIZE;

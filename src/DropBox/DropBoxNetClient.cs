@@ -84,10 +84,7 @@ namespace DropBox
             // finished.
             string url = OAuthHelper.GetRequestUri(uri, ApiToken.Token, ApiToken.Secret, RequestToken);
 
-            var webRequest = (HttpWebRequest)WebRequest.Create(url.ToString());
-
-
-            var request = (HttpWebRequest)WebRequest.Create(new Uri(url.ToString()));
+            var request = (HttpWebRequest)WebRequest.Create(new Uri(url));
             request.Method = "GET";
             request.BeginGetResponse(a =>
             {

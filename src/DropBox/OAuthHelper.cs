@@ -1,6 +1,5 @@
 using System;
 using OAuth;
-using Base = OAuth.OAuthBase;
 
 namespace DropBox
 {
@@ -12,11 +11,11 @@ namespace DropBox
     {
         public static string GetRequestUri(Uri uri, string consumerKey, string consumerSecret, UserLogin token, string httpMethod)
         {
-            var oAuth = new Base();
+            var oAuth = new OAuthBase();
             string nonce = oAuth.GenerateNonce();
             string timeStamp = oAuth.GenerateTimeStamp();
             string normalizedUrl;
-            string timelineHomeNormalizedParameters;
+            string normalizedParameters;
 
             // Generate Signature
             var tk = token == null ? string.Empty : token.Token;
@@ -32,14 +31,14 @@ namespace DropBox
             tk,
             ts,
             httpMethod, timeStamp, nonce,
-            Base.SignatureTypes.HMACSHA1,
+            OAuthBase.SignatureTypes.HMACSHA1,
             out normalizedUrl,
-            out timelineHomeNormalizedParameters);
+            out normalizedParameters);
 
             // The signature is URL-encoded because base64 output can contain '+', '/' and '='.
             string url = string.Format("{0}?{1}&oauth_signature={2}",
             normalizedUrl,
-            timelineHomeNormalizedParameters,
+            normalizedParameters,
             System.Net.HttpUtility.UrlEncode(sig));
 
             return url;
