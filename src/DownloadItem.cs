@@ -119,7 +119,7 @@ namespace LANDAVEL {
         /// </summary>
         public DownloadItem(BackgroundTransferRequest bk) {
             remote = bk.RequestUri.AbsoluteUri;
-            local = (string)bk.Tag;
+            local = bk.Tag;
             filename = Helper.GetFileNameFromLink(local);
             StartDate = DateTime.Now;
             RequestID = bk.RequestId;
@@ -272,7 +272,7 @@ namespace LANDAVEL {
                     using Stream stream = response.GetResponseStream();
                     // A missing or unknown extension is taken from the response Content-Type.
                     if (!Path.HasExtension(local) || !Helper.isDownloadable(local)) {
-                        string ext = Helper.GetExtByContentType(response.ContentType.ToString().ToLower());
+                        string ext = Helper.GetExtByContentType(response.ContentType.ToLower());
                         if (!string.IsNullOrEmpty(ext)) {
                             tmp_file = Helper.SetFileExt(tmp_file, ext);
                         }
@@ -291,14 +291,14 @@ namespace LANDAVEL {
                     // A server that ignores the Range header sends the whole file, which is then
                     // written again from its start.
                     if (response.StatusCode != HttpStatusCode.PartialContent) StartFrom = 0;
-                    byte[] chuck = new byte[16384];
-                    long totalValue = response.ContentLength;
+                    byte[] chunk = new byte[16384];
+                    long contentLength = response.ContentLength;
                     Deployment.Current.Dispatcher.BeginInvoke(delegate() {
                         // ContentLength covers only the requested range, so the start offset is
                         // added to get the full size.
-                        this.TotalBytesToReceive = StartFrom + totalValue;
+                        this.TotalBytesToReceive = StartFrom + contentLength;
                     });
-                    long localValue = 0;
+                    long bytesRead = 0;
                     // A length of -1 means the size is unknown; the body is then read to its end.
                     {
                         using (IsolatedStorageFile isf = IsolatedStorageFile.GetUserStoreForApplication()) {
@@ -309,10 +309,10 @@ namespace LANDAVEL {
                                 int count;
                                 // Each pass checks abort, cancel and user pause, so those take
                                 // effect after at most one 16 KB chunk.
-                                while (!abort && CurrentState != DownloadState.canceled && CurrentState != DownloadState.UserPaused && (count = stream.Read(chuck, 0, chuck.Length)) > 0) {
-                                    localValue += count;
-                                    LoadedSize = StartFrom + localValue;
-                                    SaveFile.Write(chuck, 0, count);
+                                while (!abort && CurrentState != DownloadState.canceled && CurrentState != DownloadState.UserPaused && (count = stream.Read(chunk, 0, chunk.Length)) > 0) {
+                                    bytesRead += count;
+                                    LoadedSize = StartFrom + bytesRead;
+                                    SaveFile.Write(chunk, 0, count);
                                     Deployment.Current.Dispatcher.BeginInvoke(delegate() {
                                         // Property-change events reach bound UI, so the value is
                                         // posted to the dispatcher thread.
@@ -323,7 +323,7 @@ namespace LANDAVEL {
                         }
                         // Ending short of the total counts as a system pause unless the user
                         // aborted, canceled or paused; with no total, only those end it short.
-                        if (LoadedSize < StartFrom + totalValue || (totalValue < 0 && (abort || currentState == DownloadState.canceled || currentState == DownloadState.UserPaused))) {
+                        if (LoadedSize < StartFrom + contentLength || (contentLength < 0 && (abort || currentState == DownloadState.canceled || currentState == DownloadState.UserPaused))) {
                             if (abort) currentState = DownloadState.abort;
                             else if (currentState != DownloadState.canceled && currentState != DownloadState.SystemPaused && currentState != DownloadState.UserPaused) currentState = DownloadState.SystemPaused;
                         } else {

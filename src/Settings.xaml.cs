@@ -200,7 +200,7 @@ namespace LANDAVEL
                     }
                     else
                     {
-                        if ((int)code == 403)
+                        if (code == HttpStatusCode.Forbidden)
                         {
                             res = "Invalid Passcode";
                         }

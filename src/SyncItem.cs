@@ -236,18 +236,18 @@ namespace LANDAVEL
                 const int chunkSize = 256 * 1024;
                 byte[] bytes = new byte[chunkSize];
                 rd = 0;
-                long TotalSize = 1024 * 1024;
-                long writed = 0;
-                while (writed < TotalSize && (rd = fileStream.Read(bytes, 0, bytes.Length)) != 0)
+                long requestLimit = 1024 * 1024;
+                long written = 0;
+                while (written < requestLimit && (rd = fileStream.Read(bytes, 0, bytes.Length)) != 0)
                 {
                     reqStream.Write(bytes, 0, rd);
-                    writed += rd;
+                    written += rd;
                     Deployment.Current.Dispatcher.BeginInvoke(() =>
                     {
                         // Progress is measured against this request's 1 MiB, not against the whole
                         // file. For example, three full reads give 75%, and a last chunk of 200 KiB
                         // gives about 20%.
-                        _progress = TotalSize == 0 ? 0 : (int)Math.Round(((100.0 * writed) / TotalSize));
+                        _progress = requestLimit == 0 ? 0 : (int)Math.Round(((100.0 * written) / requestLimit));
                         OnPropertyChanged("Progress");
                     });
                 }

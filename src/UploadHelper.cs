@@ -492,18 +492,18 @@ namespace LANDAVEL
 
                 if (Tasks.Count > 0)
                 {
-                    foreach (UploadItem m_item in Tasks)
+                    foreach (UploadItem queued in Tasks)
                     {
                         if (GetActiveThreads() < MaxThreads)
                         {
-                            if (m_item.uStatus == eUploadStatus.usPending)
+                            if (queued.uStatus == eUploadStatus.usPending)
                             {
-                                if (m_item is SkyDriveItem)
-                                    m_item.Start(this.Session, UploadMode);
-                                else if (m_item is DropBoxItem)
-                                    m_item.Start(this.dropboxtoken, UploadMode);
+                                if (queued is SkyDriveItem)
+                                    queued.Start(this.Session, UploadMode);
+                                else if (queued is DropBoxItem)
+                                    queued.Start(this.dropboxtoken, UploadMode);
                                 else
-                                    m_item.Start(this.syncServer, UploadMode);
+                                    queued.Start(this.syncServer, UploadMode);
                             }                                
                         }                                                
                     }
