@@ -80,7 +80,7 @@ namespace LANDAVEL {
         /// </summary>
         public bool Paste() {
             bool succ = false;
-            string destpath, dest = string.Empty;
+            string dest = string.Empty;
             if (CutList.Count > 0) {
                 foreach (string toMove in CutList) {
                     if (Storage.FileExists(toMove)) {
@@ -175,8 +175,8 @@ namespace LANDAVEL {
         public void Rename(string oldName, string newName) {
             try {
                 string dir = Path.GetDirectoryName(oldName);
-                dir = Helper.BuildPath(dir, newName);
-                Storage.MoveFile(oldName, dir);
+                string newPath = Helper.BuildPath(dir, newName);
+                Storage.MoveFile(oldName, newPath);
             } catch (Exception e) {
                 MessageBox.Show(e.Message);
                 if ((Application.Current as App).sendreport) {
@@ -189,8 +189,8 @@ namespace LANDAVEL {
         public void RenameDirectory(string oldName, string newName) {
             try {
                 string dir = Path.GetDirectoryName(oldName);
-                dir = Helper.BuildPath(dir, newName);
-                Storage.MoveDirectory(oldName, dir);
+                string newPath = Helper.BuildPath(dir, newName);
+                Storage.MoveDirectory(oldName, newPath);
             } catch (Exception e) {
                 MessageBox.Show(e.Message);
                 if ((Application.Current as App).sendreport) {
@@ -299,10 +299,10 @@ namespace LANDAVEL {
             long result = -1;
             try {
                 if (Storage.FileExists(file)) {
-                    using (IsolatedStorageFileStream isFile
+                    using (IsolatedStorageFileStream stream
                                     = new IsolatedStorageFileStream(file, FileMode.Open, Storage)) {
-                        result = isFile.Length;
-                        isFile.Close();
+                        result = stream.Length;
+                        stream.Close();
                     }
                 }
             } catch { }

@@ -129,9 +129,8 @@ namespace LANDAVEL
                 ((ApplicationBarMenuItem)ApplicationBar.MenuItems[1]).IsEnabled = true;
                 return;
             }
-            string sKey = string.Empty;
-            sKey = (((App)Application.Current).settings.SyncPassword);
-            (((App)Application.Current).Uploader.SyncKey) = sKey == null ? null : sKey;
+            string sKey = ((App)Application.Current).settings.SyncPassword;
+            ((App)Application.Current).Uploader.SyncKey = sKey;
 
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(new Uri(string.Format("http://{0}:5080/?rand={1}{2}", srv, Helper.TimeStamp(), string.IsNullOrEmpty(sKey) ? string.Empty : "&key=" + Uri.EscapeDataString(sKey))));
             req.Method = "GET";
@@ -172,7 +171,7 @@ namespace LANDAVEL
                     }
                     else
                     {
-                        if ((int)code == 403)
+                        if (code == HttpStatusCode.Forbidden)
                         {
                             ((ApplicationBarMenuItem)MainBar.MenuItems[1]).Text = "send to pc (configure)";
                             ((ApplicationBarMenuItem)MainBar.MenuItems[1]).IsEnabled = true;
@@ -311,7 +310,6 @@ namespace LANDAVEL
         private void onDeleteSelected_Click(object sender, EventArgs e)
         {
             bool _deleted = false;
-            string _shared = ((App)Application.Current).downloader.GetDefSaveDir();
             if (lbFiles.Items.Count > 0)
             {
                 List<isoFileInfo> ifl = new List<isoFileInfo>();
@@ -422,7 +420,7 @@ namespace LANDAVEL
             int i = index;
 
 
-            #region foreward
+            #region forward
 
             if (next)
             {
@@ -553,7 +551,7 @@ namespace LANDAVEL
 
         }
 
-        private void barForwrd_Click(object sender, EventArgs e)
+        private void barForward_Click(object sender, EventArgs e)
         {
             if (ForwardStack.Count() > 0)
             {

@@ -97,15 +97,15 @@ namespace LANDAVEL.Controls
         void LoadImageFromIso(string filename)
         {
             _imagepath = filename;
-            BitmapImage ContactImage = new BitmapImage();
+            BitmapImage bitmap = new BitmapImage();
             using (IsolatedStorageFile oIsoFS = IsolatedStorageFile.GetUserStoreForApplication())
             {
                 using (IsolatedStorageFileStream fileStream = oIsoFS.OpenFile(filename, FileMode.Open, FileAccess.Read))
                 {
-                    ContactImage.SetSource(fileStream);
+                    bitmap.SetSource(fileStream);
                     // Images bigger than a 480x800 portrait screen are scaled down to fit; smaller
                     // ones are shown at their own size.
-                    if (ContactImage.PixelHeight > 800 || ContactImage.PixelWidth > 480)
+                    if (bitmap.PixelHeight > 800 || bitmap.PixelWidth > 480)
                     {
                         imgView.Stretch = Stretch.Uniform;
                     }
@@ -115,7 +115,7 @@ namespace LANDAVEL.Controls
                     }
                 }
             }
-            imgView.Source = ContactImage;
+            imgView.Source = bitmap;
         }
 
         private void OnManipulationComplete(object sender, ManipulationCompletedEventArgs e)
