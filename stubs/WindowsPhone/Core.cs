@@ -29,7 +29,7 @@ namespace System.Windows.Threading
                 queue.Add(() => { try { r = f(); } catch (Exception e) { err = e; } finally { done.Set(); } });
                 done.Wait();
             }
-            if (err != null) throw new TargetInvocationException(err);
+            if (err != null) throw new System.Reflection.TargetInvocationException(err);
             return r;
         }
         public void Invoke(Action a) { Invoke<object>(() => { a(); return null; }); }
@@ -44,7 +44,6 @@ namespace System.Windows.Threading
             }
         }
     }
-    public class TargetInvocationException : Exception { public TargetInvocationException(Exception inner) : base(inner.Message, inner) { } }
     public class DispatcherOperation { }
     public class DispatcherSynchronizationContext : SynchronizationContext
     {

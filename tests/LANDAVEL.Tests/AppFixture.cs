@@ -18,8 +18,8 @@ namespace LANDAVEL.Tests
         public readonly string ServiceState;
         public readonly string Services;
         public readonly App App;
-        /// <summary>The PC receiver's address: a loopback address of its own, so that test runs side by side don't share port 5080.</summary>
         public readonly string PcPasscode = "2468";
+        /// <summary>The PC receiver's address: a loopback address of its own, so that test runs side by side don't share port 5080.</summary>
         public readonly string PcAddress = "127.0.0." + new Random().Next(2, 250);
 
         public AppFixture()

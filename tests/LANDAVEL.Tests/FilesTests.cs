@@ -49,7 +49,7 @@ namespace LANDAVEL.Tests
         }
         static ApplicationBarMenuItem Bar(pFiles p, string text)
         {
-            var bar = (ApplicationBar)p.ApplicationBar;
+            var bar = p.ApplicationBar;
             return bar.Buttons.Cast<ApplicationBarMenuItem>().Concat(bar.MenuItems.Cast<ApplicationBarMenuItem>()).First(i => i.Text == text);
         }
         void Click(pFiles p, string text) { f.Ui(() => Bar(p, text).RaiseClick()); }
