@@ -209,7 +209,7 @@ namespace LANDAVEL
                                 // Uploads into a fixed folder under the dropbox root, using the
                                 // local file name as the remote name.
                                 DBClient.UploadFileAsync(string.Format("{0}{1}", "dropbox", "/GetThemAll"), 
-                                                          global::System.IO.Path.GetFileName(Local), 
+                                                          Path.GetFileName(Local), 
                                                           (eUploadMode)mode == eUploadMode.Overwrite,
                                                           fileStream, 
                                                           (string success) =>
